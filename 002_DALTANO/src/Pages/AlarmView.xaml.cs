@@ -1,0 +1,19 @@
+using System.Windows;
+using Stylet;
+using System.Windows.Controls;
+
+namespace DALTANO.Pages
+{
+    /// <summary>
+    /// AlarmView.xaml 的交互逻辑
+    /// </summary>
+    public partial class AlarmView : Window
+    {
+        /// <summary>
+        /// Does not call InitializeComponent, so the XAML content is not loaded.
+        /// </summary>
+        public AlarmView()
+        {
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+using Stylet;
+using System.Runtime.CompilerServices;
+
+namespace DALTANO.Pages
+{
+    /// <summary>
+    /// ParamView.xaml 的交互逻辑
+    /// </summary>
+    public partial class ParamView : Window
+    {
+        /// <summary>
+        /// Does not call InitializeComponent, so the XAML content is not loaded.
+        /// </summary>
+        public ParamView()
+        {
+        }
+    }
+}
