@@ -7,6 +7,44 @@ namespace Comm
         NonZero2 = 0x1D0F
     }
 
+    /// <summary>
+    /// Modbus RTU 的 CRC16 (反射多项式 0xA001, 初值 0xFFFF)
+    /// </summary>
+    public static class Crc16
+    {
+        /// <summary>
+        /// CRC of buf[0..len). Frames put the first out byte at [n-2] and the second at [n-1];
+        /// Modbus sends the low byte first, so CRCHign holds the CRC's low byte.
+        /// </summary>
+        public static void RsCrc(byte[] buf, int len, out byte CRCHign, out byte CRCLow)
+        {
+            ushort crc = 0xFFFF;
+            for (int i = 0; i < len; i++)
+            {
+                crc ^= buf[i];
+                for (int j = 0; j < 8; j++)
+                {
+                    crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+                }
+            }
+            CRCHign = (byte)(crc & 0xFF);
+            CRCLow = (byte)(crc >> 8);
+        }
+
+        /// <summary>
+        /// 校验一帧: the last two bytes are the CRC of the rest.
+        /// </summary>
+        public static bool Crc(byte[] frame)
+        {
+            if (frame == null || frame.Length < 3)
+            {
+                return false;
+            }
+            RsCrc(frame, frame.Length - 2, out byte first, out byte second);
+            return frame[frame.Length - 2] == first && frame[frame.Length - 1] == second;
+        }
+    }
+
     public class Crc16Ccitt
     {
         /// <summary>

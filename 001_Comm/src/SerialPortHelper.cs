@@ -190,7 +190,7 @@ namespace Comm
                 {
                     cmd = EncodeCommand((int)data.lmAddr, 3, data.rAddr, data.data); ;
                 }
-                else if (data.Code == CommCode.WRITE)
+                else if (data.Code == CommCode.WRITE || data.Code == CommCode.SET_LEVEL)
                 {
                     cmd = EncodeCommand((int)data.lmAddr, 6, data.rAddr, data.data);
                 }

@@ -126,7 +126,7 @@ namespace Comm
                 {
                     cmd = EncodeCommand((int)data.lmAddr, 3, data.rAddr, data.data); ;
                 }
-                else if (data.Code == CommCode.WRITE)
+                else if (data.Code == CommCode.WRITE || data.Code == CommCode.SET_LEVEL)
                 {
                     cmd = EncodeCommand((int)data.lmAddr, 6, data.rAddr, data.data);
                 }
@@ -293,6 +293,12 @@ namespace Comm
             baseData.Buff.AddRange(Encoding.ASCII.GetBytes(str));
             return baseData;
         }
+
+        // The record reads are a serial-line command; the gateway has none of them.
+        public string 读告警_保护数据(int lmAddr, int delay, int timeOut) => "";
+        public string 读充电数据(int lmAddr, int delay, int timeOut) => "";
+        public string 读充放电运行数据(int lmAddr, int delay, int timeOut) => "";
+        public string 读充放电运行数据2(int lmAddr, int delay, int timeOut) => "";
 
         private event ReadDataDelegate reciveData;
 
