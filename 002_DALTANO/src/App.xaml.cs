@@ -25,6 +25,7 @@ namespace DALTANO
             this.DispatcherUnhandledException += App_DispatcherUnhandledException;
             //程序线程内未捕获异常，界面线程异常(需要用TaskScheduler.UnobservedTaskException强制触发异常)
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
         }
 
         private void App_Exit(object sender, ExitEventArgs e)

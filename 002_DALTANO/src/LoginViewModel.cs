@@ -1,8 +1,8 @@
 using StyletIoC;
 using System;
 using System.ComponentModel;
-using System.ComponentModel.DataAnnotations;
 using System.Windows.Controls;
+using IContainer = StyletIoC.IContainer;
 
 namespace DALTANO
 {

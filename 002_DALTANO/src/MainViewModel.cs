@@ -18,6 +18,7 @@ using Newtonsoft.Json;
 using Stylet;
 using StyletIoC;
 using ZdfFlatUI;
+using IContainer = StyletIoC.IContainer;
 
 namespace DALTANO
 {
@@ -375,7 +376,8 @@ namespace DALTANO
 		public void OnLanguageSwitching()
 		{
 			ResourceDictionary resourceDictionary = null;
-			// LangIsDef true loads Chinese, and false loads English.
+			// Each click flips LangIsDef first. Then true loads Chinese, and false loads English.
+			MainViewModel.LangIsDef = !MainViewModel.LangIsDef;
 			bool langIsDef = MainViewModel.LangIsDef;
 			if (langIsDef)
 			{
@@ -610,9 +612,9 @@ namespace DALTANO
 		// Token: 0x0600009B RID: 155 RVA: 0x00004B84 File Offset: 0x00002D84
 		public void OpenAlarmView()
 		{
-			// Alarm settings are not offered over TCP. Comm must be set here, because GetType is
-			// called on it.
-			bool flag = MainViewModel.Comm.GetType().Name.Equals("TCPHelper");
+			// Alarm settings are not offered over TCP. With no link yet, PreStart below offers the
+			// link dialog.
+			bool flag = MainViewModel.Comm is TCPHelper;
 			if (flag)
 			{
 				return;
@@ -998,19 +1000,23 @@ namespace DALTANO
 					// The search starts after the current device, so the same device is picked
 					// again only when it is the only one enabled.
 					int num = this.CurDeviceIndex;
+					int count = 0;
 					do
 					{
 						num++;
-						// The index wraps to 0 after the last slot. The loop ends only when at
-						// least one slot is enabled.
+						// The index wraps to 0 after the last slot. The search stops after one
+						// pass, and with no slot enabled the device is not switched.
 						bool flag = num == this.DeviceDatas.Count;
 						if (flag)
 						{
 							num = 0;
 						}
 					}
-					while (!this.DeviceDatas[num].IsEnabled);
-					this.CheckDevice(num.ToString());
+					while (!this.DeviceDatas[num].IsEnabled && ++count < this.DeviceDatas.Count);
+					if (this.DeviceDatas[num].IsEnabled)
+					{
+						this.CheckDevice(num.ToString());
+					}
 				});
 			}
 			else
@@ -1582,11 +1588,10 @@ namespace DALTANO
 				// The reply is read as ASCII text.
 				BaseData baseData = MainViewModel.Comm.SendAndRead(data, AppConfig.WaitTime);
 				this.接收到SN(Encoding.ASCII.GetString(baseData.Buff.ToArray()));
-				// The loading flag and button are reset only when the link is up. If the link is
-				// down, they stay as GetSN set them.
-				this.ShowLoading = false;
-				this.CanGetSN = true;
 			}
+			// The loading flag and button are reset whether or not the link is up.
+			this.ShowLoading = false;
+			this.CanGetSN = true;
 		}
 
 		// Token: 0x060000E5 RID: 229 RVA: 0x00005CA8 File Offset: 0x00003EA8

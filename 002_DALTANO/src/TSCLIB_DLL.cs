@@ -206,7 +206,7 @@ namespace DALTANO
             sendcommand("GAP 2 mm,0");
             sendcommand("SPEED 4");
             sendcommand("DENSITY 7");
-            sendcommand("DERECTION 1");
+            sendcommand("DIRECTION 1");
 
             // REFERENCE shifts the print origin by 3 mm on each axis, so every later coordinate is
             // measured from that point.

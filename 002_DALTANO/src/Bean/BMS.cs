@@ -81,6 +81,21 @@ public class BMSDataItem : ICloneable, INotifyPropertyChanged
     public int AddrOffset { get; set; }
 
     public bool? IsEquals { get; set; }
+
+    /// <summary>
+    /// PropertyChanged.Fody calls these after Value or Value2 changes: IsEquals is null while
+    /// Value2 is null, else whether the two are equal.
+    /// </summary>
+    private void OnValueChanged()
+    {
+        IsEquals = Value2 == null ? null : Value2 == Value;
+    }
+
+    private void OnValue2Changed()
+    {
+        OnValueChanged();
+    }
+
     /// <summary>
     /// This is a shallow copy. The clone also copies the PropertyChanged delegate, so it shares the
     /// original's subscribers.

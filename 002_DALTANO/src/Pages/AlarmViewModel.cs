@@ -543,7 +543,7 @@ namespace DALTANO.Pages
             Data = dt;
         }
 
-        private bool BoolReadAlarmData
+        public bool BoolReadAlarmData
         {
             get { return _boolReadAlarmData; }
             set

@@ -10,7 +10,6 @@ using Comm;
 using Comm.Utils;
 using ExcelHelper;
 using DALTANO.SQL;
-using Ginkgo.Controls;
 using Ginkgo.Views.ReciveView;
 using Microsoft.Win32;
 using Stylet;

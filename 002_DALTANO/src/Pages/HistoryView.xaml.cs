@@ -7,9 +7,6 @@ namespace DALTANO.Pages
     /// </summary>
     public partial class HistoryView : Window
     {
-        /// <summary>
-        /// Does not call InitializeComponent, so the XAML content is not loaded.
-        /// </summary>
         public HistoryView()
         {
         }

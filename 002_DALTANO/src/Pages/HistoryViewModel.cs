@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
-using Ginkgo.Controls;
 using ExcelHelper;
 using DALTANO.SQL;
 using Microsoft.Win32;

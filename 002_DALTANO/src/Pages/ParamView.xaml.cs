@@ -9,9 +9,6 @@ namespace DALTANO.Pages
     /// </summary>
     public partial class ParamView : Window
     {
-        /// <summary>
-        /// Does not call InitializeComponent, so the XAML content is not loaded.
-        /// </summary>
         public ParamView()
         {
         }

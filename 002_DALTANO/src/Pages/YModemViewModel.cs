@@ -137,7 +137,7 @@ namespace DALTANO.Pages
         /// <summary>
         /// 波特率
         /// </summary>
-        public static int[] BaudRates { get; set; } = new int[] { 1200, 2400, 4600, 9600, 19200, 38400, 57600, 115200 };
+        public static int[] BaudRates { get; set; } = new int[] { 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200 };
 
 
         /// <summary>

@@ -568,8 +568,8 @@ namespace DALTANO.Views
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Result false means the run ended on errors, and no statistics row is written. On a
-            // normal stop the charge totals for STime..ETime are saved. The timer is disposed only
-            // in this branch.
+            // normal stop the charge totals for STime..ETime are saved. The timer is disposed in
+            // this branch; after an error run the next PreDoWork disposes it.
             if ((bool)e.Result == false)
             {
                 ZMessageBox.Show("The communication is abnormal and the collection is over!", EnumPromptType.Error);
@@ -652,7 +652,9 @@ namespace DALTANO.Views
             Charge = 0;
 
             // The first callback fires immediately (due time 0), then every 2000 ms.
-            // TimerCallbackFun assumes this period.
+            // TimerCallbackFun assumes this period. A timer left by the previous run is disposed
+            // first.
+            timer?.Dispose();
             timer = new System.Threading.Timer(TimerCallbackFun, null, 0, 2000);
         }
 
@@ -887,7 +889,7 @@ namespace DALTANO.Views
                     }
                 }
                 string cap = ((short)BMSDataItems[1].Value).ToString();
-                string tb = ((short)BMSDataItems[2].Value).ToString();
+                string tbStr = ((short)BMSDataItems[2].Value).ToString();
                 string mos = ((short)BMSDataItems[3].Value).ToString();
                 string yc = ((short)BMSDataItems[4].Value).ToString();
                 string num = ((short)BMSDataItems[5].Value).ToString();
@@ -903,7 +905,7 @@ namespace DALTANO.Views
                 // because it is only set back to true inside SendSocketData.
                 if(isSendExc)
                 {
-                    SendSocketData(STR_BMS_SERAML_NUM, prot2, cap, cycle, cellVol, tb, mos, yc, num, vol, curr, soc, soh, prot1);                
+                    SendSocketData(STR_BMS_SERAML_NUM, prot2, cap, cycle, cellVol, tbStr, mos, yc, num, vol, curr, soc, soh, prot1);                
                 }
             }
             return true;
@@ -1695,6 +1697,7 @@ namespace DALTANO.Views
 
             //触发界面更新
             var msg = new UpdateCellViewMsg();
+            msg.dataSize = 动力锂电池单体数1;
             msg.data = cells;
             // Characters 40..79 are registers 10..19, which are read as bytes and decoded with the
             // system default code page for the pack serial.

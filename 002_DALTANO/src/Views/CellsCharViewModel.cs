@@ -3,7 +3,6 @@ using Stylet;
 using StyletIoC;
 using System;
 using System.Collections.Generic;
-using WPFShared;
 
 namespace DALTANO.Views
 {

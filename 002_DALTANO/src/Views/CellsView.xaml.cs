@@ -1,9 +1,7 @@
 using System;
 using DALTANO.Bean;
-using DALTANO.Communcation;
 using Stylet;
 using StyletIoC;
-using WPFShared;
 
 namespace DALTANO.Views
 {
@@ -316,9 +314,9 @@ namespace DALTANO.Views
         public void Handle(UpdateCellViewMsg msg)
         {
             
-            // Reads the view's size on each message, so View must be set before the first message
-            // arrives.
-            MRenderSize = View.RenderSize;
+            // Reads the view's size on each message through the view's own thread, so View must be
+            // set before the first message arrives.
+            MRenderSize = View.Dispatcher.Invoke(() => View.RenderSize);
             Lat = msg.Lat;
             Lon = msg.Lon;
             SNR = msg.SNR;
@@ -417,8 +415,6 @@ namespace DALTANO.Views
             if (MinVoltage2 > 0 && MinVoltage <= MinVoltage2) {
                 MinVoltage2State = false; 
             }
-            // SetData is not defined in this class body; it lives in another part of this partial
-            // class.
             SetData();
         }
 

@@ -342,7 +342,9 @@ namespace DALTANO.Views
             Discharge = 0.0d;
             Charge = 0.0d;
 
-            // Fires immediately, then every 2000 ms. TimerCallbackFun assumes this 2 s period.
+            // Fires immediately, then every 2000 ms. TimerCallbackFun assumes this 2 s period. A
+            // timer left by the previous run is disposed first.
+            timer?.Dispose();
             timer = new Timer(new TimerCallback(TimerCallbackFun), null, 0, 2000);
         }
 
@@ -491,6 +493,7 @@ namespace DALTANO.Views
         private void 解析经纬度与序列号()
         {
             UpdateCellViewMsg msg = new UpdateCellViewMsg();
+            msg.dataSize = CellCount;
             msg.data = cells;
             try
             {
@@ -1294,6 +1297,7 @@ namespace DALTANO.Views
             }
 
             UpdateCellViewMsg cmsg = new UpdateCellViewMsg();
+            cmsg.dataSize = cc;
             cmsg.data = cells;
             #region 
             // Characters 40–79 are 20 bytes, meaning registers 10–19 decoded with the system
@@ -1589,6 +1593,7 @@ namespace DALTANO.Views
             }
 
             UpdateCellViewMsg cmsg = new UpdateCellViewMsg();
+            cmsg.dataSize = cells.Length;
             cmsg.data = cells;
             cmsg.PackSN = "";
             cmsg.SurplusSOH = BMSDataItems[1].Value * BMSDataItems[5].Value * (BMSDataItems[6].Value);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using System.Threading.Tasks;
-using WPF.UI.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DALTANO;
@@ -527,7 +526,7 @@ namespace DALTANO.Views
             BaseData bd = new BaseData()
             {
                 lmAddr = (uint)DeviceAddr,
-                Code = CommCode.Write,
+                Code = CommCode.字符串写,
                 rAddr = TestSAddr,
                 data = TestLength / 2,
                 Data = DataMore
@@ -580,7 +579,7 @@ namespace DALTANO.Views
             BaseData bd = new BaseData()
             {
                 lmAddr = (uint)DeviceAddr2,
-                Code = CommCode.Write,
+                Code = CommCode.字符串写,
                 rAddr = TestSAddr2,
                 data = TestLength2 / 2,
                 Data = DataMore2

@@ -12,9 +12,6 @@ using DALTANO.Bean;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Stylet;
-using ConvertEndianness = Comm.ConvertEndianness;
-using SerialPort = Comm.SerialPort;
-using SerialPortDataReceivedEventHandler = Comm.SerialPortDataReceivedEventHandler;
 
 namespace DALTANO.Views
 {

@@ -1,0 +1,9 @@
+namespace DALTANO
+{
+    /// <summary>
+    /// 添加设备
+    /// </summary>
+    public class AddDeviceMsg
+    {
+    }
+}

@@ -1,0 +1,335 @@
+using System;
+using System.IO.Ports;
+using Stylet;
+
+namespace DALTANO.Pages
+{
+    /// <summary>
+    /// View model of the link settings dialog. MainViewModel shows it with ShowDialog and, when it
+    /// closes with true, reads the selected tab's settings and the BMS settings to open the link.
+    /// </summary>
+    public class CommViewModel : Screen
+    {
+        /// <summary>
+        /// CAN设备类型, indexed by the device type code: 0 is the two-channel adapter (CanDevice
+        /// opens it as type 4 through controlcan.dll); other codes go unchanged to controlcan2.dll.
+        /// </summary>
+        public static string[] DeviceTypes { get; } = new string[] { "CANalyst-II", "PCI5121", "PCI9810", "USBCAN1", "USBCAN2" };
+
+        /// <summary>
+        /// 串口波特率
+        /// </summary>
+        public int[] BaudRates { get; } = new int[] { 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200 };
+
+        /// <summary>
+        /// 校验位, indexed by CurParity.
+        /// </summary>
+        public string[] Parities { get; } = new string[] { "None", "Odd", "Even" };
+
+        /// <summary>
+        /// CAN设备索引
+        /// </summary>
+        public uint[] DevIndexes { get; } = new uint[] { 0, 1, 2, 3 };
+
+        /// <summary>
+        /// CAN通道
+        /// </summary>
+        public uint[] CanIndexes { get; } = new uint[] { 0, 1 };
+
+        /// <summary>
+        /// CAN波特率: the 14 names CanUtil.SetTiming accepts.
+        /// </summary>
+        public string[] CanBaudRates { get; } = new string[]
+        {
+            "10Kbps", "20Kbps", "40Kbps", "50Kbps", "80Kbps", "100Kbps", "125Kbps", "200Kbps",
+            "250Kbps", "400Kbps", "500Kbps", "666Kbps", "800Kbps", "1000Kbps"
+        };
+
+        private BindableCollection<string> portNames = new BindableCollection<string>();
+        /// <summary>
+        /// 串口列表, filled by OnRefresh.
+        /// </summary>
+        public BindableCollection<string> PortNames
+        {
+            get { return portNames; }
+            set
+            {
+                if (Object.Equals(portNames, value))
+                    return;
+                portNames = value;
+                NotifyOfPropertyChange(() => PortNames);
+            }
+        }
+
+        private int activedTabIndex = 0;
+        /// <summary>
+        /// 当前通讯方式: 0 串口, 1 CAN, other values TCP.
+        /// </summary>
+        public int ActivedTabIndex
+        {
+            get { return activedTabIndex; }
+            set
+            {
+                if (activedTabIndex == value)
+                    return;
+                activedTabIndex = value;
+                NotifyOfPropertyChange(() => ActivedTabIndex);
+            }
+        }
+
+        private string curPortName1 = "COM1";
+        /// <summary>
+        /// 当前串口名称; "COM1" need not be among the listed ports.
+        /// </summary>
+        public string CurPortName1
+        {
+            get { return curPortName1; }
+            set
+            {
+                if (string.Equals(curPortName1, value, StringComparison.Ordinal))
+                    return;
+                curPortName1 = value;
+                NotifyOfPropertyChange(() => CurPortName1);
+            }
+        }
+
+        private int curBaudRate1 = 9600;
+        /// <summary>
+        /// 当前串口波特率
+        /// </summary>
+        public int CurBaudRate1
+        {
+            get { return curBaudRate1; }
+            set
+            {
+                if (curBaudRate1 == value)
+                    return;
+                curBaudRate1 = value;
+                NotifyOfPropertyChange(() => CurBaudRate1);
+            }
+        }
+
+        private int curParity = 0;
+        /// <summary>
+        /// 当前校验位: index into Parities (0 None, 1 Odd, 2 Even), cast to Parity.
+        /// </summary>
+        public int CurParity
+        {
+            get { return curParity; }
+            set
+            {
+                if (curParity == value)
+                    return;
+                curParity = value;
+                NotifyOfPropertyChange(() => CurParity);
+            }
+        }
+
+        private uint curDeviceType = 0;
+        /// <summary>
+        /// 当前CAN设备类型: index into DeviceTypes (0 is the two-channel adapter).
+        /// </summary>
+        public uint CurDeviceType
+        {
+            get { return curDeviceType; }
+            set
+            {
+                if (curDeviceType == value)
+                    return;
+                curDeviceType = value;
+                NotifyOfPropertyChange(() => CurDeviceType);
+            }
+        }
+
+        private uint curDevIndex = 0;
+        /// <summary>
+        /// 当前CAN设备索引
+        /// </summary>
+        public uint CurDevIndex
+        {
+            get { return curDevIndex; }
+            set
+            {
+                if (curDevIndex == value)
+                    return;
+                curDevIndex = value;
+                NotifyOfPropertyChange(() => CurDevIndex);
+            }
+        }
+
+        private uint curCanIndex = 0;
+        /// <summary>
+        /// 当前CAN通道
+        /// </summary>
+        public uint CurCanIndex
+        {
+            get { return curCanIndex; }
+            set
+            {
+                if (curCanIndex == value)
+                    return;
+                curCanIndex = value;
+                NotifyOfPropertyChange(() => CurCanIndex);
+            }
+        }
+
+        private string curBaudRate = "250Kbps";
+        /// <summary>
+        /// 当前CAN波特率; one of CanBaudRates, the names CanUtil.SetTiming accepts.
+        /// </summary>
+        public string CurBaudRate
+        {
+            get { return curBaudRate; }
+            set
+            {
+                if (string.Equals(curBaudRate, value, StringComparison.Ordinal))
+                    return;
+                curBaudRate = value;
+                NotifyOfPropertyChange(() => CurBaudRate);
+            }
+        }
+
+        private string clientInfo = "TCP";
+        /// <summary>
+        /// 客户端信息, shown as the link name.
+        /// </summary>
+        public string ClientInfo
+        {
+            get { return clientInfo; }
+            set
+            {
+                if (string.Equals(clientInfo, value, StringComparison.Ordinal))
+                    return;
+                clientInfo = value;
+                NotifyOfPropertyChange(() => ClientInfo);
+            }
+        }
+
+        private string curServerIP = "127.0.0.1";
+        /// <summary>
+        /// 当前服务器IP
+        /// </summary>
+        public string CurServerIP
+        {
+            get { return curServerIP; }
+            set
+            {
+                if (string.Equals(curServerIP, value, StringComparison.Ordinal))
+                    return;
+                curServerIP = value;
+                NotifyOfPropertyChange(() => CurServerIP);
+            }
+        }
+
+        private int curServerPort = 5000;
+        /// <summary>
+        /// 当前服务器端口
+        /// </summary>
+        public int CurServerPort
+        {
+            get { return curServerPort; }
+            set
+            {
+                if (curServerPort == value)
+                    return;
+                curServerPort = value;
+                NotifyOfPropertyChange(() => CurServerPort);
+            }
+        }
+
+        private string auth = "";
+        /// <summary>
+        /// 认证信息, sent in the TCP heartbeat.
+        /// </summary>
+        public string Auth
+        {
+            get { return auth; }
+            set
+            {
+                if (string.Equals(auth, value, StringComparison.Ordinal))
+                    return;
+                auth = value;
+                NotifyOfPropertyChange(() => Auth);
+            }
+        }
+
+        private int bmsId = 1;
+        /// <summary>
+        /// BMS地址
+        /// </summary>
+        public int BMSID
+        {
+            get { return bmsId; }
+            set
+            {
+                if (bmsId == value)
+                    return;
+                bmsId = value;
+                NotifyOfPropertyChange(() => BMSID);
+            }
+        }
+
+        private int cellCount = 16;
+        /// <summary>
+        /// 电池串数
+        /// </summary>
+        public int CellCount
+        {
+            get { return cellCount; }
+            set
+            {
+                if (cellCount == value)
+                    return;
+                cellCount = value;
+                NotifyOfPropertyChange(() => CellCount);
+            }
+        }
+
+        private int dataItemCount = 0;
+        /// <summary>
+        /// 数据项个数; 0 lets the screens take it from the parameter table.
+        /// </summary>
+        public int DataItemCount
+        {
+            get { return dataItemCount; }
+            set
+            {
+                if (dataItemCount == value)
+                    return;
+                dataItemCount = value;
+                NotifyOfPropertyChange(() => DataItemCount);
+            }
+        }
+
+        public CommViewModel()
+        {
+            OnRefresh();
+        }
+
+        /// <summary>
+        /// 刷新串口端口
+        /// </summary>
+        public void OnRefresh()
+        {
+            // The same collection is cleared and refilled so bindings keep pointing at it.
+            PortNames.Clear();
+            PortNames.AddRange(SerialPort.GetPortNames());
+        }
+
+        /// <summary>
+        /// 确定: closes the dialog with true, so MainViewModel opens the link.
+        /// </summary>
+        public void OnOK()
+        {
+            RequestClose(true);
+        }
+
+        /// <summary>
+        /// 取消: closes the dialog with false; the current link is kept.
+        /// </summary>
+        public void OnCancel()
+        {
+            RequestClose(false);
+        }
+    }
+}
