@@ -8,9 +8,6 @@ namespace DALTANO.Pages
     /// </summary>
     public partial class AlarmParamView : Window
     {
-        /// <summary>
-        /// Does not call InitializeComponent, so the XAML content is not loaded.
-        /// </summary>
         public AlarmParamView()
         {
         }
