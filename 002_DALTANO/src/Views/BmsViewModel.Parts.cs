@@ -1,48 +1,61 @@
 using System;
+using System.Collections.Generic;
+using DALTANO.Bean;
 using ZdfFlatUI;
 
 namespace DALTANO.Views
 {
     public partial class BmsViewModel
     {
-        /// <summary>
-        /// 解析BMS时间: items 50-52 hold (year-2000)&lt;&lt;8 | month, day&lt;&lt;8 | hour, minute&lt;&lt;8 | second,
-        /// as SetBmsTime writes them; fields that are no valid date leave the time as it is.
-        /// </summary>
         private void 解析时间()
         {
-            if (BMSDataItems.Count <= 52)
+            BMS_DATETIME = 解析时间(BMSDataItems) ?? BMS_DATETIME;
+        }
+
+        private bool check()
+        {
+            return check(BMSDataItems, BaseCurr);
+        }
+
+        /// <summary>
+        /// 解析BMS时间: items 50-52 hold (year-2000)&lt;&lt;8 | month, day&lt;&lt;8 | hour, minute&lt;&lt;8 | second,
+        /// as SetBmsTime writes them; null when the fields are no valid date.
+        /// </summary>
+        internal static DateTime? 解析时间(IList<BMSDataItem> items)
+        {
+            if (items.Count <= 52)
             {
-                return;
+                return null;
             }
-            int v1 = (int)BMSDataItems[50].Value;
-            int v2 = (int)BMSDataItems[51].Value;
-            int v3 = (int)BMSDataItems[52].Value;
+            int v1 = (int)items[50].Value;
+            int v2 = (int)items[51].Value;
+            int v3 = (int)items[52].Value;
             try
             {
-                BMS_DATETIME = new DateTime(2000 + ((v1 >> 8) & 0xFF), v1 & 0xFF, (v2 >> 8) & 0xFF, v2 & 0xFF, (v3 >> 8) & 0xFF, v3 & 0xFF);
+                return new DateTime(2000 + ((v1 >> 8) & 0xFF), v1 & 0xFF, (v2 >> 8) & 0xFF, v2 & 0xFF, (v3 >> 8) & 0xFF, v3 & 0xFF);
             }
             catch (ArgumentOutOfRangeException)
             {
+                return null;
             }
         }
 
         /// <summary>
         /// 电流校准前的检查: an open link, data read, and a reference current.
         /// </summary>
-        private bool check()
+        internal static bool check(IList<BMSDataItem> items, double baseCurr)
         {
             if (MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected)
             {
                 ZMessageBox.Show("Please open the communication first!", EnumPromptType.Warn);
                 return false;
             }
-            if (BMSDataItems.Count <= 46 || (int)BMSDataItems[2].Value == 0)
+            if (items.Count <= 46 || (int)items[2].Value == 0)
             {
                 ZMessageBox.Show("No data has been read from the BMS yet!", EnumPromptType.Warn);
                 return false;
             }
-            if (BaseCurr == 0)
+            if (baseCurr == 0)
             {
                 ZMessageBox.Show("The reference current must not be 0!", EnumPromptType.Warn);
                 return false;

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Comm.Tests
+{
+    /// <summary>
+    /// TCPHelper against a loopback TcpListener that plays the gateway and the board.
+    /// </summary>
+    public class TcpHelperTests : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TCPHelper helper;
+        private TcpClient board;
+
+        public TcpHelperTests()
+        {
+            listener.Start();
+            helper = new TCPHelper("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        }
+
+        public void Dispose()
+        {
+            helper.AllowAutoReadData = false;
+            helper.Disconnection();
+            board?.Close();
+            listener.Stop();
+        }
+
+        private NetworkStream Connect()
+        {
+            Assert.True(helper.Connection(), helper.Err);
+            // The connection is already made, so the accept returns at once.
+            board = listener.AcceptTcpClient();
+            var stream = board.GetStream();
+            stream.ReadTimeout = 5000;
+            return stream;
+        }
+
+        private static byte[] ReadExactly(NetworkStream stream, int count)
+        {
+            var buff = new byte[count];
+            var n = 0;
+            while (n < count)
+            {
+                var read = stream.Read(buff, n, count - n);
+                if (read == 0)
+                {
+                    break;
+                }
+                n += read;
+            }
+            return buff.Take(n).ToArray();
+        }
+
+        [Fact]
+        public async Task ReadIsSentInTheGatewayEnvelopeAndReturnsTheBoardsReply()
+        {
+            var stream = Connect();
+            helper.m_sn = "ab12cd";
+            var request = "to_device:SN=AB12CD;Param=01030000000AC5CD;$";
+            var reply = Hex.Bytes("01 03 04 00 64 00 C8 BA 7A");
+            var boardTask = Task.Factory.StartNew(() =>
+            {
+                var got = Encoding.ASCII.GetString(ReadExactly(stream, request.Length));
+                stream.Write(reply, 0, reply.Length);
+                return got;
+            }, TaskCreationOptions.LongRunning);
+
+            var answer = helper.SendAndRead(new BaseData { Code = CommCode.Read, lmAddr = 1, rAddr = 0, data = 10 }, 500);
+
+            Assert.Same(boardTask, await Task.WhenAny(boardTask, Task.Delay(5000)));
+            Assert.Equal(request, await boardTask);
+            Assert.Equal(reply, answer.Buff.ToArray());
+        }
+
+        [Fact]
+        public void WriteWithoutSerialNumberFails()
+        {
+            Connect();
+
+            Assert.False(helper.SendData(new BaseData { Code = CommCode.Write, lmAddr = 1, rAddr = 0x10, data = 5 }));
+            Assert.Equal("未设置序列号", helper.Err);
+            Thread.Sleep(200);
+            Assert.Equal(0, board.Available);
+        }
+
+        [Fact]
+        public void DownloadTextAndUnsetCodeBuffAreSentAsGiven()
+        {
+            var stream = Connect();
+            var raw = new BaseData();
+            raw.Buff.AddRange(Hex.Bytes("7E 00 FF 24"));
+
+            Assert.True(helper.SendData(new BaseData { Code = CommCode.Download, Data = "online_devices:$" }), helper.Err);
+            Assert.True(helper.SendData(raw), helper.Err);
+
+            Assert.Equal("online_devices:$", Encoding.ASCII.GetString(ReadExactly(stream, 16)));
+            Assert.Equal(Hex.Bytes("7E 00 FF 24"), ReadExactly(stream, 4));
+        }
+
+        [Fact]
+        public void ReciveDataHandsTheBoardsBytesToTheHandler()
+        {
+            var stream = Connect();
+            var message = Encoding.ASCII.GetBytes("HEART:0123456789$");
+            var received = new List<byte>();
+            var done = new ManualResetEventSlim();
+            ReadDataDelegate handler = datas =>
+            {
+                lock (received)
+                {
+                    received.AddRange(datas.Where(d => !d.IsErr).SelectMany(d => d.Buff));
+                    if (received.Count >= message.Length)
+                    {
+                        done.Set();
+                    }
+                }
+            };
+
+            helper.ReciveData += handler;
+            stream.Write(message, 0, message.Length);
+
+            Assert.True(done.Wait(5000), "the handler got too little");
+            helper.ReciveData -= handler;
+            lock (received)
+            {
+                Assert.Equal(message, received.ToArray());
+            }
+        }
+
+        [Fact]
+        public void ConnectingToAClosedPortFailsWithErr()
+        {
+            listener.Stop();
+
+            Assert.False(helper.Connection());
+            Assert.False(string.IsNullOrEmpty(helper.Err));
+        }
+    }
+}
