@@ -20,7 +20,7 @@ namespace Comm
         public VCI_CAN_OBJ EncodeData(int lmAddr, int frameType, int rAddr, int data)
         {
             byte[] bytes = { (byte)(rAddr >> 8), (byte)rAddr, (byte)(data >> 8), (byte)data };
-            return NewFrame((uint)((frameType << 8) | 0x40 | (lmAddr & 0x3F)), bytes);
+            return NewFrame((uint)((frameType << 8) | 0x40 | (lmAddr & 0x3F)), bytes, true);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Comm
                 int rAddr = data.rAddr + i / 2;
                 List<byte> bytes = new List<byte> { (byte)(rAddr >> 8), (byte)rAddr };
                 bytes.AddRange(payload.Skip(i).Take(6));
-                ok &= SendData(NewFrame((uint)((0x10 << 8) | 0x40 | (data.lmAddr & 0x3F)), bytes));
+                ok &= SendData(NewFrame((uint)((0x10 << 8) | 0x40 | (data.lmAddr & 0x3F)), bytes, true));
             }
             return ok;
         }
@@ -57,18 +57,18 @@ namespace Comm
         }
 
         /// <summary>
-        /// 下载命令: ID = lmAddr, 数据 = Buff (0..8 字节)
+        /// 下载命令: ID = lmAddr (扩展帧 when it does not fit 11 bits), 数据 = Buff (0..8 字节)
         /// </summary>
         public VCI_CAN_OBJ EncodeDownLoadCmd(BaseData data)
         {
-            return NewFrame(data.lmAddr, data.Buff);
+            return NewFrame(data.lmAddr, data.Buff, data.lmAddr > 0x7FF);
         }
 
-        private VCI_CAN_OBJ NewFrame(uint id, IList<byte> bytes)
+        private VCI_CAN_OBJ NewFrame(uint id, IList<byte> bytes, bool extended)
         {
             VCI_CAN_OBJ obj = new VCI_CAN_OBJ();
             obj.ID = id;
-            obj.ExternFlag = (byte)(id > 0x7FF ? 1 : 0);
+            obj.ExternFlag = (byte)(extended ? 1 : 0);
             obj.DataLen = (byte)Math.Min(bytes.Count, 8);
             for (int i = 0; i < obj.DataLen; i++)
             {

@@ -9,7 +9,7 @@ namespace Comm.Tests
         [Fact]
         public void RsCrcGivesTheModbusCrcLowByteFirst()
         {
-            Crc16.RsCrc(Hex.Bytes("01 03 00 00 00 0A FF FF"), 6, out byte first, out byte second);
+            Crc16.RsCrc(DataConvertUtils.hexStrToByte("01 03 00 00 00 0A FF FF"), 6, out byte first, out byte second);
 
             Assert.Equal(0xC5, first);
             Assert.Equal(0xCD, second);
@@ -18,11 +18,11 @@ namespace Comm.Tests
         [Fact]
         public void CrcAcceptsOnlyAFrameEndingInItsCrc()
         {
-            Assert.True(Crc16.Crc(Hex.Bytes("01 03 00 00 00 0A C5 CD")));
-            Assert.False(Crc16.Crc(Hex.Bytes("01 03 00 00 00 0B C5 CD")));
-            Assert.False(Crc16.Crc(Hex.Bytes("01 03 00 00 00 0A CD C5")));
+            Assert.True(Crc16.Crc(DataConvertUtils.hexStrToByte("01 03 00 00 00 0A C5 CD")));
+            Assert.False(Crc16.Crc(DataConvertUtils.hexStrToByte("01 03 00 00 00 0B C5 CD")));
+            Assert.False(Crc16.Crc(DataConvertUtils.hexStrToByte("01 03 00 00 00 0A CD C5")));
             // FF FF is the CRC of nothing: a missed reply must not pass.
-            Assert.False(Crc16.Crc(Hex.Bytes("FF FF")));
+            Assert.False(Crc16.Crc(DataConvertUtils.hexStrToByte("FF FF")));
             Assert.False(Crc16.Crc(new byte[0]));
         }
 

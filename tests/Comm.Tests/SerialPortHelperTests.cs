@@ -78,7 +78,7 @@ namespace Comm.Tests
         public async Task ReadSendsTheModbusFrameAndReturnsTheReply()
         {
             OpenPair();
-            var reply = Hex.Bytes("01 03 14 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F 10 11 12 13 14 57 17");
+            var reply = DataConvertUtils.hexStrToByte("01 03 14 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F 10 11 12 13 14 57 17");
             var boardTask = Task.Factory.StartNew(() =>
             {
                 var got = BoardRead(8);
@@ -89,7 +89,7 @@ namespace Comm.Tests
             var answer = helper.SendAndRead(new BaseData { Code = CommCode.READ, lmAddr = 1, rAddr = 0, data = 10 }, 1500);
 
             Assert.Same(boardTask, await Task.WhenAny(boardTask, Task.Delay(5000)));
-            Assert.Equal(Hex.Bytes("01 03 00 00 00 0A C5 CD"), await boardTask);
+            Assert.Equal(DataConvertUtils.hexStrToByte("01 03 00 00 00 0A C5 CD"), await boardTask);
             Assert.Equal(reply, answer.Buff.ToArray());
         }
 
@@ -100,7 +100,7 @@ namespace Comm.Tests
 
             Assert.True(helper.SendData(new BaseData { Code = CommCode.字符串写, lmAddr = 1, rAddr = 0x0100, data = 3, Data = "ABC" }), helper.Err);
 
-            Assert.Equal(Hex.Bytes("01 10 01 00 00 03 06 41 42 43 00 00 00 80 E6"), BoardRead(15));
+            Assert.Equal(DataConvertUtils.hexStrToByte("01 10 01 00 00 03 06 41 42 43 00 00 00 80 E6"), BoardRead(15));
         }
 
         [Fact]
@@ -110,16 +110,16 @@ namespace Comm.Tests
             var boardTask = Task.Factory.StartNew(() =>
             {
                 var got = BoardRead(8);
-                board.Write(Hex.Bytes("AA 55 10 20"), 0, 4);
+                board.Write(DataConvertUtils.hexStrToByte("AA 55 10 20"), 0, 4);
                 Thread.Sleep(300);
-                board.Write(Hex.Bytes("30 40 01 02 03 04 05 06"), 0, 8);
+                board.Write(DataConvertUtils.hexStrToByte("30 40 01 02 03 04 05 06"), 0, 8);
                 return got;
             }, TaskCreationOptions.LongRunning);
 
             var records = helper.读告警_保护数据(1, 100, 3);
 
             Assert.Same(boardTask, await Task.WhenAny(boardTask, Task.Delay(5000)));
-            Assert.Equal(Hex.Bytes("01 DD 01 02 03 04 05 06"), await boardTask);
+            Assert.Equal(DataConvertUtils.hexStrToByte("01 DD 01 02 03 04 05 06"), await boardTask);
             Assert.Equal("AA5510203040010203040506", records);
         }
 

@@ -65,7 +65,7 @@ namespace Comm.Tests
             var stream = Connect();
             helper.m_sn = "ab12cd";
             var request = "to_device:SN=AB12CD;Param=01030000000AC5CD;$";
-            var reply = Hex.Bytes("01 03 04 00 64 00 C8 BA 7A");
+            var reply = DataConvertUtils.hexStrToByte("01 03 04 00 64 00 C8 BA 7A");
             var boardTask = Task.Factory.StartNew(() =>
             {
                 var got = Encoding.ASCII.GetString(ReadExactly(stream, request.Length));
@@ -96,13 +96,13 @@ namespace Comm.Tests
         {
             var stream = Connect();
             var raw = new BaseData();
-            raw.Buff.AddRange(Hex.Bytes("7E 00 FF 24"));
+            raw.Buff.AddRange(DataConvertUtils.hexStrToByte("7E 00 FF 24"));
 
             Assert.True(helper.SendData(new BaseData { Code = CommCode.Download, Data = "online_devices:$" }), helper.Err);
             Assert.True(helper.SendData(raw), helper.Err);
 
             Assert.Equal("online_devices:$", Encoding.ASCII.GetString(ReadExactly(stream, 16)));
-            Assert.Equal(Hex.Bytes("7E 00 FF 24"), ReadExactly(stream, 4));
+            Assert.Equal(DataConvertUtils.hexStrToByte("7E 00 FF 24"), ReadExactly(stream, 4));
         }
 
         [Fact]
