@@ -1,4 +1,3 @@
-using System;
 using System.IO.Ports;
 using Stylet;
 
@@ -45,261 +44,85 @@ namespace DALTANO.Pages
             "250Kbps", "400Kbps", "500Kbps", "666Kbps", "800Kbps", "1000Kbps"
         };
 
-        private BindableCollection<string> portNames = new BindableCollection<string>();
         /// <summary>
         /// 串口列表, filled by OnRefresh.
         /// </summary>
-        public BindableCollection<string> PortNames
-        {
-            get { return portNames; }
-            set
-            {
-                if (Object.Equals(portNames, value))
-                    return;
-                portNames = value;
-                NotifyOfPropertyChange(() => PortNames);
-            }
-        }
+        public BindableCollection<string> PortNames { get; } = new BindableCollection<string>();
 
-        private int activedTabIndex = 0;
         /// <summary>
         /// 当前通讯方式: 0 串口, 1 CAN, other values TCP.
         /// </summary>
-        public int ActivedTabIndex
-        {
-            get { return activedTabIndex; }
-            set
-            {
-                if (activedTabIndex == value)
-                    return;
-                activedTabIndex = value;
-                NotifyOfPropertyChange(() => ActivedTabIndex);
-            }
-        }
+        public int ActivedTabIndex { get; set; }
 
-        private string curPortName1 = "COM1";
         /// <summary>
         /// 当前串口名称; "COM1" need not be among the listed ports.
         /// </summary>
-        public string CurPortName1
-        {
-            get { return curPortName1; }
-            set
-            {
-                if (string.Equals(curPortName1, value, StringComparison.Ordinal))
-                    return;
-                curPortName1 = value;
-                NotifyOfPropertyChange(() => CurPortName1);
-            }
-        }
+        public string CurPortName1 { get; set; } = "COM1";
 
-        private int curBaudRate1 = 9600;
         /// <summary>
         /// 当前串口波特率
         /// </summary>
-        public int CurBaudRate1
-        {
-            get { return curBaudRate1; }
-            set
-            {
-                if (curBaudRate1 == value)
-                    return;
-                curBaudRate1 = value;
-                NotifyOfPropertyChange(() => CurBaudRate1);
-            }
-        }
+        public int CurBaudRate1 { get; set; } = 9600;
 
-        private int curParity = 0;
         /// <summary>
         /// 当前校验位: index into Parities (0 None, 1 Odd, 2 Even), cast to Parity.
         /// </summary>
-        public int CurParity
-        {
-            get { return curParity; }
-            set
-            {
-                if (curParity == value)
-                    return;
-                curParity = value;
-                NotifyOfPropertyChange(() => CurParity);
-            }
-        }
+        public int CurParity { get; set; }
 
-        private uint curDeviceType = 0;
         /// <summary>
         /// 当前CAN设备类型: index into DeviceTypes (0 is the two-channel adapter).
         /// </summary>
-        public uint CurDeviceType
-        {
-            get { return curDeviceType; }
-            set
-            {
-                if (curDeviceType == value)
-                    return;
-                curDeviceType = value;
-                NotifyOfPropertyChange(() => CurDeviceType);
-            }
-        }
+        public uint CurDeviceType { get; set; }
 
-        private uint curDevIndex = 0;
         /// <summary>
         /// 当前CAN设备索引
         /// </summary>
-        public uint CurDevIndex
-        {
-            get { return curDevIndex; }
-            set
-            {
-                if (curDevIndex == value)
-                    return;
-                curDevIndex = value;
-                NotifyOfPropertyChange(() => CurDevIndex);
-            }
-        }
+        public uint CurDevIndex { get; set; }
 
-        private uint curCanIndex = 0;
         /// <summary>
         /// 当前CAN通道
         /// </summary>
-        public uint CurCanIndex
-        {
-            get { return curCanIndex; }
-            set
-            {
-                if (curCanIndex == value)
-                    return;
-                curCanIndex = value;
-                NotifyOfPropertyChange(() => CurCanIndex);
-            }
-        }
+        public uint CurCanIndex { get; set; }
 
-        private string curBaudRate = "250Kbps";
         /// <summary>
         /// 当前CAN波特率; one of CanBaudRates, the names CanUtil.SetTiming accepts.
         /// </summary>
-        public string CurBaudRate
-        {
-            get { return curBaudRate; }
-            set
-            {
-                if (string.Equals(curBaudRate, value, StringComparison.Ordinal))
-                    return;
-                curBaudRate = value;
-                NotifyOfPropertyChange(() => CurBaudRate);
-            }
-        }
+        public string CurBaudRate { get; set; } = "250Kbps";
 
-        private string clientInfo = "TCP";
         /// <summary>
         /// 客户端信息, shown as the link name.
         /// </summary>
-        public string ClientInfo
-        {
-            get { return clientInfo; }
-            set
-            {
-                if (string.Equals(clientInfo, value, StringComparison.Ordinal))
-                    return;
-                clientInfo = value;
-                NotifyOfPropertyChange(() => ClientInfo);
-            }
-        }
+        public string ClientInfo { get; set; } = "TCP";
 
-        private string curServerIP = "127.0.0.1";
         /// <summary>
         /// 当前服务器IP
         /// </summary>
-        public string CurServerIP
-        {
-            get { return curServerIP; }
-            set
-            {
-                if (string.Equals(curServerIP, value, StringComparison.Ordinal))
-                    return;
-                curServerIP = value;
-                NotifyOfPropertyChange(() => CurServerIP);
-            }
-        }
+        public string CurServerIP { get; set; } = "127.0.0.1";
 
-        private int curServerPort = 5000;
         /// <summary>
         /// 当前服务器端口
         /// </summary>
-        public int CurServerPort
-        {
-            get { return curServerPort; }
-            set
-            {
-                if (curServerPort == value)
-                    return;
-                curServerPort = value;
-                NotifyOfPropertyChange(() => CurServerPort);
-            }
-        }
+        public int CurServerPort { get; set; } = 5000;
 
-        private string auth = "";
         /// <summary>
         /// 认证信息, sent in the TCP heartbeat.
         /// </summary>
-        public string Auth
-        {
-            get { return auth; }
-            set
-            {
-                if (string.Equals(auth, value, StringComparison.Ordinal))
-                    return;
-                auth = value;
-                NotifyOfPropertyChange(() => Auth);
-            }
-        }
+        public string Auth { get; set; } = "";
 
-        private int bmsId = 1;
         /// <summary>
         /// BMS地址
         /// </summary>
-        public int BMSID
-        {
-            get { return bmsId; }
-            set
-            {
-                if (bmsId == value)
-                    return;
-                bmsId = value;
-                NotifyOfPropertyChange(() => BMSID);
-            }
-        }
+        public int BMSID { get; set; } = 1;
 
-        private int cellCount = 16;
         /// <summary>
         /// 电池串数
         /// </summary>
-        public int CellCount
-        {
-            get { return cellCount; }
-            set
-            {
-                if (cellCount == value)
-                    return;
-                cellCount = value;
-                NotifyOfPropertyChange(() => CellCount);
-            }
-        }
+        public int CellCount { get; set; } = 16;
 
-        private int dataItemCount = 0;
         /// <summary>
         /// 数据项个数; 0 lets the screens take it from the parameter table.
         /// </summary>
-        public int DataItemCount
-        {
-            get { return dataItemCount; }
-            set
-            {
-                if (dataItemCount == value)
-                    return;
-                dataItemCount = value;
-                NotifyOfPropertyChange(() => DataItemCount);
-            }
-        }
+        public int DataItemCount { get; set; }
 
         public CommViewModel()
         {
