@@ -16,6 +16,14 @@ namespace Comm
         }
 
         /// <summary>
+        /// 波特率名称, in the order of SetTiming's timing bytes; the link dialog offers these.
+        /// </summary>
+        public static readonly string[] BaudRateNames = {
+        "10Kbps","20Kbps","40Kbps","50Kbps","80Kbps","100Kbps","125Kbps","200Kbps",
+        "250Kbps","400Kbps","500Kbps","666Kbps","800Kbps","1000Kbps"
+        };
+
+        /// <summary>
         /// 设置波特率
         /// </summary>
         /// <param name="strTmp"></param>
@@ -23,7 +31,7 @@ namespace Comm
         /// <param name="Timing1"></param>
         public void SetTiming(string strTmp, out byte Timing0, out byte Timing1)
         {
-            // Two timing bytes per rate, in the same order as the name list below; the two lists
+            // Two timing bytes per rate, in the same order as BaudRateNames; the two lists
             // must stay in step.
             byte[] arrBaud = new byte[]
             {
@@ -44,10 +52,7 @@ namespace Comm
             };
             // Names must match exactly, case included. Example: "125Kbps" is index 6, so it uses
             // bytes 12 and 13, which are 0x03 and 0x1c.
-            int n = new List<string>(new string[] {
-        "10Kbps","20Kbps","40Kbps","50Kbps","80Kbps","100Kbps","125Kbps","200Kbps",
-        "250Kbps","400Kbps","500Kbps","666Kbps","800Kbps","1000Kbps"
-        }).IndexOf(strTmp);
+            int n = new List<string>(BaudRateNames).IndexOf(strTmp);
 
             // An unlisted name gives n = -1, so this index is -2 and throws
             // IndexOutOfRangeException.

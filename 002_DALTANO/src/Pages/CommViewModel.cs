@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using Comm;
 using Stylet;
 
 namespace DALTANO.Pages
@@ -38,11 +39,7 @@ namespace DALTANO.Pages
         /// <summary>
         /// CAN波特率: the 14 names CanUtil.SetTiming accepts.
         /// </summary>
-        public string[] CanBaudRates { get; } = new string[]
-        {
-            "10Kbps", "20Kbps", "40Kbps", "50Kbps", "80Kbps", "100Kbps", "125Kbps", "200Kbps",
-            "250Kbps", "400Kbps", "500Kbps", "666Kbps", "800Kbps", "1000Kbps"
-        };
+        public string[] CanBaudRates { get; } = CanUtil.BaudRateNames;
 
         /// <summary>
         /// 串口列表, filled by OnRefresh.
