@@ -77,15 +77,22 @@ namespace Comm
             return obj;
         }
 
+        private static List<byte> FrameBytes(VCI_CAN_OBJ obj)
+        {
+            List<byte> bytes = new List<byte>();
+            for (int i = 0; i < obj.DataLen && i < 8; i++)
+            {
+                bytes.Add(obj.Data[i]);
+            }
+            return bytes;
+        }
+
         private static BaseData ToBaseData(VCI_CAN_OBJ obj)
         {
             BaseData data = new BaseData();
             data.Type = DataType.R;
             data.lmAddr = obj.ID;
-            for (int i = 0; i < obj.DataLen && i < 8; i++)
-            {
-                data.Buff.Add(obj.Data[i]);
-            }
+            data.Buff = FrameBytes(obj);
             data.Data = $"ID:0x{obj.ID:X8} Len:{obj.DataLen} Data:{data.DataHex}";
             return data;
         }
@@ -103,7 +110,7 @@ namespace Comm
                 {
                     if (IsOK((byte)obj.ID, (int)m_lmAddr))
                     {
-                        result.Buff.AddRange(ToBaseData(obj).Buff);
+                        result.Buff.AddRange(FrameBytes(obj));
                     }
                 }
             }
