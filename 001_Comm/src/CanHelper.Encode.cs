@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace Comm
 {
@@ -138,10 +139,51 @@ namespace Comm
             return ReadDataList(1).Where(obj => ((obj.ID >> 24) & 0x1F) == 26).Select(ToBaseData).ToList();
         }
 
-        // The record reads below are a serial-line command; CAN has none of them.
-        public string 读告警_保护数据(int lmAddr, int delay, int timeOut) => "";
-        public string 读充电数据(int lmAddr, int delay, int timeOut) => "";
-        public string 读充放电运行数据(int lmAddr, int delay, int timeOut) => "";
-        public string 读充放电运行数据2(int lmAddr, int delay, int timeOut) => "";
+        public string 读告警_保护数据(int lmAddr, int delay, int timeOut) => ReadRecords(lmAddr, 0xDD, delay, timeOut);
+        public string 读充电数据(int lmAddr, int delay, int timeOut) => ReadRecords(lmAddr, 0xCC, delay, timeOut);
+        public string 读充放电运行数据(int lmAddr, int delay, int timeOut) => ReadRecords(lmAddr, 0xEE, delay, timeOut);
+        public string 读充放电运行数据2(int lmAddr, int delay, int timeOut) => ReadRecords(lmAddr, 0xAA, delay, timeOut);
+
+        /// <summary>
+        /// 读记录: 与串口相同的命令 (lmAddr, code, 01..06) 作一个请求帧发送, 然后每 100 ms 收集本从机应答的
+        /// 十六进制, 直到 010203040506 跟在其它数据之后; timeOut * 10 次空读后返回 ""
+        /// </summary>
+        private string ReadRecords(int lmAddr, byte code, int delay, int timeOut)
+        {
+            try
+            {
+                lock (LockerW)
+                {
+                    this.m_lmAddr = (uint)lmAddr;
+                    byte[] cmd = { (byte)lmAddr, code, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
+                    if (!SendData(NewFrame((uint)((code << 8) | 0x40 | (lmAddr & 0x3F)), cmd, true)))
+                    {
+                        return "";
+                    }
+                }
+                Thread.Sleep(delay);
+                string dataStr = "";
+                int timeOutCount = 0;
+                while (true)
+                {
+                    string str = ReadData().DataHex;
+                    timeOutCount = str == "" ? timeOutCount + 1 : 0;
+                    if (timeOutCount == timeOut * 10)
+                    {
+                        return "";
+                    }
+                    dataStr += str;
+                    if (dataStr.IndexOf("010203040506") > 0)
+                    {
+                        return dataStr;
+                    }
+                    Thread.Sleep(100);
+                }
+            }
+            catch
+            {
+            }
+            return "";
+        }
     }
 }

@@ -96,11 +96,12 @@ namespace Comm
 
                 this.IsConnected = true;
             }
-            catch (System.Exception)
+            catch (System.Exception er)
             {
-                // Any open failure, such as a busy or missing port, is reported only through the
-                // false return; Err is not set.
+                // Any open failure, such as a busy or missing port, gives false with its message in
+                // Err.
                 this.IsConnected = false;
+                this.Err = er.Message;
 
             }
 

@@ -612,13 +612,6 @@ namespace DALTANO
 		// Token: 0x0600009B RID: 155 RVA: 0x00004B84 File Offset: 0x00002D84
 		public void OpenAlarmView()
 		{
-			// Alarm settings are not offered over TCP. With no link yet, PreStart below offers the
-			// link dialog.
-			bool flag = MainViewModel.Comm is TCPHelper;
-			if (flag)
-			{
-				return;
-			}
 			// Running collection is stopped first, so the dialog has the link to itself.
 			bool isBusy = this.IsBusy;
 			if (isBusy)
@@ -627,6 +620,13 @@ namespace DALTANO
 			}
 			bool flag2 = !this.PreStart();
 			if (flag2)
+			{
+				return;
+			}
+			// Alarm settings are not offered over TCP; checked after PreStart, which may open the
+			// link dialog where TCP can be chosen.
+			bool flag = MainViewModel.Comm is TCPHelper;
+			if (flag)
 			{
 				return;
 			}

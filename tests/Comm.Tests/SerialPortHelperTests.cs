@@ -130,6 +130,9 @@ namespace Comm.Tests
 
             Assert.False(helper.SendData(new BaseData { Code = CommCode.READ, lmAddr = 1, data = 1 }));
             Assert.Equal("串口未设置 或未连接", helper.Err);
+
+            Assert.False(helper.Connection());
+            Assert.False(string.IsNullOrEmpty(helper.Err) || helper.Err == "串口未设置 或未连接");
         }
     }
 }

@@ -769,7 +769,6 @@ namespace DALTANO.Views
 
 
             }
-            eventAggregator.Publish(BMSDataItems);
             for (int i = 0; i < BMSDataItems.Count; i++)
             {
                 if (BMSDataItems[i].Group.Equals(AlarmParamViewModel.Groups[0]))

@@ -596,6 +596,10 @@ namespace DALTANO.Views
         public void OnPrintRead2()
         {
             DeviceAddr2 = MainViewModel.BMSID;
+            if (MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected)
+            {
+                return;
+            }
 
             Task.Run(() =>
             {
@@ -757,10 +761,14 @@ namespace DALTANO.Views
                 if (PringBar || PringQR)
                 {
                     // Appends the serial to a per-day file under DB\ named by local date, e.g.
-                    // 20240131.txt; the DB folder must exist or the exception is shown and nothing
-                    // prints. The serial is logged before printing, so a printer failure still
-                    // leaves it in the log.
-                    StreamWriter fs = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "DB\\" + DateTime.Now.ToString("yyyyMMdd") + ".txt", true);
+                    // 20240131.txt, making the DB folder first. The serial is logged before
+                    // printing, so a printer failure still leaves it in the log.
+                    var path = AppDomain.CurrentDomain.BaseDirectory + "DB\\";
+                    if (!Directory.Exists(path))
+                    {
+                        Directory.CreateDirectory(path);
+                    }
+                    StreamWriter fs = new StreamWriter(path + DateTime.Now.ToString("yyyyMMdd") + ".txt", true);
                     fs.WriteLine(SerialNumber);
                     fs.Close();
 

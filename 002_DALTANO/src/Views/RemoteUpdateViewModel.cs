@@ -597,7 +597,7 @@ namespace DALTANO.Views
         /// </summary>
         public void AddSerialNumber( string sn)
         {
-            if (sn == "")
+            if (string.IsNullOrEmpty(sn))
             {
                 return;
             }
