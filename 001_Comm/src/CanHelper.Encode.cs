@@ -21,7 +21,7 @@ namespace Comm
         public VCI_CAN_OBJ EncodeData(int lmAddr, int frameType, int rAddr, int data)
         {
             byte[] bytes = { (byte)(rAddr >> 8), (byte)rAddr, (byte)(data >> 8), (byte)data };
-            return NewFrame((uint)((frameType << 8) | 0x40 | (lmAddr & 0x3F)), bytes, true);
+            return NewRequest(frameType, lmAddr, bytes);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Comm
                 int rAddr = data.rAddr + i / 2;
                 List<byte> bytes = new List<byte> { (byte)(rAddr >> 8), (byte)rAddr };
                 bytes.AddRange(payload.Skip(i).Take(6));
-                ok &= SendData(NewFrame((uint)((0x10 << 8) | 0x40 | (data.lmAddr & 0x3F)), bytes, true));
+                ok &= SendData(NewRequest(0x10, (int)data.lmAddr, bytes));
             }
             return ok;
         }
@@ -63,6 +63,14 @@ namespace Comm
         public VCI_CAN_OBJ EncodeDownLoadCmd(BaseData data)
         {
             return NewFrame(data.lmAddr, data.Buff, data.lmAddr > 0x7FF);
+        }
+
+        /// <summary>
+        /// 请求帧 (扩展帧): ID = (帧类型 &lt;&lt; 8) | 0x40 | 从机地址(低 6 位)
+        /// </summary>
+        private VCI_CAN_OBJ NewRequest(int frameType, int lmAddr, IList<byte> bytes)
+        {
+            return NewFrame((uint)((frameType << 8) | 0x40 | (lmAddr & 0x3F)), bytes, true);
         }
 
         private VCI_CAN_OBJ NewFrame(uint id, IList<byte> bytes, bool extended)
@@ -156,7 +164,7 @@ namespace Comm
                 {
                     this.m_lmAddr = (uint)lmAddr;
                     byte[] cmd = { (byte)lmAddr, code, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
-                    if (!SendData(NewFrame((uint)((code << 8) | 0x40 | (lmAddr & 0x3F)), cmd, true)))
+                    if (!SendData(NewRequest(code, lmAddr, cmd)))
                     {
                         return "";
                     }
