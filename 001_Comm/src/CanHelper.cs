@@ -127,8 +127,8 @@ namespace Comm
                 // 正常模式：0（正常模式），1（只听模式）2（自发自收模式）
                 vci_config.Mode = 0;
 
-                // Open, init and start must run in this order; a failed step returns at once
-                // without closing what was already opened.
+                // Open, init and start must run in this order; a failed init or start closes the
+                // opened device before it returns.
                 reSult = m_can.VCI_InitCAN(m_devtype, m_devind, m_canind, ref vci_config);
                 if (reSult == -1)
                 {
@@ -139,7 +139,7 @@ namespace Comm
                 if (reSult == 0)
                 {
                     Err = "CAN initialization failed!";
-
+                    m_can.VCI_CloseDevice(m_devtype, m_devind);
                     return IsConnected = false;
                 }
 
@@ -154,7 +154,7 @@ namespace Comm
                 if (reSult == 0)
                 {
                     Err = "CAN start failed!";
-
+                    m_can.VCI_CloseDevice(m_devtype, m_devind);
                     return IsConnected = false;
                 }
 
@@ -472,8 +472,7 @@ namespace Comm
             return EncodeData(lmAddr, frameType, rAddr, sendData);
         }
         /// <summary>
-        /// Each added handler starts another polling loop, so adding two handlers runs two loops at
-        /// once.
+        /// One polling loop serves every handler; it stops when the last handler is removed.
         /// </summary>
         public event ReadDataDelegate ReciveData
         {
@@ -484,19 +483,35 @@ namespace Comm
             }
             remove
             {
-                // Removing any handler stops every polling loop, even while other handlers are
-                // still attached.
-                AllowAutoReadData = false;
-                reciveData -= value;
+                lock (LockerTask)
+                {
+                    reciveData -= value;
+                    if (reciveData == null)
+                    {
+                        AllowAutoReadData = false;
+                    }
+                }
             }
         }
 
 
         private event ReadDataDelegate reciveData;
 
+        private readonly object LockerTask = new object();  // 线程锁：启动与停止读取循环
+        private bool m_AutoReading;                         // 读取循环正在运行
+
         private void RunTask()
         {
-            AllowAutoReadData = true;
+            lock (LockerTask)
+            {
+                AllowAutoReadData = true;
+                // A loop that is still running goes on, so only one is started.
+                if (m_AutoReading)
+                {
+                    return;
+                }
+                m_AutoReading = true;
+            }
             // The loop runs on a thread-pool thread through BeginInvoke and is never waited on, so
             // its exceptions are not observed.
             new Action(AutoReadData).BeginInvoke(null, null);
@@ -508,8 +523,16 @@ namespace Comm
         /// </summary>
         private void AutoReadData()
         {
-            while (AllowAutoReadData)
+            while (true)
             {
+                lock (LockerTask)
+                {
+                    if (AllowAutoReadData == false)
+                    {
+                        m_AutoReading = false;
+                        return;
+                    }
+                }
                 List<BaseData> allCANData;
                 if (FLAG_BMS_DATA)
                 {
@@ -521,11 +544,13 @@ namespace Comm
                 }
 
 
-                // The event is read twice here, so a handler removed on another thread between the
-                // check and the call can leave it null.
-                if (reciveData != null)
+                // A handler that throws does not end the one loop the other handlers share.
+                try
                 {
-                    reciveData(allCANData);
+                    reciveData?.Invoke(allCANData);
+                }
+                catch
+                {
                 }
 
                 if (FLAG_BMS_DATA)

@@ -35,7 +35,7 @@ namespace Comm
             // must stay in step.
             byte[] arrBaud = new byte[]
             {
-                0xbf,0xff,   //10 KBPS
+                0x31,0x1c,   //10 KBPS
 		        0x18,0x1c,   //20	KBPS
 		        0x87,0xff,   //40	KBPS
 		        0x09,0x1c,   //50	KBPS

@@ -263,21 +263,25 @@ namespace Comm
         private event ReadDataDelegate reciveData;
 
         /// <summary>
-        /// Every subscription attaches the handler to DataReceived again, so two subscribers make
-        /// it fire twice per event. Any unsubscribe also turns auto read off.
+        /// The port's DataReceived handler is attached once for all subscribers and detached
+        /// when the last one leaves. Any unsubscribe turns auto read off.
         /// </summary>
         public event ReadDataDelegate ReciveData
         {
             add
             {
                 reciveData += value;
+                this.m_port.DataReceived -= M_port_DataReceived;
                 this.m_port.DataReceived += M_port_DataReceived;
             }
             remove
             {
                 this.AllowAutoReadData = false;
-                this.m_port.DataReceived -= M_port_DataReceived;
                 reciveData -= value;
+                if (reciveData == null)
+                {
+                    this.m_port.DataReceived -= M_port_DataReceived;
+                }
             }
         }
 
@@ -291,13 +295,14 @@ namespace Comm
             resulit.Type = DataType.R;
             try
             {
-                var buff = new byte[this.m_port.BytesToRead];
+                byte[] buff;
 
-                // This takes the write lock, not LockerR, so a background read can run at the same
-                // time as a synchronous ReadData.
-                lock (this.LockerW)
+                // Takes SendAndRead's lock and ReadData's, so a reply is not read here while a
+                // synchronous read or send-and-read runs; the count is taken inside them.
+                lock (this.LockerWR)
+                lock (this.LockerR)
                 {
-
+                    buff = new byte[this.m_port.BytesToRead];
                     this.m_port.Read(buff, 0, buff.Length);
                 }
 

@@ -43,12 +43,18 @@ namespace Comm
         {
             try
             {
-                // A fresh client is made on every connect; the previous one is not closed here.
+                // A fresh client is made on every connect; the previous one is closed first.
+                this.m_TcpClient?.Close();
                 this.m_TcpClient = new TcpClient();
                 this.m_TcpClient.SendTimeout = 10000;
                 this.m_TcpClient.ReceiveTimeout = 30000;
                 this.m_TcpClient.Connect(this.m_ip, this.m_port); //连接目标计算机
                 this.IsConnected = true;
+                // A reader loop that stopped with the last connection starts again.
+                if (this.reciveData != null)
+                {
+                    RunTask();
+                }
             }
             catch (System.Exception er)
             {
@@ -67,7 +73,7 @@ namespace Comm
         {
             try
             {
-                this.m_TcpClient.Close();
+                this.m_TcpClient?.Close();
                 this.IsConnected = false;
             }
             catch (Exception er)
@@ -97,9 +103,12 @@ namespace Comm
                 do
                 {
                     byte[] bytes = new byte[1];
-                    // A return of 0, meaning the peer closed, is not checked, so the loop appends
-                    // a zero byte.
-                    networkStream.Read(bytes, 0, bytes.Length);
+                    // A return of 0 means the peer closed the connection.
+                    if (networkStream.Read(bytes, 0, bytes.Length) == 0)
+                    {
+                        this.IsConnected = false;
+                        throw new Exception("连接已断开");
+                    }
                     resulit.Buff.AddRange(bytes);
                 } while (networkStream.DataAvailable);
 
@@ -307,36 +316,73 @@ namespace Comm
             add
             {
                 this.reciveData += value;
-                // Each subscription starts another background reader loop, and all of them share
-                // one AllowAutoReadData flag.
+                // One background reader loop serves every subscriber.
                 RunTask();
             }
             remove
             {
-                this.AllowAutoReadData = false;
-                this.reciveData -= value;
+                lock (this.LockerR)
+                {
+                    this.reciveData -= value;
+                    if (this.reciveData == null)
+                    {
+                        this.AllowAutoReadData = false;
+                    }
+                }
             }
         }
 
+        private bool m_AutoReading;
+
         private void RunTask()
         {
-            this.AllowAutoReadData = true;
+            lock (this.LockerR)
+            {
+                this.AllowAutoReadData = true;
+                // A loop that is still running goes on, so only one is started.
+                if (this.m_AutoReading)
+                {
+                    return;
+                }
+                this.m_AutoReading = true;
+            }
             Action action = new Action(AutoReadData);
             action.BeginInvoke(null, null);
         }
 
         private void AutoReadData()
         {
-            // The loop stops only when the flag is cleared, which any unsubscribe does. ReadData
-            // catches its own errors, so a lost connection makes the loop spin, returning error
-            // results.
-            while (this.AllowAutoReadData != false)
+            // The loop stops when the last subscriber leaves or the connection is lost;
+            // Connection starts it again.
+            while (true)
             {
+                lock (this.LockerR)
+                {
+                    if (this.AllowAutoReadData == false || this.IsConnected == false)
+                    {
+                        this.m_AutoReading = false;
+                        return;
+                    }
+                }
 
                 try
                 {
+                    // Waits for data, or a close, outside the lock, then reads under SendAndRead's
+                    // lock only if SendAndRead has not taken the bytes meanwhile.
+                    if (this.m_TcpClient.Client.Poll(100000, SelectMode.SelectRead) == false)
+                    {
+                        continue;
+                    }
                     List<BaseData> list = new List<BaseData>();
-                    var resulit = ReadData();
+                    BaseData resulit;
+                    lock (this.LockerWR)
+                    {
+                        if (this.m_TcpClient.Client.Poll(0, SelectMode.SelectRead) == false)
+                        {
+                            continue;
+                        }
+                        resulit = ReadData();
+                    }
                     list.Add(resulit);  //返回数据
                     if (this.reciveData != null)
                     {

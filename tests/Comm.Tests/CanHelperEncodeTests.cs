@@ -45,6 +45,11 @@ namespace Comm.Tests
 
             Assert.Equal(0x01, timing0);
             Assert.Equal(0x1C, timing1);
+
+            new CanUtil(new CanDevice(0)).SetTiming("10Kbps", out timing0, out timing1);
+
+            Assert.Equal(0x31, timing0);
+            Assert.Equal(0x1C, timing1);
         }
     }
 }

@@ -136,6 +136,69 @@ namespace Comm.Tests
         }
 
         [Fact]
+        public void SendAndReadKeepsItsReplyFromASubscribedReader()
+        {
+            var stream = Connect();
+            helper.m_sn = "ab12cd";
+            var reply = DataConvertUtils.hexStrToByte("01 03 04 00 64 00 C8 BA 7A");
+            var handed = new List<byte>();
+            helper.ReciveData += datas => { lock (handed) handed.AddRange(datas.SelectMany(d => d.Buff)); };
+            Task.Factory.StartNew(() =>
+            {
+                ReadExactly(stream, "to_device:SN=AB12CD;Param=01030000000AC5CD;$".Length);
+                stream.Write(reply, 0, reply.Length);
+            }, TaskCreationOptions.LongRunning);
+
+            var answer = helper.SendAndRead(new BaseData { Code = CommCode.Read, lmAddr = 1, rAddr = 0, data = 10 }, 500);
+
+            Assert.Equal(reply, answer.Buff.ToArray());
+            lock (handed)
+            {
+                Assert.Empty(handed);
+            }
+        }
+
+        [Fact]
+        public void TheReaderGoesOnForTheHandlerLeftAfterAnotherLeaves()
+        {
+            var stream = Connect();
+            var received = new List<byte>();
+            ReadDataDelegate leaving = datas => { };
+            ReadDataDelegate staying = datas => { lock (received) received.AddRange(datas.Where(d => !d.IsErr).SelectMany(d => d.Buff)); };
+            helper.ReciveData += leaving;
+            helper.ReciveData += staying;
+            helper.ReciveData -= leaving;
+
+            foreach (var text in new[] { "HEART:1$", "HEART:2$" })
+            {
+                stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                Thread.Sleep(500);
+            }
+
+            lock (received)
+            {
+                Assert.Equal("HEART:1$HEART:2$", Encoding.ASCII.GetString(received.ToArray()));
+            }
+        }
+
+        [Fact]
+        public void APeerThatClosesEndsTheReaderWithOneError()
+        {
+            Connect();
+            var handed = new List<BaseData>();
+            helper.ReciveData += datas => { lock (handed) handed.AddRange(datas); };
+
+            board.Close();
+            Thread.Sleep(500);
+
+            lock (handed)
+            {
+                Assert.True(Assert.Single(handed).IsErr);
+            }
+            Assert.False(helper.IsConnected);
+        }
+
+        [Fact]
         public void ConnectingToAClosedPortFailsWithErr()
         {
             listener.Stop();
