@@ -10,6 +10,7 @@ namespace DALTANO.Pages
     {
         public AlarmParamView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -82,21 +82,22 @@ namespace DALTANO.Pages
         {
             try
             {
-                // ParamFile is set before the read, so it points to the chosen file even if
-                // parsing then fails.
-                ParamFile = file;
                 StreamReader sr = new StreamReader(file);
                 string str = sr.ReadToEnd();
                 sr.Close();
 
                 // Replacing the whole collection raises a change for BMSDataItems, so the view
-                // rebinds to the new list.
-                BMSDataItems = JsonConvert.DeserializeObject<BindableCollection<BMSDataItem>>(str);
+                // rebinds to the new list. An empty file gives no list and counts as unreadable.
+                BMSDataItems = JsonConvert.DeserializeObject<BindableCollection<BMSDataItem>>(str) ?? throw new InvalidDataException();
+                // ParamFile is set only after a successful read, so a bad file never becomes the
+                // target of Save.
+                ParamFile = file;
             }
-            catch
+            catch (Exception ex)
             {
+                Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("Open Failed! " + ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
             }
-            // This runs after both success and a swallowed exception, so the loading indicator
+            // This runs after both success and a reported failure, so the loading indicator
             // always clears.
             ShowLoading = false;
         }
@@ -108,7 +109,7 @@ namespace DALTANO.Pages
             Task.Run(() =>
             {
                 // Saves to the last opened file. If nothing has been opened, ParamFile is null and
-                // the save quietly does nothing.
+                // the save fails with a message.
                 Save(ParamFile);
             });
         }
@@ -141,13 +142,15 @@ namespace DALTANO.Pages
                 }
                 string str = JsonConvert.SerializeObject(BMSDataItems);
                 // Passing false overwrites an existing file instead of appending to it.
-                StreamWriter sw = new StreamWriter(file, false);
-                sw.Write(str);
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(file, false))
+                {
+                    sw.Write(str);
+                }
 
             }
-            catch
+            catch (Exception ex)
             {
+                Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("Save Failed! " + ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
             }
             ShowLoading = false;
         }
@@ -169,7 +172,13 @@ namespace DALTANO.Pages
         }
         public void OnAddRow()
         {
-            // Throws when the table is empty, because there is no last row to copy from.
+            // An empty table gets a first row with default values, as there is no last row to
+            // copy from.
+            if (BMSDataItems.Count == 0)
+            {
+                BMSDataItems.Add(new BMSDataItem());
+                return;
+            }
             BMSDataItem last = BMSDataItems[BMSDataItems.Count - 1];
             BMSDataItem toAdd = new BMSDataItem();
             toAdd.Index = last.Index + 1;

@@ -728,7 +728,7 @@ namespace DALTANO.Pages
                 try
                 {
                     string item = datalist[j];
-                    if (item.IndexOf("000102030405") > 0) continue;
+                    if (item.IndexOf("000102030405") >= 0) continue;
                     int startPos = 0;
                     ushort length = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     if (!CRC_str(item, length))
@@ -944,6 +944,7 @@ namespace DALTANO.Pages
         /// </summary>
         public void ExportData()
         {
+            if (ShowLoading) return;
             Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog();
             sfd.Filter = "Excel文件|*.xlsx";
             sfd.FileName = AppConfig.PACK_SN + ".xlsx";
@@ -956,21 +957,28 @@ namespace DALTANO.Pages
 
         private void Export(string path)
         {
-            int count = Data.Rows.Count;
-            ExcelTool excel = new ExcelTool(path);
-            // Above 55,000 rows the table is written as CSV next to the chosen path, not as a
-            // workbook.
-            if (count > 55000)
+            try
             {
+                int count = Data.Rows.Count;
+                ExcelTool excel = new ExcelTool(path);
+                // Above 55,000 rows the table is written as CSV next to the chosen path, not as a
+                // workbook.
+                if (count > 55000)
+                {
 
-                // ".xlsx" is replaced before ".xls". Swapping the order would turn "name.xlsx"
-                // into "name.csvx".
-                excel.SaveCSV(Data, path.Replace(".xlsx", ".csv").Replace(".xls", ".csv"));
+                    // ".xlsx" is replaced before ".xls". Swapping the order would turn "name.xlsx"
+                    // into "name.csvx".
+                    excel.SaveCSV(Data, path.Replace(".xlsx", ".csv").Replace(".xls", ".csv"));
 
+                }
+                else
+                {
+                    excel.DataTableToExcel(Data, "Sheet1", true);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                excel.DataTableToExcel(Data, "Sheet1", true);
+                Stylet.Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
             }
         
             ShowLoading = false;
@@ -978,6 +986,7 @@ namespace DALTANO.Pages
 
         public void ExportTestData()
         {
+            if (ShowLoading) return;
             Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog();
             sfd.Filter = "Excel文件|*.xlsx";
             sfd.FileName = AppConfig.PACK_SN + ".xlsx";
@@ -994,8 +1003,15 @@ namespace DALTANO.Pages
         /// </summary>
         private void ExportTest(string path)
         {
-            ExcelTool excel = new ExcelTool(path);
-            excel.SaveCSV(DataTest, path.Replace(".xlsx", ".csv").Replace(".xls", ".csv"));
+            try
+            {
+                ExcelTool excel = new ExcelTool(path);
+                excel.SaveCSV(DataTest, path.Replace(".xlsx", ".csv").Replace(".xls", ".csv"));
+            }
+            catch (Exception ex)
+            {
+                Stylet.Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+            }
             ShowLoading = false;
         }
     }

@@ -188,10 +188,14 @@ namespace DALTANO.Pages
         private void AutoReplay()
         {
             // Writing SendText back turns the line breaks in the visible text into '|'. If the
-            // text is edited to have fewer lines than the index, sendList[index] throws, and
-            // nothing here catches it.
+            // text is edited to have fewer lines than the index, the list starts again from the
+            // first line.
             SendText = SendText.Replace("\r\n", "|");
             var sendList = SendText.Split('|');
+            if (index >= sendList.Length)
+            {
+                index = 0;
+            }
 
             var send = sendList[index];
             Send(send);

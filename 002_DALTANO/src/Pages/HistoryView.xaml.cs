@@ -9,6 +9,7 @@ namespace DALTANO.Pages
     {
         public HistoryView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -210,6 +210,12 @@ namespace DALTANO.Pages
 
         public void ExportData()
         {
+            // Nothing is exported before a database file has been chosen and loaded.
+            if (dt == null)
+            {
+                ZdfFlatUI.ZMessageBox.Show("请选择文件");
+                return;
+            }
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.Filter = @"Excel文件|*.xlsx;*.csv";
             // Value is read straight from the dialog result; cancel gives false and skips the
@@ -224,20 +230,26 @@ namespace DALTANO.Pages
 
         public void Export(string path)
         {
-            // If no file has been selected, dt is still null here and this line throws.
-            var count = dt.Rows.Count;
+            try
+            {
+                var count = dt.Rows.Count;
 
-            ExcelTool excelTool = new ExcelTool(path);
-            // Above 55000 rows the data goes to CSV instead of a worksheet. The .xlsx or .xls
-            // extension is changed to .csv, so the file written can differ from the one chosen.
-            if (count > 55000)
-            {
-                excelTool.SaveCSV(dt,
-                    path.Replace(".xlsx", ".csv").Replace(".xls", ".csv"));
+                ExcelTool excelTool = new ExcelTool(path);
+                // Above 55000 rows the data goes to CSV instead of a worksheet. The .xlsx or .xls
+                // extension is changed to .csv, so the file written can differ from the one chosen.
+                if (count > 55000)
+                {
+                    excelTool.SaveCSV(dt,
+                        path.Replace(".xlsx", ".csv").Replace(".xls", ".csv"));
+                }
+                else
+                {
+                    excelTool.DataTableToExcel(dt, "Sheet1", true);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                excelTool.DataTableToExcel(dt, "Sheet1", true);
+                Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
             }
             ShowLoading = Visibility.Hidden;
         }

@@ -11,6 +11,7 @@ namespace DALTANO.Pages
     {
         public ParamView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -79,19 +79,21 @@ namespace DALTANO.Pages
         {
             try
             {
-                // ParamFile is set before the read, so it names the chosen file even if parsing
-                // fails.
-                ParamFile = file;
                 StreamReader sr = new StreamReader(file);
                 string str = sr.ReadToEnd();
                 sr.Close();
 
-                BMSDataItems = JsonConvert.DeserializeObject<BindableCollection<BMSDataItem>>(str);
+                // An empty file gives no list and counts as unreadable.
+                BMSDataItems = JsonConvert.DeserializeObject<BindableCollection<BMSDataItem>>(str) ?? throw new InvalidDataException();
+                // ParamFile is set only after a successful read, so a bad file never becomes the
+                // target of Save.
+                ParamFile = file;
             }
-            catch
+            catch (Exception ex)
             {
+                Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("Open Failed! " + ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
             }
-            // This runs after success and after a swallowed exception, so the loading indicator
+            // This runs after success and after a reported failure, so the loading indicator
             // always clears.
             ShowLoading = false;
         }
@@ -103,7 +105,7 @@ namespace DALTANO.Pages
             Task.Run(() =>
             {
                 // Saves to the last opened file. With no file opened, ParamFile is null and the
-                // save silently fails.
+                // save fails with a message.
                 Save(ParamFile);
             });
         }
@@ -135,13 +137,15 @@ namespace DALTANO.Pages
                     BMSDataItems[i].IsEquals = null;
                 }
                 string str = JsonConvert.SerializeObject(BMSDataItems);
-                StreamWriter sw = new StreamWriter(file, false);
-                sw.Write(str);
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(file, false))
+                {
+                    sw.Write(str);
+                }
 
             }
-            catch
+            catch (Exception ex)
             {
+                Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("Save Failed! " + ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
             }
             ShowLoading = false;
         }
@@ -163,7 +167,13 @@ namespace DALTANO.Pages
         }
         public void OnAddRow()
         {
-            // Throws when the table is empty, because there is no last row to copy from.
+            // An empty table gets a first row with default values, as there is no last row to
+            // copy from.
+            if (BMSDataItems.Count == 0)
+            {
+                BMSDataItems.Add(new BMSDataItem());
+                return;
+            }
             BMSDataItem last = BMSDataItems[BMSDataItems.Count - 1];
             BMSDataItem toAdd = new BMSDataItem();
             toAdd.Index = last.Index + 1;

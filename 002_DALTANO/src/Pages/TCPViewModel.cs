@@ -224,7 +224,11 @@ namespace DALTANO.Pages
         {
             // The first 24 characters are ASCII, including the "BUPDATE:" prefix and the
             // 16-character serial number. The rest is hex text. The CRC covers the ASCII bytes
-            // followed by the decoded hex bytes. Data shorter than 24 characters throws here.
+            // followed by the decoded hex bytes. Data shorter than 24 characters fails the check.
+            if (data.Length < 24)
+            {
+                return false;
+            }
             string left = data.Substring(0, 24);
             string right = data.Substring(24);
 
