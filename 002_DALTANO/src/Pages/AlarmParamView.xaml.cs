@@ -10,7 +10,6 @@ namespace DALTANO.Pages
     {
         public AlarmParamView()
         {
-            InitializeComponent();
         }
     }
 }

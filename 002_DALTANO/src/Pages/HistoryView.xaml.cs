@@ -9,7 +9,6 @@ namespace DALTANO.Pages
     {
         public HistoryView()
         {
-            InitializeComponent();
         }
     }
 }

@@ -11,7 +11,6 @@ namespace DALTANO.Pages
     {
         public ParamView()
         {
-            InitializeComponent();
         }
     }
 }
