@@ -684,7 +684,9 @@ namespace DALTANO
 		{
 			try
 			{
-				bool flag = !this.CnaBurn();
+				// UART download is offered only when the current link is serial. Otherwise the
+				// click does nothing after the confirm, and no boot command is sent.
+				bool flag = !this.CnaBurn() || !(MainViewModel.Comm is SerialPortHelper);
 				if (!flag)
 				{
 					// This pause follows the confirm dialog and comes before the boot command is
@@ -700,8 +702,7 @@ namespace DALTANO
 					Thread.Sleep(20);
 					this.Disconnection();
 					YModemViewModel viewModel = this._container.Get<YModemViewModel>(null);
-					// The YModem dialog gets the same serial helper object. The cast throws if the
-					// link is not serial, and the catch below swallows that.
+					// The YModem dialog gets the same serial helper object.
 					viewModel.SetComm((SerialPortHelper)MainViewModel.Comm);
 					this._windowManager.ShowDialog(viewModel);
 				}
@@ -1207,13 +1208,14 @@ namespace DALTANO
 				if (flag2)
 				{
 					int i = 0;
-					while (i < data.Buff.Count)
+					while (i + 1 < data.Buff.Count)
 					{
 						byte b = data.Buff[i];
 						byte b2 = data.Buff[i + 1];
-						// A frame is found by the byte pair 240, 3. Any other byte moves the scan
-						// forward by one, so junk between frames is skipped.
-						bool flag3 = b == 240 && b2 == 3;
+						// A frame is found by the byte pair 240, 3 whose whole length lies in the
+						// buffer. Any other byte, a stray last byte or a cut-off frame moves the
+						// scan forward by one, so junk between frames is skipped.
+						bool flag3 = b == 240 && b2 == 3 && i + 2 < data.Buff.Count && i + 3 + data.Buff[i + 2] + 2 <= data.Buff.Count;
 						if (flag3)
 						{
 							// The length byte counts only the data bytes, so 2 is added for the
@@ -1416,8 +1418,8 @@ namespace DALTANO
 		// Token: 0x060000D6 RID: 214 RVA: 0x00005A04 File Offset: 0x00003C04
 		private void 发送心跳包()
 		{
-			// While the link is down, a tick is skipped rather than queued.
-			bool flag = MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected;
+			// While the link is down or not TCP, a tick is skipped rather than queued.
+			bool flag = MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected || !(MainViewModel.Comm is TCPHelper);
 			if (!flag)
 			{
 				BaseData baseData = new BaseData

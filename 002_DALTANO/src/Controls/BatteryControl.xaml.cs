@@ -37,6 +37,8 @@ namespace DALTANO.Controls
             get { return (double)GetValue(SOHProperty); }
             set
             {
+                // SetCurrentValue keeps a binding in place; the change callback also comes here.
+                SetCurrentValue(SOHProperty, value);
                 // NaN is the default and means no value, so it leaves the stored value and the
                 // bubbles untouched.
                 if (!Double.IsNaN(value))
@@ -62,10 +64,9 @@ namespace DALTANO.Controls
             get { return (int)GetValue(ProValueProperty); }
             set
             {
-                // Reads the property back instead of using the assigned value; the change callback
-                // assigns the value after the property already holds it, so both are equal on that
-                // path.
-                ProgressChanged(this.ProValue);
+                // SetCurrentValue keeps a binding in place; the change callback also comes here.
+                SetCurrentValue(ProValueProperty, value);
+                ProgressChanged(value);
             }
         }
         public BatteryControl()
@@ -74,6 +75,18 @@ namespace DALTANO.Controls
         }
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            // Starts the bubbles that were held back or stopped off screen, under the same rule
+            // as ProgressChanged.
+            if (this.ProValue != 0 && this.ProValue != 100)
+            {
+                StartRender();
+            }
+        }
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            // The Rendering event is static, so the handler is detached while the control is off
+            // screen.
+            StopRender();
         }
         private void _worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
@@ -138,7 +151,8 @@ namespace DALTANO.Controls
 
         private void StartRender()
         {
-            if (isRender) { return; }
+            // Off screen nothing is attached; Loaded starts the bubbles again.
+            if (isRender || !this.IsLoaded) { return; }
             CompositionTarget.Rendering += CompositionTarget_Rendering;
             isRender = true;
         }

@@ -60,13 +60,17 @@ namespace DALTANO.Views
         {
             // View must already be attached, or reading RenderSize throws.
             MRenderSize = View.RenderSize;
+            // A message with no voltages leaves the bars as they are, as in the cells view.
+            if (msg.data == null)
+                return;
             max = 0;
             // A new cell count rebuilds the collection; the same count updates the existing Cell
-            // objects in place, so bound bars are reused.
-            if (Cells.Count != msg.data.Length)
+            // objects in place, so bound bars are reused. Only the first dataSize entries are
+            // valid.
+            if (Cells.Count != msg.dataSize)
             {
                 Cells.Clear();
-                for (int i = 0; i < msg.data.Length; i++)
+                for (int i = 0; i < msg.dataSize; i++)
                 {
                     short cell = msg.data[i];
                     Cell c = new Cell();
@@ -88,7 +92,7 @@ namespace DALTANO.Views
             }
             else
             {
-                for (int i = 0; i < msg.data.Length; i++)
+                for (int i = 0; i < msg.dataSize; i++)
                 {
                     short cell = msg.data[i];
                     Cells[i].Voltage = cell;
@@ -112,10 +116,9 @@ namespace DALTANO.Views
         {
             for (int i = 0; i < Cells.Count; i++)
             {
-                // If max is 0 (all readings 0, or an empty message), 0/0 gives NaN and a
-                // positive/0 gives Infinity, so heights are not finite. Example: 3300/3400 * 200 =
-                // 194.1.
-                double per = 1.0 * Cells[i].Voltage.GetValueOrDefault() / max;
+                // With no positive reading (max 0 or less) the bars are drawn at height 0.
+                // Example: 3300/3400 * 200 = 194.1.
+                double per = max > 0 ? 1.0 * Cells[i].Voltage.GetValueOrDefault() / max : 0;
                 Cells[i].CellHeight = per * Cells[i].MaxHeight;
             }
         }
