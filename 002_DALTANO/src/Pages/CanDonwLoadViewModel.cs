@@ -72,16 +72,18 @@ namespace DALTANO.Pages
                 if (this.Comm != null)
                 {
                     // A new CanHelper is built on the same device, device index and channel with
-                    // the new rate, because the rate is fixed at construction; if no connection
-                    // was set yet, none is opened here.
+                    // the new rate, because the rate is fixed at construction; the old one is
+                    // closed first so the device is free to open again. If no connection was set
+                    // yet, none is opened here and the shared connection is left as it is.
+                    this.Comm.Disconnection();
                     this.Comm = new CanHelper(this.Comm.m_device, this.Comm.m_devind, this.Comm.m_canind, curBaudRate);
                     this.Comm.Connection();
+                    // The shared connection is replaced for every page, and the handler is removed
+                    // before it is added so it is never attached twice.
+                    MainViewModel.Comm = this.Comm;
+                    MainViewModel.Comm.ReciveData -= MyReciveData;
+                    MainViewModel.Comm.ReciveData += MyReciveData;
                 }
-                // The shared connection is replaced for every page, and the handler is removed
-                // before it is added so it is never attached twice.
-                MainViewModel.Comm = this.Comm;
-                MainViewModel.Comm.ReciveData -= MyReciveData;
-                MainViewModel.Comm.ReciveData += MyReciveData;
             }
         }
 
@@ -208,7 +210,16 @@ namespace DALTANO.Pages
 
             if (needRead)
             {
-                var recive = Comm.SendAndRead(cmd, 300);
+                BaseData recive;
+                try
+                {
+                    recive = Comm.SendAndRead(cmd, 300);
+                }
+                catch (Exception e)
+                {
+                    _ReciveView.AddErr($"ERR： {e.Message} | ID= {lmAddr}");
+                    return false;
+                }
                 if (recive.data == 0x0001)
                 {
                     _ReciveView.AddInfo($"SUCCESS： data={recive.data} | ID= {recive.lmAddr}");
@@ -277,7 +288,17 @@ namespace DALTANO.Pages
             ShowLoading = true;
             Task.Run(() =>
             {
-                DoDownLoad();
+                try
+                {
+                    DoDownLoad();
+                }
+                catch (Exception e)
+                {
+                    // No file chosen, or the file cannot be opened or read.
+                    _ReciveView.AddErr($"------Stop  下载失败: {e.Message}");
+                    ShowLoading = false;
+                    MainViewModel.Comm.ReciveData += MyReciveData;
+                }
             });
         }
 

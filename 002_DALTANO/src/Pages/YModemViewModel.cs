@@ -141,7 +141,8 @@ namespace DALTANO.Pages
 
 
         /// <summary>
-        /// Written with NAK by ProFun but not read in this class.
+        /// Set to NAK by ProFun when the receiver rejects a block; the data loop clears it before
+        /// each block and resends the block when it finds it set.
         /// </summary>
         private byte Y = ACK;
 
@@ -355,6 +356,8 @@ namespace DALTANO.Pages
             ProgressValue = 0;
             DownloadIsOk = false;
             IsStop = false;
+            // A release left over from a stop or the bootloader menu must not pass the first wait.
+            autoResetEvent.Reset();
             // The transfer blocks on waits and sleeps, so it runs off the UI thread.
             Task.Run(() =>
             {
@@ -430,15 +433,20 @@ namespace DALTANO.Pages
                 else { FrameSize = 128; }
 
                 _ReciveView.AddInfo("--WaitOne " + X.ToString("X"));
+                Y = ACK;
                 发送文件桢(Index, FrameSize);
-                // A NAK also releases this wait, and the block is then counted as sent without
-                // being resent.
+                // A NAK also releases this wait; the block is then sent again without counting it.
                 autoResetEvent.WaitOne();
                 if (IsStop)
                 {
                     IsStop = false;
                     _ReciveView.AddInfo("烧录被中止");
                     return false;
+                }
+                if (Y == NAK)
+                {
+                    _ReciveView.AddInfo("第" + Index.ToString() + "桢,NAK");
+                    continue;
                 }
                 _ReciveView.AddInfo("第" + Index.ToString() + "桢,OK");
                 this.ProgressValue += FrameSize;
@@ -752,8 +760,8 @@ namespace DALTANO.Pages
                 }
                 else if (buff[i] == NAK)
                 {
-                    autoResetEvent.Set();
                     Y = NAK;
+                    autoResetEvent.Set();
                 }
             }
         }

@@ -177,7 +177,7 @@ namespace DALTANO.Views
         {
             // Runs on a worker thread from SelectedFile. The whole file is read into memory, and
             // every frame is later cut from this buffer.
-            FileStream fileStream = new FileStream(path, FileMode.Open);
+            FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
             buffer = new byte[fileStream.Length];
             fileStream.Read(buffer, 0, buffer.Length);
             this.FileSize = fileStream.Length;
@@ -830,9 +830,8 @@ namespace DALTANO.Views
                 }
                 else
                 {
-                    // For an id mismatch the timer stops but CanDo stays true. No resend follows,
-                    // and IsCompleted does not count this unit as finished.
-                    item.StopTimer();
+                    // An id mismatch, such as a late or repeated acknowledgement of the previous
+                    // frame, is only noted; the running timer still resends the current frame.
                     item.Remark = "id不匹配";
                 }
 
