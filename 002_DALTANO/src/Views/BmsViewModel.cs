@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SQLite;
@@ -569,9 +570,10 @@ namespace DALTANO.Views
         {
             // Result false means the run ended on errors, and no statistics row is written. On a
             // normal stop the charge totals for STime..ETime are saved. The timer is disposed in
-            // this branch; after an error run the next PreDoWork disposes it.
+            // both branches.
             if ((bool)e.Result == false)
             {
+                timer?.Dispose();
                 ZMessageBox.Show("The communication is abnormal and the collection is over!", EnumPromptType.Error);
                 eventAggregator.Publish(new StopMsg());
             }
@@ -660,9 +662,9 @@ namespace DALTANO.Views
 
         public void 开始采集()
         {
-            // A second start while a run is active is ignored. RunWorkerAsync would throw if the
-            // worker were still busy.
-            if (IsBusy)
+            // A second start while a run is active, or before the last run has ended, is ignored.
+            // RunWorkerAsync would throw if the worker were still busy.
+            if (IsBusy || worker.IsBusy)
                 return;
             worker.RunWorkerAsync();
         }
@@ -1599,7 +1601,8 @@ namespace DALTANO.Views
         private void Worker_RunWorkerCompleted2(object sender, RunWorkerCompletedEventArgs e)
         {
             // The handler is removed here only on error. On a normal stop, 停止采集2 has already
-            // removed it.
+            // removed it. The charge timer PreDoWork started is disposed either way.
+            timer?.Dispose();
             if ((bool)e.Result == false)
             {
                 if (MainViewModel.Com_Type == CommType.Can)
@@ -1715,7 +1718,7 @@ namespace DALTANO.Views
         }
 
         //CAN
-        private Dictionary<string, Dictionary<int, BaseData>> CanDatas = new Dictionary<string, Dictionary<int, BaseData>>();
+        private ConcurrentDictionary<string, Dictionary<int, BaseData>> CanDatas = new ConcurrentDictionary<string, Dictionary<int, BaseData>>();
 
         public void ShowDeviceData(int index)
         {
@@ -1830,11 +1833,12 @@ namespace DALTANO.Views
                 return;
             }
             string lmAddrHighInfo = lmAddrHigh.ToString("X");
-            // A known device's frame replaces the earlier frame with the same index. The device's
-            // miss counter is reset to 0 so RemoveDevice keeps it.
+            // A known device's frame replaces the earlier frame with the same index, in a copy so a
+            // decode walking the old set is not disturbed. The device's miss counter is reset to 0
+            // so RemoveDevice keeps it.
             if (CanDatas.Keys.Contains(lmAddrHighInfo))
             {
-                Dictionary<int, BaseData> canData = CanDatas[lmAddrHighInfo];
+                Dictionary<int, BaseData> canData = new Dictionary<int, BaseData>(CanDatas[lmAddrHighInfo]);
                 canData[lmAddrLow] = data;
                 CanDatas[lmAddrHighInfo] = canData;
                 for (var i = 0; i < DeviceDatas.Count; i++)
@@ -1900,7 +1904,7 @@ namespace DALTANO.Views
                         {
                             CurDeviceKey = "--";
                         }
-                        CanDatas.Remove(DeviceDatas[i].Label);
+                        CanDatas.TryRemove(DeviceDatas[i].Label, out _);
                         DeviceDatas[i].Label = "";
                         DeviceDatas[i].IsEnabled = false;
                         DeviceDatas[i].IsChecked = false;

@@ -200,32 +200,39 @@ namespace DALTANO.Views
             {
                 Task.Run(() =>
                 {
-                    var r = new System.IO.StreamReader(ofd.FileName);
-                    var json = r.ReadToEnd();
-                    r.Close();
-                    // A missing key makes GetValue return null, and ToString then throws inside
-                    // the task. In that case ShowLoading stays true.
-                    var jo = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(json);
-                    VolParam.DOT =  Convert.ToUInt16(jo.GetValue("DOT").ToString());
-                    VolParam.DUT =  Convert.ToUInt16(jo.GetValue("DUT").ToString());
-                    VolParam.OV_Delay =  Convert.ToUInt16(jo.GetValue("OV_Delay").ToString());
-                    VolParam.UV_Delay =  Convert.ToUInt16(jo.GetValue("UV_Delay").ToString());
-                    VolParam.OT_Delay =  Convert.ToUInt16(jo.GetValue("OT_Delay").ToString());
-                    VolParam.UT_Delay =  Convert.ToUInt16(jo.GetValue("UT_Delay").ToString());
-                    VolParam.OV =  Convert.ToUInt16(jo.GetValue("OV").ToString());
-                    VolParam.UV =  Convert.ToUInt16(jo.GetValue("UV").ToString());
-                    VolParam.COT =  Convert.ToUInt16(jo.GetValue("COT").ToString());
-                    VolParam.CUT =  Convert.ToUInt16(jo.GetValue("CUT").ToString());
-                    // The current values are parsed as Int32 and the voltage values as UInt16. A
-                    // negative value in the file fails only for the voltage fields.
-                    CurrParam.JW_SCD_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_SCD_DEFAULT").ToString());
-                    CurrParam.JW_SCD_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_SCD_DELAY_DEFAULT").ToString());
-                    CurrParam.JW_COC_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_COC_DELAY_DEFAULT").ToString());
-                    CurrParam.JW_DOC2_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC2_DELAY_DEFAULT").ToString());
-                    CurrParam.JW_DOC1_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC1_DELAY_DEFAULT").ToString());
-                    CurrParam.JW_DOC2_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC2_DEFAULT").ToString());
-                    CurrParam.JW_DOC1_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC1_DEFAULT").ToString());
-                    CurrParam.JW_COC_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_COC_DEFAULT").ToString());
+                    try
+                    {
+                        var r = new System.IO.StreamReader(ofd.FileName);
+                        var json = r.ReadToEnd();
+                        r.Close();
+                        // A missing key makes GetValue return null, and ToString then throws inside
+                        // the task. The error is shown and ShowLoading is cleared.
+                        var jo = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(json);
+                        VolParam.DOT =  Convert.ToUInt16(jo.GetValue("DOT").ToString());
+                        VolParam.DUT =  Convert.ToUInt16(jo.GetValue("DUT").ToString());
+                        VolParam.OV_Delay =  Convert.ToUInt16(jo.GetValue("OV_Delay").ToString());
+                        VolParam.UV_Delay =  Convert.ToUInt16(jo.GetValue("UV_Delay").ToString());
+                        VolParam.OT_Delay =  Convert.ToUInt16(jo.GetValue("OT_Delay").ToString());
+                        VolParam.UT_Delay =  Convert.ToUInt16(jo.GetValue("UT_Delay").ToString());
+                        VolParam.OV =  Convert.ToUInt16(jo.GetValue("OV").ToString());
+                        VolParam.UV =  Convert.ToUInt16(jo.GetValue("UV").ToString());
+                        VolParam.COT =  Convert.ToUInt16(jo.GetValue("COT").ToString());
+                        VolParam.CUT =  Convert.ToUInt16(jo.GetValue("CUT").ToString());
+                        // The current values are parsed as Int32 and the voltage values as UInt16. A
+                        // negative value in the file fails only for the voltage fields.
+                        CurrParam.JW_SCD_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_SCD_DEFAULT").ToString());
+                        CurrParam.JW_SCD_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_SCD_DELAY_DEFAULT").ToString());
+                        CurrParam.JW_COC_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_COC_DELAY_DEFAULT").ToString());
+                        CurrParam.JW_DOC2_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC2_DELAY_DEFAULT").ToString());
+                        CurrParam.JW_DOC1_DELAY_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC1_DELAY_DEFAULT").ToString());
+                        CurrParam.JW_DOC2_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC2_DEFAULT").ToString());
+                        CurrParam.JW_DOC1_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_DOC1_DEFAULT").ToString());
+                        CurrParam.JW_COC_DEFAULT =  Convert.ToInt32(jo.GetValue("JW_COC_DEFAULT").ToString());
+                    }
+                    catch (Exception ex)
+                    {
+                        Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                    }
                     ShowLoading = false;
                 });
             }
@@ -267,10 +274,18 @@ namespace DALTANO.Views
             {
                 Task.Run(() =>
                 {
-                    // The false flag overwrites an existing file instead of appending to it.
-                    var w = new System.IO.StreamWriter(sfd.FileName, false);
-                    w.Write(jo.ToString());
-                    w.Close();
+                    try
+                    {
+                        // The false flag overwrites an existing file instead of appending to it.
+                        using (var w = new System.IO.StreamWriter(sfd.FileName, false))
+                        {
+                            w.Write(jo.ToString());
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                    }
                     ShowLoading = false;
                 });
             }

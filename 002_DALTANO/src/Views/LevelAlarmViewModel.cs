@@ -4,6 +4,7 @@ using DALTANO.SQL;
 using Microsoft.Win32;
 using Stylet;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -263,6 +264,7 @@ namespace DALTANO.Views
         {
             if (!(bool)e.Result)
             {
+                timer?.Dispose();
                 ZMessageBox.Show("The communication is abnormal and the collection is over!", EnumPromptType.Info);
                 eventAggregator.Publish(new StopMsg());
             }
@@ -350,7 +352,7 @@ namespace DALTANO.Views
 
         public void 开始采集()
         {
-            if (IsBusy)
+            if (IsBusy || worker.IsBusy)
             {
                 return;
             }
@@ -690,9 +692,10 @@ namespace DALTANO.Views
         private string CurDeviceKey = "--";
         /// <summary>
         /// CAN frames grouped by device id (hex text), then by frame number 1–8. Only the newest
-        /// frame of each number is kept.
+        /// frame of each number is kept. The receive thread fills it while the worker and the
+        /// device switch read it.
         /// </summary>
-        private Dictionary<string, Dictionary<int, BaseData>> CanDatas = new Dictionary<string, Dictionary<int, BaseData>>();
+        private ConcurrentDictionary<string, Dictionary<int, BaseData>> CanDatas = new ConcurrentDictionary<string, Dictionary<int, BaseData>>();
 
         public LevelAlarmViewModel(IEventAggregator eventAggregator)
         {
@@ -1436,9 +1439,10 @@ namespace DALTANO.Views
 
             if (CanDatas.Keys.Contains(name))
             {
-                Dictionary<int, BaseData> dictionary = CanDatas[name];
-                // A newer frame of the same number replaces the older one. Any frame resets the
-                // device's timeout counter.
+                Dictionary<int, BaseData> dictionary = new Dictionary<int, BaseData>(CanDatas[name]);
+                // A newer frame of the same number replaces the older one in a copy, so a decode
+                // walking the old set is not disturbed. Any frame resets the device's timeout
+                // counter.
                 dictionary[num1] = data;
                 CanDatas[name] = dictionary;
                 for (int i = 0; i < DeviceDatas.Count; i++)
@@ -1502,7 +1506,7 @@ namespace DALTANO.Views
                         {
                             CurDeviceKey = "--";
                         }
-                        CanDatas.Remove(DeviceDatas[i].Label);
+                        CanDatas.TryRemove(DeviceDatas[i].Label, out _);
                         DeviceDatas[i].Label = "";
                         DeviceDatas[i].IsEnabled = false;
                         DeviceDatas[i].IsChecked = false;

@@ -170,9 +170,8 @@ namespace DALTANO.Views
         /// </summary>
         public void ReadZYParam()
         {
-            // An unknown chip index falls through to Ti952. Any exception while decoding is
-            // swallowed, so a failed read simply leaves the previous values and CanSetZYParam
-            // unchanged.
+            // An unknown chip index falls through to Ti952. An exception while decoding is shown,
+            // and a failed read leaves the previous values and CanSetZYParam unchanged.
             try { 
                 if (CurChip == 0)
                     解析Ti参数();
@@ -183,8 +182,9 @@ namespace DALTANO.Views
                 else
                     解析Ti952参数();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error);
                 }
         }
 
@@ -194,18 +194,25 @@ namespace DALTANO.Views
         public void SetZYParam()
         {
             // Writes go over the device link and block on SendAndRead, so they run off the UI
-            // thread. ShowLoading is reset only if the chip routine returns normally.
+            // thread. An exception from the chip routine is shown and ShowLoading is reset.
             Task.Run(() =>
             {
                 ShowLoading = true;
-                if (CurChip == 0)
-                    配置Ti参数();
-                else if (CurChip == 1)
-                    配置中颖参数();
-                else if (CurChip == 2)
-                    配置KA参数();
-                else
-                    配置Ti952参数();
+                try
+                {
+                    if (CurChip == 0)
+                        配置Ti参数();
+                    else if (CurChip == 1)
+                        配置中颖参数();
+                    else if (CurChip == 2)
+                        配置KA参数();
+                    else
+                        配置Ti952参数();
+                }
+                catch (Exception ex)
+                {
+                    Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                }
                 ShowLoading = false;
             });
         }
@@ -263,25 +270,32 @@ namespace DALTANO.Views
             {
                 ShowLoading = true;
                 // The file is read and parsed on a worker thread. Missing keys or a malformed file
-                // throw inside the task, which leaves ShowLoading set.
+                // throw inside the task; the error is shown and ShowLoading is cleared.
                 Task.Run(() =>
                 {
-                    StreamReader sr = new StreamReader(ofd.FileName);
-                    string json = sr.ReadToEnd();
-                    sr.Close();
-                    JObject jobject = (JObject)JsonConvert.DeserializeObject(json);
-                    SCC.解析(Convert.ToInt32(jobject.GetValue("SCC").ToString()));
-                    SCO.解析(Convert.ToInt32(jobject.GetValue("SCO").ToString()));
-                    SCD.解析(Convert.ToInt32(jobject.GetValue("SCD").ToString()));
-                    SCS.解析(Convert.ToInt32(jobject.GetValue("SCS").ToString()));
-                    // SCV and SCT are stored as nested objects, unlike the integer fields above,
-                    // and are rebuilt through their constructors.
-                    JObject jobject1 = (JObject)JsonConvert.DeserializeObject(jobject.GetValue("SCV").ToString());
-                    SCV = new SystemConfigV(jobject1);
-                    JObject jobject2 = (JObject)JsonConvert.DeserializeObject(jobject.GetValue("SCT").ToString());
-                    SCT = new SystemConfigT(jobject2);
+                    try
+                    {
+                        StreamReader sr = new StreamReader(ofd.FileName);
+                        string json = sr.ReadToEnd();
+                        sr.Close();
+                        JObject jobject = (JObject)JsonConvert.DeserializeObject(json);
+                        SCC.解析(Convert.ToInt32(jobject.GetValue("SCC").ToString()));
+                        SCO.解析(Convert.ToInt32(jobject.GetValue("SCO").ToString()));
+                        SCD.解析(Convert.ToInt32(jobject.GetValue("SCD").ToString()));
+                        SCS.解析(Convert.ToInt32(jobject.GetValue("SCS").ToString()));
+                        // SCV and SCT are stored as nested objects, unlike the integer fields above,
+                        // and are rebuilt through their constructors.
+                        JObject jobject1 = (JObject)JsonConvert.DeserializeObject(jobject.GetValue("SCV").ToString());
+                        SCV = new SystemConfigV(jobject1);
+                        JObject jobject2 = (JObject)JsonConvert.DeserializeObject(jobject.GetValue("SCT").ToString());
+                        SCT = new SystemConfigT(jobject2);
+                        CanSetZYParam = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                    }
                     ShowLoading = false;
-                    CanSetZYParam = true;
                 });
             }
         }
@@ -306,11 +320,19 @@ namespace DALTANO.Views
                 ShowLoading = true;
                 Task.Run(() =>
                 {
-                    // The second argument false overwrites an existing file instead of appending
-                    // to it.
-                    StreamWriter sr = new StreamWriter(sfd.FileName, false);
-                    sr.Write(jo.ToString());
-                    sr.Close();
+                    try
+                    {
+                        // The second argument false overwrites an existing file instead of
+                        // appending to it.
+                        using (StreamWriter sr = new StreamWriter(sfd.FileName, false))
+                        {
+                            sr.Write(jo.ToString());
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                    }
                     ShowLoading = false;
                 });
             }
@@ -784,7 +806,14 @@ namespace DALTANO.Views
             Task.Run(() =>
             {
                 ShowLoading = true;
-                SetVolParam();
+                try
+                {
+                    SetVolParam();
+                }
+                catch (Exception ex)
+                {
+                    Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                }
                 ShowLoading = false;
             });
         }
@@ -912,7 +941,14 @@ namespace DALTANO.Views
             Task.Run(() =>
             {
                 ShowLoading = true;
-                SetTi952();
+                try
+                {
+                    SetTi952();
+                }
+                catch (Exception ex)
+                {
+                    Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show(ex.Message, "", ZdfFlatUI.EnumPromptType.Error); });
+                }
                 ShowLoading = false;
             });
         }
