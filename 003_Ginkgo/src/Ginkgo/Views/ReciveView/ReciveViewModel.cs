@@ -100,15 +100,16 @@ namespace Ginkgo.Views.ReciveView
 
         public void DataToHex()
         {
-            // Error records keep their text as is; an already hex record is left alone.
-            if (CurRecord.ST == StrType.Hex || CurRecord.IsErr) return;
+            // Without a selected record nothing changes. Error and info records keep their text
+            // as is, since they have no buffer to render; an already hex record is left alone.
+            if (CurRecord == null || CurRecord.ST == StrType.Hex || CurRecord.IsErr || CurRecord.Type == DataType.Info) return;
             CurRecord.Data = DataConvertUtils.byteToHexStr(CurRecord.Buff.ToArray());
             CurRecord.ST = StrType.Hex;
         }
 
         public void DataToAscii()
         {
-            if (CurRecord.ST == StrType.Ascii || CurRecord.IsErr) return;
+            if (CurRecord == null || CurRecord.ST == StrType.Ascii || CurRecord.IsErr) return;
             // Rebuilds the text from the stored buffer as ASCII.
             CurRecord.Data = Encoding.ASCII.GetString(CurRecord.Buff.ToArray());
             CurRecord.ST = StrType.Ascii;

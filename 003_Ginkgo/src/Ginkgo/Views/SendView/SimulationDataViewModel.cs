@@ -131,23 +131,37 @@ namespace Ginkgo.Views.SendView
         private void FileToDatas()
         {
             this.ShowLoading = Visibility.Visible;
-            System.IO.StreamReader stream = new System.IO.StreamReader(this.DataFile);
-            // Clears before reading, so a new file replaces the earlier lines rather than adding
-            // to them.
-            SendDatas.Clear();
-            while (true)
+            System.IO.StreamReader stream = null;
+            try
             {
-                string data = stream.ReadLine();
-                // ReadLine returns null at end of file; empty lines are still added as records.
-                if (data == null) break;
-                SimulationGpsData sd = new SimulationGpsData();
-                sd.Data = data;
-                SendDatas.Add(sd);
+                stream = new System.IO.StreamReader(this.DataFile);
+                // Clears before reading, so a new file replaces the earlier lines rather than
+                // adding to them.
+                SendDatas.Clear();
+                while (true)
+                {
+                    string data = stream.ReadLine();
+                    // ReadLine returns null at end of file; empty lines are still added as records.
+                    if (data == null) break;
+                    SimulationGpsData sd = new SimulationGpsData();
+                    sd.Data = data;
+                    SendDatas.Add(sd);
+                }
             }
-            stream.Close();
+            catch (Exception ex)
+            {
+                // A file that cannot be read leaves no lines to replay.
+                SendDatas.Clear();
+                Execute.OnUIThread(() => MessageBox.Show(ex.Message));
+            }
+            finally
+            {
+                stream?.Close();
+            }
             // Setting the count also refreshes CanUploadData; an empty file leaves upload
-            // disabled.
+            // disabled. A new file is replayed from its first line.
             this.DataCount = SendDatas.Count;
+            this.ProgressValue = 0;
             this.ShowLoading = Visibility.Hidden;
         }
 
@@ -239,6 +253,8 @@ namespace Ginkgo.Views.SendView
                 // The interval is taken as seconds here, so the default of 20 means one line every
                 // 20 seconds.
                 timer.Interval = TimeSpan.FromSeconds(this.Interval);
+                // A finished replay starts again from the first line.
+                if (ProgressValue >= DataCount) ProgressValue = 0;
                 this.timer.Start();
             }
             // Toggles after starting or stopping, so one action both starts and pauses the replay.
@@ -262,7 +278,7 @@ namespace Ginkgo.Views.SendView
         {
             ProgressValue++;
             // With 3 lines, the third call makes progress 3 and stops the replay.
-            if (ProgressValue == DataCount)
+            if (ProgressValue >= DataCount)
             {
                 IsUploading = false;
                 this.timer.Stop();

@@ -120,12 +120,18 @@ namespace GinkgoControl.Views.SearchView
             // The short delay lets rapid keystrokes settle before filtering; each change still
             // starts its own task.
             Thread.Sleep(200);
-            // Matching is an ordinal substring test, so an empty search text matches every entry.
-            List<string> tmps = SerialNumbers2.Where(x => x.IndexOf(SearchText) >= 0).ToList<string>();
+            // Filtering and refilling run together on the UI thread, where both lists change, so
+            // overlapping searches and added numbers cannot interleave.
+            Execute.OnUIThread(() =>
+            {
+                // Matching is an ordinal substring test, so an empty search text matches every
+                // entry.
+                List<string> tmps = SerialNumbers2.Where(x => x.IndexOf(SearchText) >= 0).ToList<string>();
 
-            SerialNumbers.Clear();
+                SerialNumbers.Clear();
 
-            SerialNumbers.AddRange(tmps);
+                SerialNumbers.AddRange(tmps);
+            });
         }
 
         /// <summary>
@@ -154,16 +160,17 @@ namespace GinkgoControl.Views.SearchView
 
         public void AddSerialNumber(string sn)
         {
-            // Duplicates are checked against the filtered list only, so a number hidden by the
-            // filter can be added twice to the master list.
-            for (int i = 0;i < SerialNumbers.Count;i++)
+            // Duplicates are checked against the master list, and the filtered list only takes a
+            // number that matches the search text.
+            for (int i = 0;i < SerialNumbers2.Count;i++)
             {
-                if (SerialNumbers[i].Equals(sn))
+                if (SerialNumbers2[i].Equals(sn))
                     return;
             }
 
             SerialNumbers2.Add(sn);
-            SerialNumbers.Add(sn);
+            if (SearchText == null || sn.IndexOf(SearchText) >= 0)
+                SerialNumbers.Add(sn);
         }
     }
 }

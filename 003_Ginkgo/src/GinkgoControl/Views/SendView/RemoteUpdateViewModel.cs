@@ -176,17 +176,32 @@ namespace GinkgoControl.Views.SendView
 
         void OpenFile(string path)
         {
-            FileStream stream = new FileStream(path, FileMode.Open);
-            
-            buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, buffer.Length);
-            FileSize = stream.Length;
-            // Total is the number of 1024-byte blocks, rounded up, e.g. 2500 bytes gives 2 + 1 =
-            // 3.
-            Total = FileSize / 1024;
-            if (FileSize % 1024 > 0)
-                Total += 1;
-            stream.Close();
+            FileStream stream = null;
+            try
+            {
+                stream = new FileStream(path, FileMode.Open, FileAccess.Read);
+                
+                buffer = new byte[stream.Length];
+                stream.Read(buffer, 0, buffer.Length);
+                FileSize = stream.Length;
+                // Total is the number of 1024-byte blocks, rounded up, e.g. 2500 bytes gives
+                // 2 + 1 = 3.
+                Total = FileSize / 1024;
+                if (FileSize % 1024 > 0)
+                    Total += 1;
+            }
+            catch (Exception ex)
+            {
+                // A file that cannot be read leaves nothing to send, not the previous file.
+                buffer = null;
+                FileSize = 0;
+                Total = 0;
+                eventAggregator.Publish(new SendDataMsg(ControlID, ex.Message, SendDataMsgType.ERR));
+            }
+            finally
+            {
+                stream?.Close();
+            }
         }
 
         private string sn;
@@ -376,6 +391,14 @@ namespace GinkgoControl.Views.SendView
 
         void _a2Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A frame that failed to build or send is reported, and neither logged as sent nor
+            // resent by the timer.
+            if (e.Error != null)
+            {
+                this.StopTimer();
+                eventAggregator.Publish(new SendDataMsg(ControlID, e.Error.Message, SendDataMsgType.ERR));
+                return;
+            }
             string info;
             if (this.Id == 0)
             {
