@@ -679,9 +679,9 @@ namespace DALTANO.Views
             if (!MainViewModel.Comm.GetType().Name.Equals("CanHelper"))
             {
                 // Over non-CAN links the last four hex characters are dropped before decoding; CAN
-                // data is used as returned. If the preprocessed string is shorter than four
-                // characters, Substring throws inside the background task.
-                data = data.Substring(0, data.Length - 4);
+                // data is used as returned. A preprocessed string shorter than four characters
+                // gives no text.
+                data = data.Length < 4 ? "" : data.Substring(0, data.Length - 4);
             }
             if (data.Length > 0)
             {
@@ -720,7 +720,7 @@ namespace DALTANO.Views
             data = MainViewModel.PreAnalysisBMSData(rBase);
             if (!MainViewModel.Comm.GetType().Name.Equals("CanHelper"))
             {
-                data = data.Substring(0, data.Length - 4);
+                data = data.Length < 4 ? "" : data.Substring(0, data.Length - 4);
             }
             if (data.Length > 0)
             {
@@ -772,11 +772,17 @@ namespace DALTANO.Views
                     fs.WriteLine(SerialNumber);
                     fs.Close();
 
-                    // Port open, print and close are paired per job; an exception from the print
-                    // call skips closeportExt.
+                    // Port open, print and close are paired per job; the port is closed even when
+                    // the print call throws.
                     TSCLIB_DLL.openportExt();
-                    TSCLIB_DLL.printFinanceCode2(X, Y, H, Copy, Type, SerialNumber, QRX, QRY, PrintJX, PringBar, PringQR);
-                    TSCLIB_DLL.closeportExt();
+                    try
+                    {
+                        TSCLIB_DLL.printFinanceCode2(X, Y, H, Copy, Type, SerialNumber, QRX, QRY, PrintJX, PringBar, PringQR);
+                    }
+                    finally
+                    {
+                        TSCLIB_DLL.closeportExt();
+                    }
                 }
             }
             catch (Exception e)
@@ -827,13 +833,27 @@ namespace DALTANO.Views
             });
         }
         /// <summary>
-        /// No exception handling here, so a printer error ends the background task unreported.
+        /// A printer error is shown in a message box, as in printCode, and the port is closed
+        /// even when the print call throws.
         /// </summary>
         private void PrintSim()
         {
-            TSCLIB_DLL.openportExt();
-            TSCLIB_DLL.PrintSIMInfo(CGSN, CCID, qrX, qrY, qrW, tX, tY, Copy);
-            TSCLIB_DLL.closeportExt();
+            try
+            {
+                TSCLIB_DLL.openportExt();
+                try
+                {
+                    TSCLIB_DLL.PrintSIMInfo(CGSN, CCID, qrX, qrY, qrW, tX, tY, Copy);
+                }
+                finally
+                {
+                    TSCLIB_DLL.closeportExt();
+                }
+            }
+            catch (Exception e)
+            {
+                ZMessageBox.Show(e.Message);
+            }
         }
         #endregion
     }

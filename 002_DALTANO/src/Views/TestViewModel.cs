@@ -252,6 +252,7 @@ namespace DALTANO.Views
         }
         private void ReadMore()
         {
+            DataRMore = "";
             BaseData tmpSendData = new BaseData
             {
                 lmAddr = (uint) _DeviceAddr
@@ -263,8 +264,8 @@ namespace DALTANO.Views
 
             BaseData result = MainViewModel.Comm.SendAndRead(tmpSendData, AppConfig.WaitTime);
 
-            // On no reply or an error reply, DataRMore keeps its previous value, so callers that
-            // publish it afterwards send the old text.
+            // DataRMore is cleared first, so on no reply or an error reply callers that publish it
+            // afterwards send an empty text, never the previous read's.
             if (result is null)
                 return;
             if (result.IsErr)
@@ -273,9 +274,9 @@ namespace DALTANO.Views
             string _str = MainViewModel.PreAnalysisBMSData(result);
 
             // For every link except CanHelper the last four hex characters (two bytes) are
-            // dropped, so they never become part of the text.
+            // dropped, so they never become part of the text; a shorter payload gives no text.
             if (MainViewModel.Comm.GetType().Name.Equals("CanHelper") == false)
-                _str = _str.Substring(0, _str.Length - 4);
+                _str = _str.Length < 4 ? "" : _str.Substring(0, _str.Length - 4);
             if (_str.Length > 0)
             {
                 // Each two hex characters become one byte; for example "41420000" gives four bytes
@@ -377,6 +378,8 @@ namespace DALTANO.Views
 
         public void OnSet(CellCalibrate item)
         {
+            if (MainViewModel.Comm is null || MainViewModel.BMSID == 0)
+                return;
             Task.Run(() =>
             {
                 Set(item);
@@ -451,6 +454,37 @@ namespace DALTANO.Views
                 return false;
             AnalysisBMSData(_str);
 
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the cell voltages into Voltage through Handle, as a poll would. The cells follow
+        /// the first 33 registers, one register each, so CellCount registers are read from 33.
+        /// </summary>
+        private bool GetVoltages()
+        {
+            BaseData tmpSendData = new BaseData()
+            {
+                lmAddr = (uint) MainViewModel.BMSID,
+                Code = CommCode.多字节读,
+                rAddr = 33,
+                data = MainViewModel.CellCount,
+            };
+
+            BaseData result = MainViewModel.Comm.SendAndRead(tmpSendData, AppConfig.WaitTime);
+            if (result is null)
+                return false;
+            if (result.IsErr)
+                return false;
+            string _str = MainViewModel.PreAnalysisBMSData(result);
+            if (_str.Length < MainViewModel.CellCount * 4)
+                return false;
+            short[] cells = new short[MainViewModel.CellCount];
+            for (int i = 0; i < cells.Length; i++)
+            {
+                cells[i] = short.Parse(_str.Substring(i * 4, 4), NumberStyles.AllowHexSpecifier);
+            }
+            Handle(new UpdateCellViewMsg() { data = cells });
             return true;
         }
 
@@ -602,10 +636,12 @@ namespace DALTANO.Views
                 if (!GetAll())
                 {
                     Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("未读取到校准值", "", ZdfFlatUI.EnumPromptType.Error); });
+                    eventAggregator.Publish(new StopMsg() { Stop = false });
                     return;
                 }
                     
                 bool flag = true;
+                bool checkOk = true;
                 int nIndex = 0;
                 for (int i = 0; i < CellCalibrates.Count; i++)
                 {
@@ -641,19 +677,21 @@ namespace DALTANO.Views
                 }
 
                 // Reads back up to five times and stops at the first read failure or the first
-                // out-of-tolerance result. The check uses Voltage, which only changes when a new
-                // UpdateCellViewMsg arrives.
+                // out-of-tolerance result. Polling is stopped, so each pass reads the cell
+                // voltages itself before the check against Voltage.
                 for (int i = 0; i < 5; i++)
                 {
-                    if (!GetAll())
+                    if (!GetVoltages() || !GetAll())
                     {
                         Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("第" + i + "次，未读取到校准值", "", ZdfFlatUI.EnumPromptType.Error); });
+                        checkOk = false;
                         break;
                     }
 
                     if (!resultStr.Equals(""))
                     {
                         Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("第"+i+"次采集，第["+ resultStr + "]串校准后差值超过允许差值。", "", ZdfFlatUI.EnumPromptType.Error); });
+                        checkOk = false;
                         break;
                     }
 
@@ -666,11 +704,11 @@ namespace DALTANO.Views
                 eventAggregator.Publish(new StopMsg() { Stop = false });
                 Execute.OnUIThread(() =>
                 {
-                    if (flag)
+                    if (flag && checkOk)
                     {
                      ZdfFlatUI.ZMessageBox.Show("校准完成");
                     }
-                    else
+                    else if (!flag)
                     {
                         ZdfFlatUI.ZMessageBox.Show("校准失败,第" + nIndex + "串校准值超过50mv,请检查板子!");
                     }
@@ -701,6 +739,13 @@ namespace DALTANO.Views
             Task.Run(() =>
             {
                 Thread.Sleep(1000);
+                // The correction adds the offset already on the board, so it is read first.
+                if (!GetAll())
+                {
+                    Execute.OnUIThread(() => { ZdfFlatUI.ZMessageBox.Show("未读取到校准值", "", ZdfFlatUI.EnumPromptType.Error); });
+                    eventAggregator.Publish(new StopMsg() { Stop = false });
+                    return;
+                }
                 bool flagSuccess = false;
                 bool flagError = false;
                 StringBuilder sbError=new StringBuilder();
