@@ -169,7 +169,8 @@ namespace Comm.Tests
             helper.ReciveData += staying;
             helper.ReciveData -= leaving;
 
-            foreach (var text in new[] { "HEART:1$", "HEART:2$" })
+            // Each reader loop the old code left blocked would take one message before it ended.
+            foreach (var text in new[] { "HEART:1$", "HEART:2$", "HEART:3$" })
             {
                 stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
                 Thread.Sleep(500);
@@ -177,7 +178,7 @@ namespace Comm.Tests
 
             lock (received)
             {
-                Assert.Equal("HEART:1$HEART:2$", Encoding.ASCII.GetString(received.ToArray()));
+                Assert.Equal("HEART:1$HEART:2$HEART:3$", Encoding.ASCII.GetString(received.ToArray()));
             }
         }
 
