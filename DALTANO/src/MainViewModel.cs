@@ -694,7 +694,7 @@ namespace DALTANO
 					Thread.Sleep(500);
 					BaseData data = new BaseData
 					{
-						Code = CommCode.Download,
+						Code = CommCode.STRING,
 						Data = "BootLoad"
 					};
 					MainViewModel.Comm.SendData(data);
@@ -1349,7 +1349,7 @@ namespace DALTANO
 					BaseData data = new BaseData
 					{
 						lmAddr = (uint)MainViewModel.BMSID,
-						Code = CommCode.Write,
+						Code = CommCode.WRITE,
 						rAddr = num,
 						data = (int)item.Value2.Value,
 						Type = DataType.Int16
@@ -1425,7 +1425,7 @@ namespace DALTANO
 				BaseData baseData = new BaseData
 				{
 					Type = DataType.Int16,
-					Code = CommCode.Download,
+					Code = CommCode.STRING,
 					Data = string.Format("HEART:{0}$", this.Auth)
 				};
 				MainViewModel.Comm.SendData(baseData);
@@ -1584,7 +1584,7 @@ namespace DALTANO
 				BaseData data = new BaseData
 				{
 					Type = DataType.Int16,
-					Code = CommCode.Download,
+					Code = CommCode.STRING,
 					Data = "online_devices:$"
 				};
 				// The reply is read as ASCII text.

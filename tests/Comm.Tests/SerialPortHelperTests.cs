@@ -98,7 +98,7 @@ namespace Comm.Tests
         {
             OpenPair();
 
-            Assert.True(helper.SendData(new BaseData { Code = CommCode.字符串写, lmAddr = 1, rAddr = 0x0100, data = 3, Data = "ABC" }), helper.Err);
+            Assert.True(helper.SendData(new BaseData { Code = CommCode.WRITE_MORE, lmAddr = 1, rAddr = 0x0100, data = 3, Data = "ABC" }), helper.Err);
 
             Assert.Equal(DataConvertUtils.hexStrToByte("01 10 01 00 00 03 06 41 42 43 00 00 00 80 E6"), BoardRead(15));
         }

@@ -73,7 +73,7 @@ namespace Comm.Tests
                 return got;
             }, TaskCreationOptions.LongRunning);
 
-            var answer = helper.SendAndRead(new BaseData { Code = CommCode.Read, lmAddr = 1, rAddr = 0, data = 10 }, 500);
+            var answer = helper.SendAndRead(new BaseData { Code = CommCode.READ, lmAddr = 1, rAddr = 0, data = 10 }, 500);
 
             Assert.Same(boardTask, await Task.WhenAny(boardTask, Task.Delay(5000)));
             Assert.Equal(request, await boardTask);
@@ -85,7 +85,7 @@ namespace Comm.Tests
         {
             Connect();
 
-            Assert.False(helper.SendData(new BaseData { Code = CommCode.Write, lmAddr = 1, rAddr = 0x10, data = 5 }));
+            Assert.False(helper.SendData(new BaseData { Code = CommCode.WRITE, lmAddr = 1, rAddr = 0x10, data = 5 }));
             Assert.Equal("未设置序列号", helper.Err);
             Thread.Sleep(200);
             Assert.Equal(0, board.Available);
@@ -98,7 +98,7 @@ namespace Comm.Tests
             var raw = new BaseData();
             raw.Buff.AddRange(DataConvertUtils.hexStrToByte("7E 00 FF 24"));
 
-            Assert.True(helper.SendData(new BaseData { Code = CommCode.Download, Data = "online_devices:$" }), helper.Err);
+            Assert.True(helper.SendData(new BaseData { Code = CommCode.STRING, Data = "online_devices:$" }), helper.Err);
             Assert.True(helper.SendData(raw), helper.Err);
 
             Assert.Equal("online_devices:$", Encoding.ASCII.GetString(ReadExactly(stream, 16)));
@@ -149,7 +149,7 @@ namespace Comm.Tests
                 stream.Write(reply, 0, reply.Length);
             }, TaskCreationOptions.LongRunning);
 
-            var answer = helper.SendAndRead(new BaseData { Code = CommCode.Read, lmAddr = 1, rAddr = 0, data = 10 }, 500);
+            var answer = helper.SendAndRead(new BaseData { Code = CommCode.READ, lmAddr = 1, rAddr = 0, data = 10 }, 500);
 
             Assert.Equal(reply, answer.Buff.ToArray());
             lock (handed)

@@ -139,7 +139,7 @@ namespace DALTANO.Pages
             BaseData data = new BaseData
             {
                 lmAddr = (uint)MainViewModel.BMSID,
-                Code = CommCode.mcuWrite,
+                Code = CommCode.WRITE,
                 rAddr = addr,
                 data = 0xCCDD
             };
@@ -204,7 +204,7 @@ namespace DALTANO.Pages
             var cmd = new BaseData()
             {
                 lmAddr = lmAddr,
-                Code = CommCode.mcuDownLoad
+                Code = CommCode.DOWN_LOAD
             };
             cmd.Buff.AddRange(data);
 

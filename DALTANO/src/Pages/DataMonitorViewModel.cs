@@ -217,7 +217,7 @@ namespace DALTANO.Pages
             {
                 BaseData baseData = new BaseData()
                 {
-                    Code = CommCode.mcuDownLoad
+                    Code = CommCode.DOWN_LOAD
                 };
                 byte[] sendBuff;
                 if (IsHex)

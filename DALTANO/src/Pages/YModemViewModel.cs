@@ -188,7 +188,7 @@ namespace DALTANO.Pages
             BaseData frame = new BaseData
             {
                 lmAddr = (uint)MainViewModel.BMSID,
-                Code = CommCode._01H,
+                Code = CommCode.WRITE,
                 rAddr = startAddr,
                 data = 0xCCDD,
             };
@@ -213,7 +213,7 @@ namespace DALTANO.Pages
         {
             BaseData frame = new BaseData
             {
-                Code = CommCode._07H,
+                Code = CommCode.STRING,
                 Data = "BootLoad\r\n"
             };
             Comm.SendData(frame);
@@ -483,7 +483,7 @@ namespace DALTANO.Pages
         {
             BaseData frame = new BaseData
             {
-                Code = CommCode._07H,
+                Code = CommCode.STRING,
                 Data = "1",
                 Type = DataType.Ascll
             };
@@ -508,7 +508,7 @@ namespace DALTANO.Pages
         {
             BaseData frame = new BaseData
             {
-                Code = CommCode._07H,
+                Code = CommCode.STRING,
                 Data = "3",
                 Type = DataType.Ascll
             };
@@ -541,7 +541,7 @@ namespace DALTANO.Pages
                 SetStop();
                 BaseData frame = new BaseData
                 {
-                    Code = CommCode._07H,
+                    Code = CommCode.STRING,
                     Data = "a",
                     Type = DataType.Ascll
                 };
@@ -632,7 +632,7 @@ namespace DALTANO.Pages
         {
             BaseData frame = new BaseData
             {
-                Code = CommCode._06H,
+                Code = CommCode.DOWN_LOAD,
                 Type = DataType.Ascll
             };
             frame.Buff.AddRange(data);
@@ -671,7 +671,7 @@ namespace DALTANO.Pages
                     //停止烧录
                     BaseData frame = new BaseData
                     {
-                        Code = CommCode._07H,
+                        Code = CommCode.STRING,
                         Data = "a",
                         Type = DataType.Ascll
                     };

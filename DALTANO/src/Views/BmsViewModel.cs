@@ -705,7 +705,7 @@ namespace DALTANO.Views
                 CollectedCount++;
                 BaseData site = new BaseData();
                 site.lmAddr = (uint)MainViewModel.BMSID;   //BMS地址
-                site.Code = CommCode.Read;   //读取
+                site.Code = CommCode.READ;   //读取
                 // Register address 0 is the start of the same block that AnalysisBMSData walks
                 // from offset 0.
                 site.rAddr = 0;    //寄存器地址   tcp协议=>0,485协议=>1
@@ -769,7 +769,7 @@ namespace DALTANO.Views
                 }
                 BaseData site = new BaseData();
                 site.lmAddr = (uint)MainViewModel.BMSID;   //BMS地址
-                site.Code = CommCode.Write;   //写寄存器
+                site.Code = CommCode.WRITE;   //写寄存器
                 site.rAddr = addr;    //寄存器地址
                 site.data = (int)item.Value2;
                 BaseData receive = MainViewModel.Comm.SendAndRead(site, AppConfig.WaitTime);
@@ -918,7 +918,7 @@ namespace DALTANO.Views
         {
             BaseData bms = new BaseData();
             bms.lmAddr = (uint)MainViewModel.BMSID;   //BMS地址
-            bms.Code = CommCode.ReadString;   //读取
+            bms.Code = CommCode.READ_MORE;   //读取
             bms.rAddr = 1000;    //寄存器地址
             // Ten registers hold two characters each.
             bms.data = 10;    //四个寄存器中间为两个byte，所以一个寄存器表示两个字符
@@ -1742,7 +1742,7 @@ namespace DALTANO.Views
                 CollectedCount++;
                 BaseData site = new BaseData();
                 site.lmAddr = 240;   //BMS地址
-                site.Code = CommCode.Read;   //读取
+                site.Code = CommCode.READ;   //读取
                 site.rAddr = 0;    //寄存器地址   tcp协议=>0,485协议=>1
                 // The read length is 33 fixed registers plus the cell count from the previous
                 // decode, so the first poll reads only the fixed block.

@@ -389,7 +389,7 @@ namespace DALTANO.Views
                 BaseData data = new BaseData
                 {
                     lmAddr = (uint)MainViewModel.BMSID,
-                    Code = CommCode.Get,
+                    Code = CommCode.READ,
                     rAddr = 0,
                     data = n,
                 };
@@ -831,7 +831,7 @@ namespace DALTANO.Views
                 BaseData data = new BaseData
                 {
                     lmAddr = (uint)MainViewModel.BMSID,
-                    Code = CommCode.GetParam,
+                    Code = CommCode.READ_MORE,
                     rAddr = 300,
                     data = 171,
                     Type = DataType.Default,
@@ -942,7 +942,7 @@ namespace DALTANO.Views
                 BaseData data = new BaseData
                 {
                     lmAddr = (uint)MainViewModel.BMSID,
-                    Code = CommCode.Set,
+                    Code = CommCode.SET_LEVEL,
                     rAddr = addr,
                     data = (int)item.Value2.Value,
                     Data = item.Value2.ToString() ?? "",
@@ -1346,7 +1346,7 @@ namespace DALTANO.Views
                 BaseData data = new BaseData
                 {
                     lmAddr = 0xF0,
-                    Code = CommCode.Get,
+                    Code = CommCode.READ,
                     rAddr = 0,
                     data = 33 + MainViewModel.CellCount,
                 };

@@ -526,7 +526,7 @@ namespace DALTANO.Views
             BaseData bd = new BaseData()
             {
                 lmAddr = (uint)DeviceAddr,
-                Code = CommCode.字符串写,
+                Code = CommCode.WRITE_MORE,
                 rAddr = TestSAddr,
                 data = TestLength / 2,
                 Data = DataMore
@@ -579,7 +579,7 @@ namespace DALTANO.Views
             BaseData bd = new BaseData()
             {
                 lmAddr = (uint)DeviceAddr2,
-                Code = CommCode.字符串写,
+                Code = CommCode.WRITE_MORE,
                 rAddr = TestSAddr2,
                 data = TestLength2 / 2,
                 Data = DataMore2
@@ -664,7 +664,7 @@ namespace DALTANO.Views
             BaseData bd = new BaseData()
             {
                 lmAddr = (uint)DeviceAddr,
-                Code = CommCode.Read,
+                Code = CommCode.READ,
                 rAddr = TestSAddr,
                 data = TestLength / 2,
                 Type = DataType.SN,
@@ -707,7 +707,7 @@ namespace DALTANO.Views
             BaseData bd = new BaseData()
             {
                 lmAddr = (uint)DeviceAddr2,
-                Code = CommCode.Read,
+                Code = CommCode.READ,
                 rAddr = TestSAddr2,
                 data = TestLength2 / 2,
                 Type = DataType.SN,
@@ -795,7 +795,7 @@ namespace DALTANO.Views
         {
             BaseData bd = new BaseData()
             {
-                Code = CommCode.SimInfo,
+                Code = CommCode.STRING,
                 Data = "AT+CGSN\n"
             };
             // The first CGSN query's reply is overwritten without being checked; only the second
@@ -803,7 +803,7 @@ namespace DALTANO.Views
             BaseData rBase = MainViewModel.Comm.SendAndRead(bd, 500);
             bd = new BaseData()
             {
-                Code = CommCode.SimInfo,
+                Code = CommCode.STRING,
                 Data = "AT+CGSN\n"
             };
             rBase = MainViewModel.Comm.SendAndRead(bd, 500);
@@ -814,7 +814,7 @@ namespace DALTANO.Views
 
             bd = new BaseData()
             {
-                Code = CommCode.SimInfo,
+                Code = CommCode.STRING,
                 Data = "AT+CCID\n"
             };
 

@@ -113,7 +113,7 @@ namespace DALTANO.Views
                 BaseData tmpSendData = new BaseData
                 {
                     lmAddr = (uint) MainViewModel.BMSID,
-                    Code = CommCode.多字节写,
+                    Code = CommCode.TEST,
                     rAddr = 0,
                     data = 0,
                     Type = DataType.常规
@@ -131,7 +131,7 @@ namespace DALTANO.Views
                 BaseData tmpSendData = new BaseData
                 {
                     lmAddr = (uint) MainViewModel.BMSID,
-                    Code = CommCode.多字节写,
+                    Code = CommCode.TEST,
                     rAddr = 0,
                     data = 1,
                     Type = DataType.常规
@@ -153,7 +153,7 @@ namespace DALTANO.Views
                 BaseData tmpSendData = new BaseData
                 {
                     lmAddr = (uint)MainViewModel.BMSID,
-                    Code = CommCode.多字节写,
+                    Code = CommCode.TEST,
                     rAddr = 1,
                     data = 1,
                     Type = DataType.常规
@@ -174,7 +174,7 @@ namespace DALTANO.Views
                 BaseData tmpSendData = new BaseData
                 {
                     lmAddr = (uint) MainViewModel.BMSID,
-                    Code = CommCode.多字节写,
+                    Code = CommCode.TEST,
                     rAddr = 2,
                     data = 1,
                     Type = DataType.常规
@@ -192,7 +192,7 @@ namespace DALTANO.Views
                 BaseData tmpSendData = new BaseData
                 {
                     lmAddr = (uint) MainViewModel.BMSID,
-                    Code = CommCode.单字节写,
+                    Code = CommCode.WRITE,
                     rAddr = 5,
                     data = SOC, 
                     Type = DataType.常规
@@ -241,7 +241,7 @@ namespace DALTANO.Views
             BaseData tmpSendData = new BaseData
             {
                 lmAddr = (uint) _DeviceAddr,
-                Code = CommCode.字符串写,
+                Code = CommCode.WRITE_MORE,
                 rAddr = _TestSAddr,
                 data = _TestLength / 2,
                 Data = _dataMore,
@@ -256,7 +256,7 @@ namespace DALTANO.Views
             BaseData tmpSendData = new BaseData
             {
                 lmAddr = (uint) _DeviceAddr
-                    , Code = CommCode.字符串读,
+                    , Code = CommCode.READ_MORE,
                 rAddr = _TestSAddr,
                 data = _TestLength / 2,
                 Type = DataType.常规
@@ -406,7 +406,7 @@ namespace DALTANO.Views
             BaseData tmpSendData = new BaseData
             {
                 lmAddr = (uint) MainViewModel.BMSID,
-                Code = CommCode.单字节写,
+                Code = CommCode.WRITE,
                 rAddr = item.Addr,
                 data = item.ValueW.Value
             };
@@ -439,7 +439,7 @@ namespace DALTANO.Views
             BaseData tmpSendData = new BaseData()
             {
                 lmAddr = (uint) MainViewModel.BMSID,
-                Code = CommCode.多字节读,
+                Code = CommCode.READ_MORE,
                 rAddr = (int) 200,
                 data = 30,
             };
@@ -466,7 +466,7 @@ namespace DALTANO.Views
             BaseData tmpSendData = new BaseData()
             {
                 lmAddr = (uint) MainViewModel.BMSID,
-                Code = CommCode.多字节读,
+                Code = CommCode.READ_MORE,
                 rAddr = 33,
                 data = MainViewModel.CellCount,
             };

@@ -373,7 +373,7 @@ namespace DALTANO.Views
             BaseData pack = new BaseData()
             {
                 lmAddr = (uint)MainViewModel.BMSID,
-                Code = CommCode.寄存器写,
+                Code = CommCode.WRITE,
                 rAddr = addr,
                 data = (int)item.Value2.Value,
                 Type = DataType.Int
