@@ -54,17 +54,17 @@ namespace GinkgoControl.Views.SendView
         /// <summary>
         /// Failure counter checked before each send; at 5 sending is refused.
         /// </summary>
-        private long timeCount2 = 0;
+        private long failCount = 0;
 
-        public long TimeCount2
+        public long FailCount
         {
-            get { return timeCount2; }
+            get { return failCount; }
             set
             {
-                if (timeCount2 == value)
+                if (failCount == value)
                     return;
-                timeCount2 = value;
-                NotifyOfPropertyChange(() => TimeCount2);
+                failCount = value;
+                NotifyOfPropertyChange(() => FailCount);
             }
         }
 
@@ -272,17 +272,17 @@ namespace GinkgoControl.Views.SendView
         {
             byte[] snBytes = Encoding.ASCII.GetBytes("SUPDATE:" + SN);
 
-            byte[] a0 = new byte[] { 0xa1, 0x08, (byte)((UInt16)0 & 0xff), (byte)((UInt16)Total & 0xff), (byte)((UInt16)Total >> 8), 0, 0, (byte)((UInt32)buffer.Length & 0xff), (byte)(((UInt32)buffer.Length >> 8) & 0xff), (byte)(((UInt32)buffer.Length >> 16) & 0xff), (byte)(((UInt32)buffer.Length >> 24) & 0xff) };
+            byte[] a1 = new byte[] { 0xa1, 0x08, (byte)((UInt16)0 & 0xff), (byte)((UInt16)Total & 0xff), (byte)((UInt16)Total >> 8), 0, 0, (byte)((UInt32)buffer.Length & 0xff), (byte)(((UInt32)buffer.Length >> 8) & 0xff), (byte)(((UInt32)buffer.Length >> 16) & 0xff), (byte)(((UInt32)buffer.Length >> 24) & 0xff) };
 
             byte high, low;
             Comm.Crc16.RsCrc(buffer, buffer.Length, out high, out low);
 
-            a0[5] = high;
-            a0[6] = low;
+            a1[5] = high;
+            a1[6] = low;
 
-            byte[] cmd = new byte[snBytes.Length + a0.Length + 2];
+            byte[] cmd = new byte[snBytes.Length + a1.Length + 2];
             snBytes.CopyTo(cmd, 0);
-            a0.CopyTo(cmd, snBytes.Length);
+            a1.CopyTo(cmd, snBytes.Length);
 
             Crc16.RsCrc(cmd, cmd.Length - 2, out high, out low);
             cmd[cmd.Length - 1] = low;
@@ -314,15 +314,15 @@ namespace GinkgoControl.Views.SendView
             // The length field covers the 2 id bytes plus the data, e.g. 1024 data bytes give
             // 0x0402.
             string hex = ((UInt16)(2 + len)).ToString("X4");
-            byte hex_h = (byte)Int32.Parse(hex.Substring(0,2), NumberStyles.AllowHexSpecifier);
-            byte hex_l = (byte)Int32.Parse(hex.Substring(2,2), NumberStyles.AllowHexSpecifier);
+            byte len_h = (byte)Int32.Parse(hex.Substring(0,2), NumberStyles.AllowHexSpecifier);
+            byte len_l = (byte)Int32.Parse(hex.Substring(2,2), NumberStyles.AllowHexSpecifier);
 
             hex = ((UInt16)id).ToString("X4");
             byte id_h = (byte)Int32.Parse(hex.Substring(0, 2), NumberStyles.AllowHexSpecifier);
             byte id_l = (byte)Int32.Parse(hex.Substring(2, 2), NumberStyles.AllowHexSpecifier);
 
             // Length and id are written low byte first, the reverse of the trailing CRC order.
-            byte[] body = new byte[] { 0xa2, hex_l, hex_h, id_l, id_h };
+            byte[] body = new byte[] { 0xa2, len_l, len_h, id_l, id_h };
 
             byte[] cmd = new byte[snBytes.Length + body.Length + len + 2];
             snBytes.CopyTo(cmd, 0);
@@ -369,7 +369,7 @@ namespace GinkgoControl.Views.SendView
                 return;
             }
 
-            if (TimeCount2 >= 5)
+            if (FailCount >= 5)
             {
                 eventAggregator.Publish(new SendDataMsg(this.ControlID, "发送失败次数超上限", SendDataMsgType.ERR));
                 return;
@@ -440,14 +440,14 @@ namespace GinkgoControl.Views.SendView
             {
                 // Data frame n holds bytes from (n-1)*1024; the final frame carries the remainder,
                 // e.g. 452 bytes of a 2500-byte file.
-                int indent = (this.Id - 1) * 1024;
+                int offset = (this.Id - 1) * 1024;
                 int len = 1024;
-                if (this.buffer.Length - indent < 1024)
-                    len = this.buffer.Length - indent;
+                if (this.buffer.Length - offset < 1024)
+                    len = this.buffer.Length - offset;
 
-                byte[] tmp = buffer.Skip(indent).Take(len).ToArray();
+                byte[] block = buffer.Skip(offset).Take(len).ToArray();
 
-                发送文件桢(this.SN, tmp, len, this.Id);
+                发送文件桢(this.SN, block, len, this.Id);
             }
         }
 
