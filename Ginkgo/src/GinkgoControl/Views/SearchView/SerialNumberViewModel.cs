@@ -79,21 +79,21 @@ namespace GinkgoControl.Views.SearchView
             }
         }
 
-        private Stylet.BindableCollection<string> serialNumbers2 = new BindableCollection<string>();
+        private Stylet.BindableCollection<string> allSerialNumbers = new BindableCollection<string>();
 
         /// <summary>
         /// Master list of every added number; SerialNumbers holds only the filtered view bound to
         /// the UI.
         /// </summary>
-        private Stylet.BindableCollection<string> SerialNumbers2
+        private Stylet.BindableCollection<string> AllSerialNumbers
         {
-            get {return serialNumbers2; }
+            get {return allSerialNumbers; }
             set
             {
-                if (object.Equals(SerialNumbers2, value))
+                if (object.Equals(AllSerialNumbers, value))
                     return;
-                serialNumbers2 = value;
-                NotifyOfPropertyChange(() => SerialNumbers2);
+                allSerialNumbers = value;
+                NotifyOfPropertyChange(() => AllSerialNumbers);
             }
         }
 
@@ -109,7 +109,7 @@ namespace GinkgoControl.Views.SearchView
         public void SearchTextChanged()
         {
             // Nothing to filter when no numbers were added or the text is null.
-            if (SerialNumbers2.Count == 0 || SearchText == null)
+            if (AllSerialNumbers.Count == 0 || SearchText == null)
                 return;
 
             Task.Run(() => { Search(); });
@@ -126,11 +126,11 @@ namespace GinkgoControl.Views.SearchView
             {
                 // Matching is an ordinal substring test, so an empty search text matches every
                 // entry.
-                List<string> tmps = SerialNumbers2.Where(x => x.IndexOf(SearchText) >= 0).ToList<string>();
+                List<string> matches = AllSerialNumbers.Where(x => x.IndexOf(SearchText) >= 0).ToList<string>();
 
                 SerialNumbers.Clear();
 
-                SerialNumbers.AddRange(tmps);
+                SerialNumbers.AddRange(matches);
             });
         }
 
@@ -154,7 +154,7 @@ namespace GinkgoControl.Views.SearchView
         public void ClearData()
         {
             // Both lists are cleared so later searches cannot bring old numbers back.
-            SerialNumbers2.Clear();
+            AllSerialNumbers.Clear();
             SerialNumbers.Clear();
         }
 
@@ -162,13 +162,13 @@ namespace GinkgoControl.Views.SearchView
         {
             // Duplicates are checked against the master list, and the filtered list only takes a
             // number that matches the search text.
-            for (int i = 0;i < SerialNumbers2.Count;i++)
+            for (int i = 0;i < AllSerialNumbers.Count;i++)
             {
-                if (SerialNumbers2[i].Equals(sn))
+                if (AllSerialNumbers[i].Equals(sn))
                     return;
             }
 
-            SerialNumbers2.Add(sn);
+            AllSerialNumbers.Add(sn);
             if (SearchText == null || sn.IndexOf(SearchText) >= 0)
                 SerialNumbers.Add(sn);
         }
