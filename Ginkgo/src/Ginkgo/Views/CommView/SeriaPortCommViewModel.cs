@@ -13,30 +13,30 @@ namespace Ginkgo.Views.CommView
     /// </summary>
     public class SeriaPortCommViewModel : Screen
     {        
-        private BindableCollection<string> pnames = new BindableCollection<string>();
+        private BindableCollection<string> portNames = new BindableCollection<string>();
         public BindableCollection<string> PortNames
         {
-            get { return pnames; }
+            get { return portNames; }
             set
             {
                 // Compares against the current collection so rebinding the same instance raises no
                 // change notification.
                 if (Object.Equals(PortNames, value))
                     return;
-                pnames = value;
+                portNames = value;
                 NotifyOfPropertyChange(() => PortNames);
             }
         }
 
-        private BindableCollection<int> brs = new BindableCollection<int>();
+        private BindableCollection<int> baudRates = new BindableCollection<int>();
         public BindableCollection<int> BaudRates
         {
-            get { return brs; }
+            get { return baudRates; }
             set
             {
                 if (Object.Equals(BaudRates, value))
                     return;
-                brs = value;
+                baudRates = value;
                 NotifyOfPropertyChange(() => BaudRates);
             }
         }
