@@ -40,7 +40,7 @@ namespace Ginkgo.Views.SendView
             timer = new DispatcherTimer();
             // DispatcherTimer ticks on the UI thread, so the handler can read the bound collection
             // directly.
-            timer.Tick += new EventHandler(timer1_Tick);
+            timer.Tick += new EventHandler(timer_Tick);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace Ginkgo.Views.SendView
             this.IsUploading = !IsUploading;
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void timer_Tick(object sender, EventArgs e)
         {
             // Sends the line at the current progress index wrapped as "BMS:" + line + "$"; for
             // line "A1" that is "BMS:A1$".
