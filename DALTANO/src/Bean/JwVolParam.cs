@@ -16,19 +16,18 @@ namespace DALTANO.Bean
         private static double VOLREF = 3.3;
 
         /// <summary>
-        /// These hold raw register values. cot and cut are kept in otdelay2 and utdelay2, and ov
-        /// and uv in ova and uva.
+        /// These hold raw register values.
         /// </summary>
-        private ushort ota;
-        private ushort otb;
+        private ushort _dot;
+        private ushort _dut;
         private ushort ovdelay;
         private ushort uvdelay;
         private ushort otdelay;
         private ushort utdelay;
-        private ushort ova;
-        private ushort uva;
-        private ushort otdelay2;
-        private ushort utdelay2;
+        private ushort _ov;
+        private ushort _uv;
+        private ushort _cot;
+        private ushort _cut;
 
         /// <summary>
         /// High temp OT Setting 相当于PCB碰撞的那段
@@ -36,16 +35,16 @@ namespace DALTANO.Bean
         /// </summary>
         private ushort dot
         {
-            get { return ota; }
+            get { return _dot; }
             set
             {
                 // Returns before notifying when the value is unchanged. A change raises both the
                 // public name and this one, so views bound to the public property refresh.
-                if (ota == value)
+                if (_dot == value)
                 {
                     return;
                 }
-                ota = value;
+                _dot = value;
                 RaisePropertyChanged(nameof(DOT));
                 RaisePropertyChanged(nameof(dot));
             }
@@ -56,14 +55,14 @@ namespace DALTANO.Bean
         /// </summary>
         private ushort dut
         {
-            get { return otb; }
+            get { return _dut; }
             set
             {
-                if (otb == value)
+                if (_dut == value)
                 {
                     return;
                 }
-                otb = value;
+                _dut = value;
                 RaisePropertyChanged(nameof(DUT));
                 RaisePropertyChanged(nameof(dut));
             }
@@ -146,14 +145,14 @@ namespace DALTANO.Bean
         /// </summary>
         private ushort ov
         {
-            get { return ova; }
+            get { return _ov; }
             set
             {
-                if (ova == value)
+                if (_ov == value)
                 {
                     return;
                 }
-                ova = value;
+                _ov = value;
                 RaisePropertyChanged(nameof(OV));
                 RaisePropertyChanged(nameof(ov));
             }
@@ -164,14 +163,14 @@ namespace DALTANO.Bean
         /// </summary>
         private ushort uv
         {
-            get { return uva; }
+            get { return _uv; }
             set
             {
-                if (uva == value)
+                if (_uv == value)
                 {
                     return;
                 }
-                uva = value;
+                _uv = value;
                 RaisePropertyChanged(nameof(UV));
                 RaisePropertyChanged(nameof(uv));
             }
@@ -183,14 +182,14 @@ namespace DALTANO.Bean
         /// </summary>
         private ushort cot
         {
-            get { return otdelay2; }
+            get { return _cot; }
             set
             {
-                if (otdelay2 == value)
+                if (_cot == value)
                 {
                     return;
                 }
-                otdelay2 = value;
+                _cot = value;
                 RaisePropertyChanged(nameof(COT));
                 RaisePropertyChanged(nameof(cot));
             }
@@ -201,14 +200,14 @@ namespace DALTANO.Bean
         /// </summary>
         private ushort cut
         {
-            get { return utdelay2; }
+            get { return _cut; }
             set
             {
-                if (utdelay2 == value)
+                if (_cut == value)
                 {
                     return;
                 }
-                utdelay2 = value;
+                _cut = value;
                 RaisePropertyChanged(nameof(CUT));
                 RaisePropertyChanged(nameof(cut));
             }
