@@ -560,11 +560,11 @@ namespace DALTANO.Bean
             // 0 selects NTC103AT. Any other value, including negatives, selects NTC3435.
             if (NTC_TYPE == 0)
             {
-                return FindIndex1(value);
+                return FindIndexNtc103AT(value);
             }
             else
             {
-                return FindIndex2(value);
+                return FindIndexNtc3435(value);
             }
         }
 
@@ -573,7 +573,7 @@ namespace DALTANO.Bean
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        private int FindIndex1(double value)
+        private int FindIndexNtc103AT(double value)
         {
             // Above the first entry, which includes +Infinity from a zero reading, the result
             // clamps to -50.
@@ -599,10 +599,10 @@ namespace DALTANO.Bean
             }
             return -50;
         }
-        private int FindIndex2(double value)
+        private int FindIndexNtc3435(double value)
         {
-            // This uses the same clamps and interval rule as FindIndex1, against NTC3435's first
-            // and last entries.
+            // This uses the same clamps and interval rule as FindIndexNtc103AT, against NTC3435's
+            // first and last entries.
             if (value > 32950)
             {
                 return -50;

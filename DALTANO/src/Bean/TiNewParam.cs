@@ -13,7 +13,7 @@ namespace DALTANO.Bean
         static int NTC_DEFAULT = 1000;
         static double VOLREF = 3.3;
         /// <summary>
-        /// Must stay strictly descending: FindIndex1 maps each interval between neighbouring
+        /// Must stay strictly descending: FindIndexNtc103AT maps each interval between neighbouring
         /// entries to one result.
         /// </summary>
         static ushort[] NTC103AT = { 44156,43156,42156,41156,40156,39156,38156,37156,36156,35156,33156,31094,29147,27322,25617,24028,22548,21170,19887,18690,17574,16532,15559,14648,13795,12996,12248,
@@ -22,7 +22,7 @@ namespace DALTANO.Bean
         286,276,266,256,247,238,230,222,214,206,199,192,186,180,173,168,162,157,151,146,141,137,132,128,124,120,116,112,109,105,102,99,96,93,90,87,85,82,80,77,75,73,70,68,66,64,62,61,59,57,
         56,54,53,51,50 };
         /// <summary>
-        /// Searched by FindIndex2 and bound by the same descending-order rule as NTC103AT.
+        /// Searched by FindIndexNtc3435 and bound by the same descending-order rule as NTC103AT.
         /// </summary>
         static ushort[] NTC3435 = { 32950,30970,29124,27404,25799,24770,23335,21995,20743,19572,18850,17796,16810,15885,15019,14410,13633,12904,12219,11576,11130,10550,10005,9492,9009,8643,8208,
         7798,7412,7048,6777,6447,6136,5842,5564,5341,5090,4852,4627,4414,4247,4053,3870,3696,3532,3390,3241,3099,2964,2836,2728,2611,2501,2395,2295,2205,2114,2027,1944,1866,1796,1724,1655,
@@ -193,7 +193,7 @@ namespace DALTANO.Bean
         /// Returns i - 50 for the interval NTC103AT[i+1] &lt;= value &lt; NTC103AT[i]. Example:
         /// 1000 falls at index 74 and returns 24.
         /// </summary>
-        private int FindIndex1(double value)
+        private int FindIndexNtc103AT(double value)
         {
             // Values above the first entry clamp to -50, the same as index 0.
             if (value > 44156)
@@ -217,12 +217,12 @@ namespace DALTANO.Bean
         /// <summary>
         /// Same search over NTC3435, bounded by its first entry 32950 and last entry 76.
         /// </summary>
-        private int FindIndex2(double value)
+        private int FindIndexNtc3435(double value)
         {
             if (value > 32950)
                 return -50;
 
-            // Keeps the final loop pass from reading past the end, as in FindIndex1.
+            // Keeps the final loop pass from reading past the end, as in FindIndexNtc103AT.
             if (value < 76)
                 return NTC3435.Length - 50;
 
