@@ -131,16 +131,16 @@ public class CellCalibrate : INotifyPropertyChanged
     /// </summary>
     public static System.Collections.Generic.List<CellCalibrate> GetItems()
     {
-        System.Collections.Generic.List<CellCalibrate>  bs = new System.Collections.Generic.List<CellCalibrate>();
+        System.Collections.Generic.List<CellCalibrate>  items = new System.Collections.Generic.List<CellCalibrate>();
         for (int i = 0; i < 30; i++)
         {
            CellCalibrate c = new CellCalibrate() { 
                 Index = i +1,
                 Addr = 200 + i,
            };
-            bs.Add(c);
+            items.Add(c);
         }
-        return bs;
+        return items;
     }
 
     public event PropertyChangedEventHandler PropertyChanged;
