@@ -53,8 +53,8 @@ namespace DALTANO.Controls
         private SolidColorBrush red = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFFF0000"));
         public static readonly DependencyProperty ProValueProperty =
           DependencyProperty.Register("ProValue", typeof(int), typeof(BatteryControl), 
-          new PropertyMetadata(0, new PropertyChangedCallback(propertyChangedCallback)));
-        static void propertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
+          new PropertyMetadata(0, new PropertyChangedCallback(ProValueChangedCallback)));
+        static void ProValueChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             BatteryControl bc = d as BatteryControl;
             bc.ProValue = (int)e.NewValue;
