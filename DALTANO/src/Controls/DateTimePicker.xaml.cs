@@ -57,8 +57,7 @@ public partial class DateTimePicker
             var date = CombinedCalendar.SelectedDate.GetValueOrDefault(new());
             // The clock's time of day is added to the selected date's midnight as seconds. For
             // example, 13:05:30 adds 47130 seconds, and fractional seconds carry over.
-            var datetime = date.AddSeconds(CombinedClock.Time.TimeOfDay.TotalSeconds);
-            PickerValue = datetime;
+            PickerValue = date.AddSeconds(CombinedClock.Time.TimeOfDay.TotalSeconds);
         }
     }
 }
