@@ -170,13 +170,13 @@ namespace DALTANO.Bean
             Bit5 = Convert.ToInt32(str.Substring(5, 1));
 
             //先取出并反转之后再赋值。。。。
-            string tempVal = str.Substring(6, 2);
+            string slice = str.Substring(6, 2);
             // The slice is least significant bit first, and reversing it restores normal order for
             // base-2 parsing. Example: value 0x0080 gives slice "01", parsed as "10" = 2.
-            Bit6_7 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            Bit6_7 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(8, 2);
-            Bit8_9 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(8, 2);
+            Bit8_9 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
             Bit10 = Convert.ToInt32(str.Substring(10, 1));
             Bit11 = Convert.ToInt32(str.Substring(11, 1));
@@ -360,23 +360,23 @@ namespace DALTANO.Bean
 
             // Slices come out least significant bit first and are reversed back before base-2
             // parsing.
-            string tempVal = str.Substring(0, 2);
-            Bit0_1 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            string slice = str.Substring(0, 2);
+            Bit0_1 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(2, 2);
-            Bit2_3 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(2, 2);
+            Bit2_3 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(4, 2);
-            Bit4_5 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(4, 2);
+            Bit4_5 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(6, 2);
-            Bit6_7 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(6, 2);
+            Bit6_7 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(8, 4);
-            Bit8_11 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(8, 4);
+            Bit8_11 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(12, 4);
-            Bit12_15 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(12, 4);
+            Bit12_15 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
         }
         #endregion
 
@@ -479,17 +479,17 @@ namespace DALTANO.Bean
             //左补齐16位
             string str = new string(Convert.ToString(value, 2).PadLeft(16, '0').Reverse().ToArray());
 
-            string tempVal = str.Substring(0, 4);
-            Bit0_3 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            string slice = str.Substring(0, 4);
+            Bit0_3 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(4, 4);
-            Bit4_7 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(4, 4);
+            Bit4_7 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(8, 4);
-            Bit8_11 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(8, 4);
+            Bit8_11 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
 
-            tempVal = str.Substring(12, 4);
-            Bit12_15 = Convert.ToInt32(new string(tempVal.Reverse().ToArray()), 2);
+            slice = str.Substring(12, 4);
+            Bit12_15 = Convert.ToInt32(new string(slice.Reverse().ToArray()), 2);
         }
 
         /// <summary>
