@@ -425,9 +425,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool isAutoDc = this._isAutoDc;
-				bool flag = isAutoDc == value;
-				if (!flag)
+				if (this._isAutoDc != value)
 				{
 					this._isAutoDc = value;
 					base.OnPropertyChanged("IsAutoDc");
@@ -446,9 +444,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool needSaveData = this._needSaveData;
-				bool flag = needSaveData == value;
-				if (!flag)
+				if (this._needSaveData != value)
 				{
 					this._needSaveData = value;
 					base.OnPropertyChanged("NeedSaveData");
@@ -507,9 +503,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool canOnClickStartMenu = this._canOnClickStartMenu;
-				bool flag = canOnClickStartMenu == value;
-				if (!flag)
+				if (this._canOnClickStartMenu != value)
 				{
 					this._canOnClickStartMenu = value;
 					base.OnPropertyChanged("CanOnClickStartMenu");
@@ -774,8 +768,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = object.Equals(this.DeviceDatas, value);
-				if (!flag)
+				if (!object.Equals(this.DeviceDatas, value))
 				{
 					this._deviceDatas = value;
 					base.OnPropertyChanged("DeviceDatas");
@@ -794,8 +787,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = this._curDeviceIndex == value;
-				if (!flag)
+				if (this._curDeviceIndex != value)
 				{
 					this._curDeviceIndex = value;
 					base.OnPropertyChanged("CurDeviceIndex");
@@ -814,8 +806,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = this._isAutoIndex == value;
-				if (!flag)
+				if (this._isAutoIndex != value)
 				{
 					this._isAutoIndex = value;
 					base.OnPropertyChanged("IsAutoIndex");
@@ -834,8 +825,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = this._isStartMul == value;
-				if (!flag)
+				if (this._isStartMul != value)
 				{
 					this._isStartMul = value;
 					base.OnPropertyChanged("IsStartMul");
@@ -899,9 +889,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool canOnClickMulStartMenu = this._canOnClickMulStartMenu;
-				bool flag = canOnClickMulStartMenu == value;
-				if (!flag)
+				if (this._canOnClickMulStartMenu != value)
 				{
 					this._canOnClickMulStartMenu = value;
 					base.OnPropertyChanged("CanOnClickMulStartMenu");
@@ -1042,9 +1030,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool isBusy = this._isBusy;
-				bool flag = isBusy == value;
-				if (!flag)
+				if (this._isBusy != value)
 				{
 					this._isBusy = value;
 					base.OnPropertyChanged("IsBusy");
@@ -1085,8 +1071,7 @@ namespace DALTANO
 			{
 				// This is a nullable comparison, so null to false counts as a change and is
 				// raised.
-				bool nullable = this.CommState == value;
-				if (!nullable)
+				if (this.CommState != value)
 				{
 					this._commState = value;
 					base.OnPropertyChanged("CommState");
@@ -1110,8 +1095,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = this.bms_ID == value;
-				if (!flag)
+				if (this.bms_ID != value)
 				{
 					this.bms_ID = value;
 					base.OnPropertyChanged("BMS_ID");
@@ -1154,8 +1138,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = this.cell_Count == value;
-				if (!flag)
+				if (this.cell_Count != value)
 				{
 					this.cell_Count = value;
 					base.OnPropertyChanged("Cell_Count");
@@ -1443,9 +1426,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool showTCP = this._showTCP;
-				bool flag = showTCP == value;
-				if (!flag)
+				if (this._showTCP != value)
 				{
 					this._showTCP = value;
 					base.OnPropertyChanged("ShowTCP");
@@ -1464,9 +1445,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool showLoading = this._showLoading;
-				bool flag = showLoading == value;
-				if (!flag)
+				if (this._showLoading != value)
 				{
 					this._showLoading = value;
 					base.OnPropertyChanged("ShowLoading");
@@ -1485,8 +1464,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = object.Equals(this.SerialNumbers, value);
-				if (!flag)
+				if (!object.Equals(this.SerialNumbers, value))
 				{
 					this._serialNumber = value;
 					base.OnPropertyChanged("SerialNumbers");
@@ -1505,8 +1483,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = string.Equals(this._curserialNumber, value, StringComparison.Ordinal);
-				if (!flag)
+				if (!string.Equals(this._curserialNumber, value, StringComparison.Ordinal))
 				{
 					this._curserialNumber = value;
 					base.OnPropertyChanged("CurSerialNumber");
@@ -1528,8 +1505,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool flag = string.Equals(this.CurSerialNumber, value, StringComparison.Ordinal);
-				if (!flag)
+				if (!string.Equals(this.CurSerialNumber, value, StringComparison.Ordinal))
 				{
 					this.curSerialNumber = value;
 					bool flag2 = MainViewModel.Comm != null;
@@ -1554,9 +1530,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool canGetSN = this._canGetSN;
-				bool flag = canGetSN == value;
-				if (!flag)
+				if (this._canGetSN != value)
 				{
 					this._canGetSN = value;
 					base.OnPropertyChanged("CanGetSN");
@@ -1637,9 +1611,7 @@ namespace DALTANO
 			}
 			set
 			{
-				bool showHelp = this._showHelp;
-				bool flag = showHelp == value;
-				if (!flag)
+				if (this._showHelp != value)
 				{
 					this._showHelp = value;
 					base.OnPropertyChanged("ShowHelp");
