@@ -251,8 +251,7 @@ namespace DALTANO
 				Owner = (base.View as Window)
 			};
 			// Shows the assembly version with a "V" prefix.
-			string text = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-			this.Version = "V" + text;
+			this.Version = "V" + Assembly.GetExecutingAssembly().GetName().Version.ToString();
 			// The slots are filled once, at construction.
 			this.InitDeviceData();
 		}
@@ -266,10 +265,8 @@ namespace DALTANO
 		public bool OpenCommView()
 		{
 			CommViewModel viewModel = this._container.Get<CommViewModel>(null);
-			bool? flag = this._windowManager.ShowDialog(viewModel);
-			bool flag2 = flag == true;
 			bool result;
-			if (flag2)
+			if (this._windowManager.ShowDialog(viewModel) == true)
 			{
 				this.CreateCommObject(viewModel);
 				result = true;
@@ -286,15 +283,12 @@ namespace DALTANO
 		{
 			// The old link is closed before it is replaced, so only one transport is ever held
 			// open.
-			bool? commState = MainViewModel.Comm != null;
-			bool flag = commState == true;
-			if (flag)
+			if (MainViewModel.Comm != null)
 			{
 				MainViewModel.Comm.Disconnection();
 			}	
 			this.ShowTCP = false;
-			bool flag2 = wnd.ActivedTabIndex == 0;
-			if (flag2)
+			if (wnd.ActivedTabIndex == 0)
 			{
 				this.CommName = wnd.CurPortName1;
 				MainViewModel.Comm = new SerialPortHelper(wnd.CurPortName1, wnd.CurBaudRate1, wnd.CurParity);
@@ -302,8 +296,7 @@ namespace DALTANO
 			}
 			else
 			{
-				bool flag3 = wnd.ActivedTabIndex == 1;
-				if (flag3)
+				if (wnd.ActivedTabIndex == 1)
 				{
 					this.CommName = CommViewModel.DeviceTypes[(int)wnd.CurDeviceType];
 					MainViewModel.Comm = new CanHelper(new CanDevice(wnd.CurDeviceType), wnd.CurDevIndex, wnd.CurCanIndex, wnd.CurBaudRate);
@@ -331,8 +324,7 @@ namespace DALTANO
 			// Connect only after the settings above are stored, because a successful connect at
 			// once reads the version and SN.
 			this.Connection();
-			bool showTCP = this.ShowTCP;
-			if (showTCP)
+			if (this.ShowTCP)
 			{
 				// The heartbeat and online device list apply only to TCP.
 				this.InitTcp();
@@ -343,18 +335,14 @@ namespace DALTANO
 		// Token: 0x06000086 RID: 134 RVA: 0x00004608 File Offset: 0x00002808
 		public void Connection()
 		{
-			bool? flag = MainViewModel.Comm?.Connection();
-			bool flag2 = flag == false;
-			if (flag2)
+			if (MainViewModel.Comm?.Connection() == false)
 			{
 				// Comm.Err holds the reason when Connection returns false.
 				ZMessageBox.Show(MainViewModel.Comm.Err);
 			}
 			// CommState stays null if there is no link at all.
 			this.CommState = MainViewModel.Comm?.IsConnected;
-			bool? commState = this.CommState;
-			bool flag3 = commState == true;
-			if (flag3)
+			if (this.CommState == true)
 			{
 				this._TestView.OnGetVersionAndSN();
 			}
@@ -363,12 +351,10 @@ namespace DALTANO
 		// Token: 0x06000087 RID: 135 RVA: 0x00004698 File Offset: 0x00002898
 		public void Disconnection()
 		{
-			bool? flag = MainViewModel.Comm != null;
-			bool flag2 = flag == true;
-			if (flag2)
+			if (MainViewModel.Comm != null)
 			{
 				MainViewModel.Comm.Disconnection();
-				this.CommState = new bool?(MainViewModel.Comm.IsConnected);
+				this.CommState = MainViewModel.Comm.IsConnected;
 			}
 		}
 
@@ -378,8 +364,7 @@ namespace DALTANO
 			ResourceDictionary resourceDictionary = null;
 			// Each click flips LangIsDef first. Then true loads Chinese, and false loads English.
 			MainViewModel.LangIsDef = !MainViewModel.LangIsDef;
-			bool langIsDef = MainViewModel.LangIsDef;
-			if (langIsDef)
+			if (MainViewModel.LangIsDef)
 			{
 				resourceDictionary = new ResourceDictionary
 				{
@@ -402,8 +387,7 @@ namespace DALTANO
 			{
 				// Only a dictionary whose Source contains "Lang" past position 0 is matched. If
 				// none matches, index stays 0.
-				bool flag = Application.Current.Resources.MergedDictionaries[i].Source != null && Application.Current.Resources.MergedDictionaries[i].Source.OriginalString.IndexOf("Lang") > 0;
-				if (flag)
+				if (Application.Current.Resources.MergedDictionaries[i].Source != null && Application.Current.Resources.MergedDictionaries[i].Source.OriginalString.IndexOf("Lang") > 0)
 				{
 					index = i;
 					break;
@@ -516,16 +500,13 @@ namespace DALTANO
 		{
 			// While collection is busy, PreStart is not checked, so stopping never needs a
 			// connection. When idle, a failed connect ends the click here.
-			bool flag = !this._BmsView.IsBusy && !this.PreStart();
-			if (!flag)
+			if (this._BmsView.IsBusy || this.PreStart())
 			{
 				// The version and serial number are read again on every start click.
 				this._TestView.OnGetVersionAndSN();
-				bool isAutoDc = this.IsAutoDc;
-				if (isAutoDc)
+				if (this.IsAutoDc)
 				{
-					bool flag2 = !this._BmsView.IsBusy;
-					if (flag2)
+					if (!this._BmsView.IsBusy)
 					{
 						this.Start();
 					}
@@ -553,14 +534,11 @@ namespace DALTANO
 		{
 			// The comm dialog is offered only when there is no link or the link is down. The
 			// result then depends on CommState.
-			bool flag = MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected;
-			if (flag)
+			if (MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected)
 			{
 				this.OpenCommView();
 			}
-			bool? commState = this.CommState;
-			bool flag2 = commState == true;
-			return flag2;
+			return this.CommState == true;
 		}
 
 		// Token: 0x06000096 RID: 150 RVA: 0x00004A9E File Offset: 0x00002C9E
@@ -588,11 +566,7 @@ namespace DALTANO
 		public void OpenParamWnd()
 		{
 			ParamViewModel viewModel = this._container.Get<ParamViewModel>(null);
-			bool? flag = this._windowManager.ShowDialog(viewModel);
-			bool flag2 = flag == true;
-			if (flag2)
-			{
-			}
+			this._windowManager.ShowDialog(viewModel);
 		}
 
 		// Token: 0x0600009A RID: 154 RVA: 0x00004B50 File Offset: 0x00002D50
@@ -607,20 +581,17 @@ namespace DALTANO
 		public void OpenAlarmView()
 		{
 			// Running collection is stopped first, so the dialog has the link to itself.
-			bool isBusy = this.IsBusy;
-			if (isBusy)
+			if (this.IsBusy)
 			{
 				this.Stop();
 			}
-			bool flag2 = !this.PreStart();
-			if (flag2)
+			if (!this.PreStart())
 			{
 				return;
 			}
 			// Alarm settings are not offered over TCP; checked after PreStart, which may open the
 			// link dialog where TCP can be chosen.
-			bool flag = MainViewModel.Comm is TCPHelper;
-			if (flag)
+			if (MainViewModel.Comm is TCPHelper)
 			{
 				return;
 			}
@@ -635,8 +606,7 @@ namespace DALTANO
 		private bool CnaBurn()
 		{
 			string msg = "";
-			bool langIsDef = MainViewModel.LangIsDef;
-			if (langIsDef)
+			if (MainViewModel.LangIsDef)
 			{
 				msg = "确认进行升级程序?\r\n\r\n升级过程中BMS将停止工作。";
 			}
@@ -645,19 +615,16 @@ namespace DALTANO
 				msg = "Confirm to enter the upgrade procedure?\r\n\r\nBMS will stop working during upgrade。";
 			}
 			// The user must confirm with OK. Cancel leaves collection running and opens nothing.
-			bool flag = this._windowManager.ShowMessageBox(msg, "Confirm", MessageBoxButton.OKCancel, MessageBoxImage.None, MessageBoxResult.None, MessageBoxResult.None, null, null, null) == MessageBoxResult.OK;
 			bool result;
-			if (flag)
+			if (this._windowManager.ShowMessageBox(msg, "Confirm", MessageBoxButton.OKCancel, MessageBoxImage.None, MessageBoxResult.None, MessageBoxResult.None, null, null, null) == MessageBoxResult.OK)
 			{
-				bool isBusy = this.IsBusy;
-				if (isBusy)
+				if (this.IsBusy)
 				{
 					// Collection is stopped before an upgrade so polling does not mix with the
 					// download traffic.
 					this.Stop();
 				}
-				bool flag2 = !this.PreStart();
-				if (flag2)
+				if (!this.PreStart())
 				{
 					result = false;
 				}
@@ -680,8 +647,7 @@ namespace DALTANO
 			{
 				// UART download is offered only when the current link is serial. Otherwise the
 				// click does nothing after the confirm, and no boot command is sent.
-				bool flag = !this.CnaBurn() || !(MainViewModel.Comm is SerialPortHelper);
-				if (!flag)
+				if (this.CnaBurn() && MainViewModel.Comm is SerialPortHelper)
 				{
 					// This pause follows the confirm dialog and comes before the boot command is
 					// sent.
@@ -709,13 +675,11 @@ namespace DALTANO
 		// Token: 0x0600009E RID: 158 RVA: 0x00004D40 File Offset: 0x00002F40
 		public void OnCAN_Download()
 		{
-			bool flag = !this.CnaBurn();
-			if (!flag)
+			if (this.CnaBurn())
 			{
 				// CAN download is offered only when the current link is CAN. Otherwise the click
 				// does nothing after the confirm.
-				bool flag2 = !MainViewModel.Comm.GetType().Name.Equals("CanHelper");
-				if (!flag2)
+				if (MainViewModel.Comm.GetType().Name.Equals("CanHelper"))
 				{
 					CanDonwLoadViewModel viewModel = this._container.Get<CanDonwLoadViewModel>(null);
 					viewModel.SetComm((CanHelper)MainViewModel.Comm);
@@ -727,12 +691,10 @@ namespace DALTANO
 		// Token: 0x0600009F RID: 159 RVA: 0x00004DB8 File Offset: 0x00002FB8
 		public void OnTCP_Download()
 		{
-			bool flag = !this.CnaBurn();
-			if (!flag)
+			if (this.CnaBurn())
 			{
 				// TCP download is offered only when the current link is TCP.
-				bool flag2 = !MainViewModel.Comm.GetType().Name.Equals("TCPHelper");
-				if (!flag2)
+				if (MainViewModel.Comm.GetType().Name.Equals("TCPHelper"))
 				{
 					TCPViewModel viewModel = this._container.Get<TCPViewModel>(null);
 					viewModel.SetComm(MainViewModel.Comm);
@@ -744,13 +706,11 @@ namespace DALTANO
 		// Token: 0x060000A0 RID: 160 RVA: 0x00004E20 File Offset: 0x00003020
 		public void OnDataMonitor()
 		{
-			bool isBusy = this.IsBusy;
-			if (isBusy)
+			if (this.IsBusy)
 			{
 				this.Stop();
 			}
-			bool flag = !this.PreStart();
-			if (!flag)
+			if (this.PreStart())
 			{
 				DataMonitorViewModel viewModel = this._container.Get<DataMonitorViewModel>(null);
 				this._windowManager.ShowDialog(viewModel);
@@ -854,8 +814,7 @@ namespace DALTANO
 		{
 			// The index is zero-based into DeviceDatas. It must parse as an int and lie within 0
 			// to 14.
-			int num = int.Parse(index);
-			this.CurDeviceIndex = num;
+			this.CurDeviceIndex = int.Parse(index);
 			for (int i = 0; i < this.DeviceDatas.Count; i++)
 			{
 				this.DeviceDatas[i].IsChecked = false;
@@ -863,15 +822,13 @@ namespace DALTANO
 			// Exactly one slot is left checked.
 			this.DeviceDatas[this.CurDeviceIndex].IsChecked = true;
 			this._BmsView.CurDeviceIndex = this.CurDeviceIndex;
-			bool flag = MainViewModel.Com_Type == CommType.SerialPortComm;
-			if (flag)
+			if (MainViewModel.Com_Type == CommType.SerialPortComm)
 			{
 				this._BmsView.ShowDeviceData(this.CurDeviceIndex);
 			}
 			else
 			{
-				bool flag2 = MainViewModel.Com_Type == CommType.CanComm;
-				if (flag2)
+				if (MainViewModel.Com_Type == CommType.CanComm)
 				{
 					this._BmsView.ShowDeviceData3(this.DeviceDatas[this.CurDeviceIndex].Label);
 				}
@@ -900,13 +857,11 @@ namespace DALTANO
 		// Token: 0x060000AE RID: 174 RVA: 0x00005098 File Offset: 0x00003298
 		public void OnClickMulStartMenu()
 		{
-			bool flag = !this.IsStartMul;
-			if (flag)
+			if (!this.IsStartMul)
 			{
 				// While the board view is busy, PreStart is skipped, so no connection dialog pops
 				// up during a run.
-				bool flag2 = !this._BmsView.IsBusy && !this.PreStart();
-				if (flag2)
+				if (!this._BmsView.IsBusy && !this.PreStart())
 				{
 					return;
 				}
@@ -931,8 +886,7 @@ namespace DALTANO
 		{
 			this.InitTimer();
 			this.StartMenuImg = "Image/Stop_32x32.png";
-			bool flag = MainViewModel.Com_Type == CommType.SerialPortComm;
-			if (flag)
+			if (MainViewModel.Com_Type == CommType.SerialPortComm)
 			{
 				// Serial devices are addressed by number, so the labels go back to 1 to 15. On
 				// other links the labels are cleared, since CheckDevice on CAN passes the label
@@ -967,8 +921,7 @@ namespace DALTANO
 		private void InitTimer()
 		{
 			// The timer is built once and then reused by every later multi-device start.
-			bool flag = this._Timer == null;
-			if (flag)
+			if (this._Timer == null)
 			{
 				this._Timer = new DispatcherTimer();
 				this._Timer.Tick += this.切换设备;
@@ -980,31 +933,29 @@ namespace DALTANO
 		// Token: 0x060000B2 RID: 178 RVA: 0x00005239 File Offset: 0x00003439
 		private void 切换设备(object sender, EventArgs e)
 		{
-			bool isAutoIndex = this.IsAutoIndex;
-			if (isAutoIndex)
+			if (this.IsAutoIndex)
 			{
 				// The search and switch run off the timer's UI thread.
 				Task.Run(delegate
 				{
 					// The search starts after the current device, so the same device is picked
 					// again only when it is the only one enabled.
-					int num = this.CurDeviceIndex;
+					int next = this.CurDeviceIndex;
 					int count = 0;
 					do
 					{
-						num++;
+						next++;
 						// The index wraps to 0 after the last slot. The search stops after one
 						// pass, and with no slot enabled the device is not switched.
-						bool flag = num == this.DeviceDatas.Count;
-						if (flag)
+						if (next == this.DeviceDatas.Count)
 						{
-							num = 0;
+							next = 0;
 						}
 					}
-					while (!this.DeviceDatas[num].IsEnabled && ++count < this.DeviceDatas.Count);
-					if (this.DeviceDatas[num].IsEnabled)
+					while (!this.DeviceDatas[next].IsEnabled && ++count < this.DeviceDatas.Count);
+					if (this.DeviceDatas[next].IsEnabled)
 					{
-						this.CheckDevice(num.ToString());
+						this.CheckDevice(next.ToString());
 					}
 				});
 			}
@@ -1120,10 +1071,9 @@ namespace DALTANO
 			set
 			{
 				MainViewModel._CellCount = value;
-				EventHandler<PropertyChangedEventArgs> staticPropertyChanged = MainViewModel.StaticPropertyChanged;
 				// A static event is used because the property is static. Bindings listen for
 				// "CellCount" by name.
-				staticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs("CellCount"));
+				MainViewModel.StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs("CellCount"));
 			}
 		}
 
@@ -1154,8 +1104,7 @@ namespace DALTANO
 		// Token: 0x060000C9 RID: 201 RVA: 0x000054FF File Offset: 0x000036FF
 		public void Handle(StopMsg msg)
 		{
-			bool isAutoDc = this.IsAutoDc;
-			if (isAutoDc)
+			if (this.IsAutoDc)
 			{
 				// On a stop message, collection stops only if it is busy and the message asks to
 				// stop. Any other message, including a stop while idle, starts collection.
@@ -1376,8 +1325,7 @@ namespace DALTANO
 		// Token: 0x060000D4 RID: 212 RVA: 0x0000596C File Offset: 0x00003B6C
 		private void InitTcp()
 		{
-			bool flag = this._heartTimer == null;
-			if (flag)
+			if (this._heartTimer == null)
 			{
 				this._heartTimer = new DispatcherTimer();
 				this._heartTimer.Tick += this.发送心跳包;
@@ -1402,8 +1350,7 @@ namespace DALTANO
 		private void 发送心跳包()
 		{
 			// While the link is down or not TCP, a tick is skipped rather than queued.
-			bool flag = MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected || !(MainViewModel.Comm is TCPHelper);
-			if (!flag)
+			if (MainViewModel.Comm != null && MainViewModel.Comm.IsConnected && MainViewModel.Comm is TCPHelper)
 			{
 				BaseData baseData = new BaseData
 				{
@@ -1508,8 +1455,7 @@ namespace DALTANO
 				if (!string.Equals(this.CurSerialNumber, value, StringComparison.Ordinal))
 				{
 					this.curSerialNumber = value;
-					bool flag2 = MainViewModel.Comm != null;
-					if (flag2)
+					if (MainViewModel.Comm != null)
 					{
 						// The chosen serial number is pushed to the link, which uses it as m_sn.
 						MainViewModel.Comm.m_sn = this.curSerialNumber;
@@ -1552,8 +1498,7 @@ namespace DALTANO
 		// Token: 0x060000E4 RID: 228 RVA: 0x00005C10 File Offset: 0x00003E10
 		public void RefreshSN()
 		{
-			bool flag = MainViewModel.Comm == null || !MainViewModel.Comm.IsConnected;
-			if (!flag)
+			if (MainViewModel.Comm != null && MainViewModel.Comm.IsConnected)
 			{
 				BaseData data = new BaseData
 				{
@@ -1574,24 +1519,21 @@ namespace DALTANO
 		private void 接收到SN(string data)
 		{
 			// An empty reply keeps the old list.
-			bool flag = data.Length <= 0;
-			if (!flag)
+			if (data.Length > 0)
 			{
 				this.SerialNumbers.Clear();
 				// The "sn:" prefixes are stripped, then the entries are split on ';'. Empty and
 				// repeated entries are skipped.
 				data = data.Replace("sn:", "");
-				string[] array = data.Split(new char[]
+				string[] entries = data.Split(new char[]
 				{
 					';'
 				});
-				foreach (string item in array)
+				foreach (string item in entries)
 				{
-					bool flag2 = item.Length != 0;
-					if (flag2)
+					if (item.Length != 0)
 					{
-						bool flag3 = !this.SerialNumbers.Contains(item);
-						if (flag3)
+						if (!this.SerialNumbers.Contains(item))
 						{
 							this.SerialNumbers.Add(item);
 						}
@@ -1638,13 +1580,11 @@ namespace DALTANO
 			this.notifiaction.Close();
 			// The notification is closed first, and then the link is closed only if it is still
 			// connected.
-			bool flag = MainViewModel.Comm != null && MainViewModel.Comm.IsConnected;
-			if (flag)
+			if (MainViewModel.Comm != null && MainViewModel.Comm.IsConnected)
 			{
 				MainViewModel.Comm.Disconnection();
 			}
-			bool flag2 = this._heartTimer != null;
-			if (flag2)
+			if (this._heartTimer != null)
 			{
 				// The heartbeat timer is stopped and cleared so no tick fires after close.
 				this._heartTimer.Stop();
