@@ -1128,55 +1128,49 @@ namespace DALTANO
 			Type type = MainViewModel.Comm.GetType();
 			// CAN frames are not parsed into a dictionary. Only the serial path returns one, and
 			// every other transport gets null.
-			bool flag = type.Name.Equals("CanHelper");
 			Dictionary<int, string> result;
-			if (flag)
+			if (type.Name.Equals("CanHelper"))
 			{
 				result = null;
 			}
 			else
 			{
-				bool flag2 = type.Name.Equals("SerialPortHelper");
-				if (flag2)
+				if (type.Name.Equals("SerialPortHelper"))
 				{
 					int i = 0;
 					while (i + 1 < data.Buff.Count)
 					{
-						byte b = data.Buff[i];
-						byte b2 = data.Buff[i + 1];
 						// A frame is found by the byte pair 240, 3 whose whole length lies in the
 						// buffer. Any other byte, a stray last byte or a cut-off frame moves the
 						// scan forward by one, so junk between frames is skipped.
-						bool flag3 = b == 240 && b2 == 3 && i + 2 < data.Buff.Count && i + 3 + data.Buff[i + 2] + 2 <= data.Buff.Count;
-						if (flag3)
+						if (data.Buff[i] == 240 && data.Buff[i + 1] == 3 && i + 2 < data.Buff.Count && i + 3 + data.Buff[i + 2] + 2 <= data.Buff.Count)
 						{
 							// The length byte counts only the data bytes, so 2 is added for the
 							// trailing CRC. For example, a length byte of 4 copies 6 more bytes
 							// after the 3 header bytes, giving a 9-byte frame.
-							int num = (int)(data.Buff[i + 2] + 2);
-							List<byte> list = new List<byte>();
-							list.Add(data.Buff[i]);
-							list.Add(data.Buff[i + 1]);
-							list.Add(data.Buff[i + 2]);
+							int bodyLength = data.Buff[i + 2] + 2;
+							List<byte> frame = new List<byte>();
+							frame.Add(data.Buff[i]);
+							frame.Add(data.Buff[i + 1]);
+							frame.Add(data.Buff[i + 2]);
 							i += 3;
-							for (int j = 0; j < num; j++)
+							for (int j = 0; j < bodyLength; j++)
 							{
-								list.Add(data.Buff[i]);
+								frame.Add(data.Buff[i]);
 								i++;
 							}
 							// Frames that fail the CRC check are dropped silently. The scan still
 							// continues after them.
-							bool flag4 = !Crc16.Crc(list.ToArray());
-							if (!flag4)
+							if (Crc16.Crc(frame.ToArray()))
 							{
 								// Substring(6) drops the 3 header bytes, which are 6 hex
 								// characters. The first 4 hex characters left are read as a signed
 								// 16-bit key, so a key of "FFFE" becomes -2.
-								string text2 = DataConvertUtils.byteToHexStr(list.ToArray()).Substring(6);
-								int key = (int)short.Parse(text2.Substring(0, 4), NumberStyles.AllowHexSpecifier);
+								string payload = DataConvertUtils.byteToHexStr(frame.ToArray()).Substring(6);
+								int key = short.Parse(payload.Substring(0, 4), NumberStyles.AllowHexSpecifier);
 								// Dictionary.Add throws if two good frames in one buffer carry the
 								// same key.
-								dictionary.Add(key, text2);
+								dictionary.Add(key, payload);
 							}
 						}
 						else
@@ -1198,21 +1192,18 @@ namespace DALTANO
 		public static string PreAnalysisBMSData(BaseData data)
 		{
 			Type type = MainViewModel.Comm.GetType();
-			bool flag = type.Name.Equals("CanHelper");
 			string result;
-			if (flag)
+			if (type.Name.Equals("CanHelper"))
 			{
 				result = DataConvertUtils.byteToHexStr(data.Buff.ToArray());
 			}
 			else
 			{
-				bool flag2 = type.Name.Equals("SerialPortHelper");
-				if (flag2)
+				if (type.Name.Equals("SerialPortHelper"))
 				{
 					// On the serial link the whole buffer must pass the CRC. Otherwise the caller
 					// gets an empty string rather than partial data.
-					bool flag3 = !Crc16.Crc(data.Buff.ToArray());
-					if (flag3)
+					if (!Crc16.Crc(data.Buff.ToArray()))
 					{
 					    result = "";
 					}
@@ -1225,8 +1216,7 @@ namespace DALTANO
 				}
 				else
 				{
-					bool flag4 = type.Name.Equals("TCPHelper");
-					if (flag4)
+					if (type.Name.Equals("TCPHelper"))
 					{
 						// TCP replies are ASCII text. The first 6 characters are a header and are
 						// cut off.
@@ -1246,7 +1236,7 @@ namespace DALTANO
 		{
 			// The value is cut to a signed 16-bit number before it is stored. For example, 40000
 			// becomes -25536, and that is also what gets written.
-			bMSDataItem.Value2 = new double?((double)((short)value));
+			bMSDataItem.Value2 = (short)value;
 			// The write runs on a worker thread, and its true or false result is not awaited here.
 			Task.Run<bool>(() => MainViewModel.SetBMSData(bMSDataItem));
 		}
@@ -1255,41 +1245,37 @@ namespace DALTANO
 		public static bool SetBMSData(BMSDataItem item)
 		{
 			// A BMSID of 0 counts as no board selected, so nothing is sent.
-			bool flag = MainViewModel.Comm == null || MainViewModel.BMSID == 0;
 			bool result;
-			if (flag)
+			if (MainViewModel.Comm == null || MainViewModel.BMSID == 0)
 			{
 				result = false;
 			}
 			else
 			{
-				bool flag2 = item.Value2 == null;
-				if (flag2)
+				if (item.Value2 == null)
 				{
 					result = false;
 				}
 				else
 				{
-					int num = item.Addr;
-					bool flag3 = item.AddrOffset > 0;
-					if (flag3)
+					int addr = item.Addr;
+					if (item.AddrOffset > 0)
 					{
 						// Registers with an offset sit after the per-cell block. For example, Addr
 						// 100 with 16 cells and AddrOffset 2 writes register 118.
-						num = num + MainViewModel.CellCount + item.AddrOffset;
+						addr = addr + MainViewModel.CellCount + item.AddrOffset;
 					}
 					BaseData data = new BaseData
 					{
 						lmAddr = (uint)MainViewModel.BMSID,
 						Code = CommCode.WRITE,
-						rAddr = num,
+						rAddr = addr,
 						data = (int)item.Value2.Value,
 						Type = DataType.Int16
 					};
 					// Success means only that the reply was not flagged as an error. The value
 					// read back is not compared.
-					bool isErr = MainViewModel.Comm.SendAndRead(data, AppConfig.WaitTime).IsErr;
-					if (isErr)
+					if (MainViewModel.Comm.SendAndRead(data, AppConfig.WaitTime).IsErr)
 					{
 						result = false;
 					}
