@@ -10,7 +10,7 @@ namespace DALTANO
         protected override void ConfigureIoC(IStyletIoCBuilder builder)
         {
             // Bind your own types into the IoC container here
-            var asmArr = new Assembly[] { (System.Reflection.Assembly.Load("GinkgoControl")) as System.Reflection.Assembly };
+            var asmArr = new Assembly[] { Assembly.Load("GinkgoControl") };
             // Autobind registers the types found in the GinkgoControl assembly. Assembly.Load
             // throws if that assembly cannot be found, so startup fails without it.
             builder.Autobind(asmArr);
