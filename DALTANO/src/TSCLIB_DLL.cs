@@ -253,12 +253,12 @@ namespace DALTANO
             barcode(x, y, "128", h, "0", "0", w, h1, value);
             // The value text goes 8 dots below the bar bottom. For example, y = 10 and h = 64 give
             // 10 + 8 + 64 = 82.
-            int h1f = Convert.ToInt32(y) + 8 + Convert.ToInt32(h);
+            int valueY = Convert.ToInt32(y) + 8 + Convert.ToInt32(h);
             if (!txt.Equals(""))
             {
                 windowsfont(Convert.ToInt32(x), 0, 24, 0, 0, 0, "黑体", txt);
             }
-            windowsfont(Convert.ToInt32(x), h1f, 24, 0, 0, 0, "黑体", value);
+            windowsfont(Convert.ToInt32(x), valueY, 24, 0, 0, 0, "黑体", value);
 
             printlabel("1", copy);
         }
@@ -331,11 +331,11 @@ namespace DALTANO
             sendcommand("CLS");
             // The QR content is the IMEI and the ID joined by a slash, so a slash inside either
             // value makes the boundary between them ambiguous.
-            var con = imei + "/" + id;
+            var content = imei + "/" + id;
             // The module width qrW controls the QR size. The error correction level and mask are
             // the same as on the product label.
             sendcommand("QRCODE " + qrX.ToString() + "," + qrY.ToString()
-                    + ",H," + qrW.ToString() + ",A,0,M2,S7,\"" + EscapeQuotes(con) + "\"");
+                    + ",H," + qrW.ToString() + ",A,0,M2,S7,\"" + EscapeQuotes(content) + "\"");
             int nX = tX;
             int nY = tY;
             
