@@ -30,29 +30,29 @@ namespace DALTANO.Views
         /// BMSDataItem reaches Handle and is written to the pack.
         /// </summary>
         private IEventAggregator eventAggregator;
-        private BMSDataItem ds;
+        private BMSDataItem _curItem;
 
         public BMSDataItem CurItem
         {
-            get { return ds; }
+            get { return _curItem; }
             set
             {
-                if (Equals(ds, value))
+                if (Equals(_curItem, value))
                     return;
-                ds = value;
+                _curItem = value;
                 this.OnPropertyChanged("CurItem");
             }
         }
         /// <summary>
-        /// Backing store for BMSDataItems, the full parameter list. dm, dn, dp, dq and dr back the
-        /// five group views, which hold the same item objects.
+        /// Backing store for BMSDataItems, the full parameter list. _bmsDataItems1 to _bmsDataItems5
+        /// back the five group views, which hold the same item objects.
         /// </summary>
-        private BindableCollection<BMSDataItem> dl = new BindableCollection<BMSDataItem>();
-        private BindableCollection<BMSDataItem> dm = new BindableCollection<BMSDataItem>();
-        private BindableCollection<BMSDataItem> dn = new BindableCollection<BMSDataItem>();
-        private BindableCollection<BMSDataItem> dp = new BindableCollection<BMSDataItem>();
-        private BindableCollection<BMSDataItem> dq = new BindableCollection<BMSDataItem>();
-        private BindableCollection<BMSDataItem> dr = new BindableCollection<BMSDataItem>();
+        private BindableCollection<BMSDataItem> _bmsDataItems = new BindableCollection<BMSDataItem>();
+        private BindableCollection<BMSDataItem> _bmsDataItems1 = new BindableCollection<BMSDataItem>();
+        private BindableCollection<BMSDataItem> _bmsDataItems2 = new BindableCollection<BMSDataItem>();
+        private BindableCollection<BMSDataItem> _bmsDataItems3 = new BindableCollection<BMSDataItem>();
+        private BindableCollection<BMSDataItem> _bmsDataItems4 = new BindableCollection<BMSDataItem>();
+        private BindableCollection<BMSDataItem> _bmsDataItems5 = new BindableCollection<BMSDataItem>();
 
         /// <summary>
         /// Full item list in file order. Its indices are fixed positions in the pack's register map
@@ -61,172 +61,172 @@ namespace DALTANO.Views
         /// </summary>
         public BindableCollection<BMSDataItem> BMSDataItems
         {
-            get { return dl; }
+            get { return _bmsDataItems; }
             set
             {
                 if (Equals(BMSDataItems, value))
                     return;
-                dl = value;
+                _bmsDataItems = value;
                 this.OnPropertyChanged("BMSDataItems");
             }
         }
         public BindableCollection<BMSDataItem> BMSDataItems1
         {
-            get { return dm; }
+            get { return _bmsDataItems1; }
             set
             {
                 if (Equals(BMSDataItems1, value))
                     return;
-                dm = value;
+                _bmsDataItems1 = value;
                 this.OnPropertyChanged("BMSDataItems1");
             }
         }
         public BindableCollection<BMSDataItem> BMSDataItems2
         {
-            get { return dn; }
+            get { return _bmsDataItems2; }
             set
             {
                 if (Equals(BMSDataItems2, value))
                     return;
-                dn = value;
+                _bmsDataItems2 = value;
                 this.OnPropertyChanged("BMSDataItems2");
             }
         }
         public BindableCollection<BMSDataItem> BMSDataItems3
         {
-            get { return dp; }
+            get { return _bmsDataItems3; }
             set
             {
                 if (Equals(BMSDataItems3, value))
                     return;
-                dp = value;
+                _bmsDataItems3 = value;
                 this.OnPropertyChanged("BMSDataItems3");
             }
         }
         public BindableCollection<BMSDataItem> BMSDataItems4
         {
-            get { return dq; }
+            get { return _bmsDataItems4; }
             set
             {
                 if (Equals(BMSDataItems4, value))
                     return;
-                dq = value;
+                _bmsDataItems4 = value;
                 this.OnPropertyChanged("BMSDataItems4");
             }
         }
         public BindableCollection<BMSDataItem> BMSDataItems5
         {
-            get { return dr; }
+            get { return _bmsDataItems5; }
             set
             {
                 if (Equals(BMSDataItems5, value))
                     return;
-                dr = value;
+                _bmsDataItems5 = value;
                 this.OnPropertyChanged("BMSDataItems5");
             }
         }
 
         public string FilePath
         {
-            get { return du; }
+            get { return _filePath; }
             set
             {
-                if (string.Equals(du, value, StringComparison.Ordinal))
+                if (string.Equals(_filePath, value, StringComparison.Ordinal))
                     return;
-                du = value;
+                _filePath = value;
                 this.OnPropertyChanged("FilePath");
             }
         }
         /// <summary>
         /// Default parameter file, relative to the working directory. InitView loads it.
         /// </summary>
-        private string du = "paramlevel.json";
+        private string _filePath = "paramlevel.json";
         #endregion
 
         #region 轮询相关
-        private int dv;
-        private bool dw;
-        private int dx;
-        private int dy;
+        private int _cellCount;
+        private bool _isBusy;
+        private int _collectedCount;
+        private int _analysisSucceedCount;
         /// <summary>
         /// Starts at 10, but PreDoWork and every successful poll reset it to
         /// analysisExceptionCount.
         /// </summary>
-        private int dz = 10;
-        private int ea = 10;
+        private int _analysisExceptionCount = 10;
+        private int _exceptionAllowance = 10;
         /// <summary>
         /// Latest cell values. The array is resized only when the reported cell count changes, and
         /// the CAN path always replaces it with 16 entries.
         /// </summary>
         private short[] cells;
         private Timer timer;
-        private string eb;
-        private string ec;
-        private double ed;
-        private double ee;
-        private bool ef;
-        private string eg = "Auto";
-        private int eh;
+        private string _sTime;
+        private string _eTime;
+        private double _charge;
+        private double _discharge;
+        private bool _dataNeedSave;
+        private string _dbName = "Auto";
+        private int _saveSucceedCount;
 
-        private DateTime ei = DateTime.Now;
-        private DateTime ej;
-        private bool ek;
+        private DateTime _date = DateTime.Now;
+        private DateTime _bmsDateTime;
+        private bool _showLoading;
 
         public int CellCount
         {
-            get { return dv; }
+            get { return _cellCount; }
             set
             {
-                if (dv == value)
+                if (_cellCount == value)
                     return;
-                dv = value;
+                _cellCount = value;
                 this.OnPropertyChanged("CellCount");
             }
         }
         public bool IsBusy
         {
-            get { return dw; }
+            get { return _isBusy; }
             set
             {
-                if (dw == value)
+                if (_isBusy == value)
                     return;
-                dw = value;
+                _isBusy = value;
                 this.OnPropertyChanged("IsBusy");
             }
         }
 
         public int CollectedCount
         {
-            get { return dx; }
+            get { return _collectedCount; }
             set
             {
-                if (dx == value)
+                if (_collectedCount == value)
                     return;
-                dx = value;
+                _collectedCount = value;
                 this.OnPropertyChanged("CollectedCount");
             }
         }
 
         public int AnalysisSucceedCount
         {
-            get { return dy; }
+            get { return _analysisSucceedCount; }
             set
             {
-                if (dy == value)
+                if (_analysisSucceedCount == value)
                     return;
-                dy = value;
+                _analysisSucceedCount = value;
                 this.OnPropertyChanged("AnalysisSucceedCount");
             }
         }
 
         public int AnalysisExceptionCount
         {
-            get { return dz; }
+            get { return _analysisExceptionCount; }
             set
             {
-                if (dz == value)
+                if (_analysisExceptionCount == value)
                     return;
-                dz = value;
+                _analysisExceptionCount = value;
                 this.OnPropertyChanged("AnalysisExceptionCount");
             }
         }
@@ -236,12 +236,12 @@ namespace DALTANO.Views
         /// </summary>
         public int analysisExceptionCount
         {
-            get { return ea; }
+            get { return _exceptionAllowance; }
             set
             {
-                if (ea == value)
+                if (_exceptionAllowance == value)
                     return;
-                ea = value;
+                _exceptionAllowance = value;
                 this.OnPropertyChanged("analysisExceptionCount");
             }
         }
@@ -543,45 +543,45 @@ namespace DALTANO.Views
 
         public string STime
         {
-            get { return eb; }
+            get { return _sTime; }
             set
             {
-                if (string.Equals(eb, value, StringComparison.Ordinal))
+                if (string.Equals(_sTime, value, StringComparison.Ordinal))
                     return;
-                eb = value;
+                _sTime = value;
                 this.OnPropertyChanged("STime");
             }
         }
         public string ETime
         {
-            get { return ec; }
+            get { return _eTime; }
             set
             {
-                if (string.Equals(ec, value, StringComparison.Ordinal))
+                if (string.Equals(_eTime, value, StringComparison.Ordinal))
                     return;
-                ec = value;
+                _eTime = value;
                 this.OnPropertyChanged("ETime");
             }
         }
         public double Charge
         {
-            get { return ed; }
+            get { return _charge; }
             set
             {
-                if (ed == value)
+                if (_charge == value)
                     return;
-                ed = value;
+                _charge = value;
                 this.OnPropertyChanged("Charge");
             }
         }
         public double Discharge
         {
-            get { return ee; }
+            get { return _discharge; }
             set
             {
-                if (ee == value)
+                if (_discharge == value)
                     return;
-                ee = value;
+                _discharge = value;
                 this.OnPropertyChanged("Discharge");
             }
         }
@@ -605,34 +605,34 @@ namespace DALTANO.Views
         }
         public bool DataNeedSave
         {
-            get { return ef; }
+            get { return _dataNeedSave; }
             set
             {
-                if (ef == value)
+                if (_dataNeedSave == value)
                     return;
-                ef = value;
+                _dataNeedSave = value;
                 this.OnPropertyChanged("DataNeedSave");
             }
         }
         public string DBName
         {
-            get { return eg; }
+            get { return _dbName; }
             set
             {
-                if (string.Equals(eg, value, StringComparison.Ordinal))
+                if (string.Equals(_dbName, value, StringComparison.Ordinal))
                     return;
-                eg = value;
+                _dbName = value;
                 this.OnPropertyChanged("DBName");
             }
         }
         public int SaveSucceedCount
         {
-            get { return eh; }
+            get { return _saveSucceedCount; }
             set
             {
-                if (eh == value)
+                if (_saveSucceedCount == value)
                     return;
-                eh = value;
+                _saveSucceedCount = value;
                 this.OnPropertyChanged("SaveSucceedCount");
             }
         }
@@ -1081,12 +1081,12 @@ namespace DALTANO.Views
 
         public DateTime Date
         {
-            get { return ei; }
+            get { return _date; }
             set
             {
-                if (DateTime.Equals(ei, value))
+                if (DateTime.Equals(_date, value))
                     return;
-                ei = value;
+                _date = value;
                 this.OnPropertyChanged("Date");
             }
         }
@@ -1096,12 +1096,12 @@ namespace DALTANO.Views
         /// </summary>
         public DateTime BMS_DATETIME
         {
-            get { return ej; }
+            get { return _bmsDateTime; }
             set
             {
-                if (DateTime.Equals(ej, value))
+                if (DateTime.Equals(_bmsDateTime, value))
                     return;
-                ej = value;
+                _bmsDateTime = value;
                 this.OnPropertyChanged("BMS_DATETIME_STR");
                 this.OnPropertyChanged("BMS_DATETIME");
             }
@@ -1626,28 +1626,28 @@ namespace DALTANO.Views
         #region 公共数据
         public bool ShowLoading
         {
-            get { return ek; }
+            get { return _showLoading; }
             set
             {
-                if (ek == value)
+                if (_showLoading == value)
                     return;
-                ek = value;
+                _showLoading = value;
                 this.OnPropertyChanged("ShowLoading");
             }
         }
         #endregion
 
         #region 充放电电流增益值校准
-        private double el;
+        private double _baseCurr;
 
         public double BaseCurr
         {
-            get { return el; }
+            get { return _baseCurr; }
             set
             {
-                if (el == value)
+                if (_baseCurr == value)
                     return;
-                el = value;
+                _baseCurr = value;
                 this.OnPropertyChanged("BaseCurr");
             }
         }
@@ -1734,28 +1734,28 @@ namespace DALTANO.Views
         #endregion
         public int CurDeviceIndex
         {
-            get { return em; }
+            get { return _curDeviceIndex; }
             set
             {
-                if (em == value)
+                if (_curDeviceIndex == value)
                     return;
-                em = value;
+                _curDeviceIndex = value;
                 this.OnPropertyChanged("CurDeviceIndex");
             }
         }
 
-        private int em;
+        private int _curDeviceIndex;
 
-        private BindableCollection<DeviceData> en;
+        private BindableCollection<DeviceData> _deviceDatas;
 
         public BindableCollection<DeviceData> DeviceDatas
         {
-            get { return en; }
+            get { return _deviceDatas; }
             set
             {
                 if (Equals(DeviceDatas, value))
                     return;
-                en = value;
+                _deviceDatas = value;
                 this.OnPropertyChanged("DeviceDatas");
             }
         }
