@@ -443,10 +443,10 @@ namespace DALTANO.Views
                 cells[i] = Int16.Parse(str.Substring(index, 4), NumberStyles.AllowHexSpecifier);
                 index += 4;
             }
-            int num = MainViewModel.DataItemCount;
+            int itemCount = MainViewModel.DataItemCount;
             // Stops quietly at the end of a shorter reply, leaving the remaining items at their
             // previous values.
-            for (int i = 0; i < num - 33; i++)
+            for (int i = 0; i < itemCount - 33; i++)
             {
                 try
                 {
@@ -523,13 +523,13 @@ namespace DALTANO.Views
                     )
                 {
                     // Six registers become a 24-character hex string, written in register order.
-                    var num = ValueToHex(BMSDataItems[72].Value)
+                    var serial = ValueToHex(BMSDataItems[72].Value)
                         + ValueToHex(BMSDataItems[73].Value)
                         + ValueToHex(BMSDataItems[74].Value)
 + ValueToHex(BMSDataItems[75].Value)
 + ValueToHex(BMSDataItems[76].Value)
 + ValueToHex(BMSDataItems[77].Value);
-                    msg.BMS_NUM = num;
+                    msg.BMS_NUM = serial;
                     msg.SNR = (short)BMSDataItems[50].Value;
                 }
             }
@@ -981,9 +981,9 @@ namespace DALTANO.Views
                 int index = 0;
                 for (int i = 0; i < 171; i++)
                 {
-                    string width = str.Substring(index, 2);
+                    string low = str.Substring(index, 2);
                     string high = str.Substring(index + 2, 2);
-                    BMSDataItems[i].Value = Int16.Parse(high + width, NumberStyles.AllowHexSpecifier);
+                    BMSDataItems[i].Value = Int16.Parse(high + low, NumberStyles.AllowHexSpecifier);
                     index += 4;
                 }
                 return true;
@@ -1056,9 +1056,9 @@ namespace DALTANO.Views
             if (File.Exists(filePath))
             {
                 StreamReader sr = new StreamReader(filePath);
-                string str2 = sr.ReadToEnd();
+                string json = sr.ReadToEnd();
                 sr.Close();
-                JObject systemConfig = (JObject)JsonConvert.DeserializeObject((string)str2);
+                JObject systemConfig = (JObject)JsonConvert.DeserializeObject(json);
                 analysisExceptionCount = systemConfig["AnalysisExceptionCount"].ToObject<int>();
             }
             else
@@ -1364,23 +1364,23 @@ namespace DALTANO.Views
                 if (strs == null || strs.Count == 0)
                     return false;
 
-                bool flag = false;
-                int flag2 = -1;
+                bool curDeviceAnswered = false;
+                int minIndex = -1;
 
                 // Device number i+1 maps to slot i.
                 for (int i = 0; i < 15; i++)
                 {
-                    int num = i + 1;
-                    if (strs.Keys.Contains(num))
+                    int deviceNumber = i + 1;
+                    if (strs.Keys.Contains(deviceNumber))
                     {
-                        datas[i] = strs[num];
+                        datas[i] = strs[deviceNumber];
                         if (i == CurDeviceIndex)
                         {
-                            flag = true;
+                            curDeviceAnswered = true;
                         }
-                        if (flag2 == -1)
+                        if (minIndex == -1)
                         {
-                            flag2 = i;
+                            minIndex = i;
                         }
                         DeviceDatas[i].IsEnabled = true;
                     }
@@ -1392,13 +1392,13 @@ namespace DALTANO.Views
                 }
                 // Stays on the current device if it answered. Otherwise the first device that
                 // answered is selected.
-                if (flag)
+                if (curDeviceAnswered)
                 {
                     return AnalysisBMSData2(datas[CurDeviceIndex]);
                 }
                 else
                 {
-                    CurDeviceIndex = flag2;
+                    CurDeviceIndex = minIndex;
                     DeviceDatas[CurDeviceIndex].IsChecked = true;
                     return AnalysisBMSData2(datas[CurDeviceIndex]);
                 }
@@ -1428,23 +1428,22 @@ namespace DALTANO.Views
         private void PreAnalysis(BaseData data)
         {
             uint lmAddr = data.lmAddr;
-            int num1 = (int)lmAddr & 255;
-            int num2 = (int)(lmAddr & 0xffff00) >> 8;
-            int num3 = (int)lmAddr >> 24 & 31;
-            if (num3 != 26 || num2 == 0)
+            int frameNumber = (int)lmAddr & 255;
+            int deviceId = (int)(lmAddr & 0xffff00) >> 8;
+            if (((int)lmAddr >> 24 & 31) != 26 || deviceId == 0)
                 return;
-            if (num1 < 1 || num1 > 8)
+            if (frameNumber < 1 || frameNumber > 8)
                 return;
-            string name = num2.ToString("X");
+            string name = deviceId.ToString("X");
 
             if (CanDatas.Keys.Contains(name))
             {
-                Dictionary<int, BaseData> dictionary = new Dictionary<int, BaseData>(CanDatas[name]);
+                Dictionary<int, BaseData> frames = new Dictionary<int, BaseData>(CanDatas[name]);
                 // A newer frame of the same number replaces the older one in a copy, so a decode
                 // walking the old set is not disturbed. Any frame resets the device's timeout
                 // counter.
-                dictionary[num1] = data;
-                CanDatas[name] = dictionary;
+                frames[frameNumber] = data;
+                CanDatas[name] = frames;
                 for (int i = 0; i < DeviceDatas.Count; i++)
                 {
                     if (DeviceDatas[i].Label == name)
@@ -1455,9 +1454,9 @@ namespace DALTANO.Views
             }
             else
             {
-                Dictionary<int, BaseData> dictionary2 = new Dictionary<int, BaseData>();
-                dictionary2[num1] = data;
-                CanDatas[name] = dictionary2;
+                Dictionary<int, BaseData> frames = new Dictionary<int, BaseData>();
+                frames[frameNumber] = data;
+                CanDatas[name] = frames;
                 AddDevice(name);
             }
         }
@@ -1534,8 +1533,7 @@ namespace DALTANO.Views
                     // Only the current in frame 1 is cast to Int16 to keep its sign.
                     BMSDataItems[3].Value = value.Buff[0] << 8 | value.Buff[1];
                     BMSDataItems[9].Value = value.Buff[2] << 8 | value.Buff[3];
-                    Int16 coll = (Int16)((value.Buff[4] << 8) | (value.Buff[5]));
-                    BMSDataItems[4].Value = coll;
+                    BMSDataItems[4].Value = (Int16)((value.Buff[4] << 8) | (value.Buff[5]));
                     BMSDataItems[5].Value = value.Buff[6];
                 }
                 else if (key == 2)
@@ -1553,44 +1551,43 @@ namespace DALTANO.Views
                     for (int i = 0; i < 8; i++)
                     {
                         // Temperatures are single signed bytes. Example: 0xF6 → -10.
-                        Int16 coll = (sbyte)value.Buff[i];
-                        BMSDataItems[22 + i].Value = coll;
+                        BMSDataItems[22 + i].Value = (sbyte)value.Buff[i];
                     }
                 }
                 else if (key == 5)
                 {
-                    int num1 = 0;
+                    int cellIndex = 0;
                     for (int i = 0; i < 8; i += 2)
                     {
-                        cells[num1] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
-                        num1++;
+                        cells[cellIndex] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
+                        cellIndex++;
                     }
                 }
                 else if (key == 6)
                 {
-                    int num1 = 4;
+                    int cellIndex = 4;
                     for (int i = 0; i < 8; i += 2)
                     {
-                        cells[num1] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
-                        num1++;
+                        cells[cellIndex] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
+                        cellIndex++;
                     }
                 }
                 else if (key == 7)
                 {
-                    int num1 = 8;
+                    int cellIndex = 8;
                     for (int i = 0; i < 8; i += 2)
                     {
-                        cells[num1] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
-                        num1++;
+                        cells[cellIndex] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
+                        cellIndex++;
                     }
                 }
                 else if (key == 8)
                 {
-                    int num1 = 12;
+                    int cellIndex = 12;
                     for (int i = 0; i < 8; i += 2)
                     {
-                        cells[num1] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
-                        num1++;
+                        cells[cellIndex] = (Int16)(value.Buff[i] << 8 | value.Buff[i + 1]);
+                        cellIndex++;
                     }
                 }
             }
@@ -1661,9 +1658,9 @@ namespace DALTANO.Views
         {
             if (!check())
                 return;
-            double sc = BMSDataItems[4].Value * 0.1;
-            double s = BMSDataItems[45].Value * sc / BaseCurr;
-            BMSDataItems[45].Value2 = (int)Math.Abs(s);
+            double current = BMSDataItems[4].Value * 0.1;
+            double gain = BMSDataItems[45].Value * current / BaseCurr;
+            BMSDataItems[45].Value2 = (int)Math.Abs(gain);
             SetBMSData(BMSDataItems[45]);
         }
         public void On放电电流校准()
@@ -1671,9 +1668,9 @@ namespace DALTANO.Views
             if (!check())
                 return;
             // Same formula as the charge calibration, applied to the discharge gain in item 46.
-            double sc = BMSDataItems[4].Value * 0.1;
-            double s = BMSDataItems[46].Value * sc / BaseCurr;
-            BMSDataItems[46].Value2 = (int)Math.Abs(s);
+            double current = BMSDataItems[4].Value * 0.1;
+            double gain = BMSDataItems[46].Value * current / BaseCurr;
+            BMSDataItems[46].Value2 = (int)Math.Abs(gain);
             SetBMSData(BMSDataItems[46]);
         }
         #endregion
