@@ -546,16 +546,16 @@ namespace DALTANO.Views
                 NotifyOfPropertyChange(() => AnalysisExceptionCount);
             }
         }
-        private int _analysisExceptionCount2 = 10;
+        private int _exceptionAllowance = 10;
 
         public int analysisExceptionCount
         {
-            get { return _analysisExceptionCount2; }
+            get { return _exceptionAllowance; }
             set
             {
-                if (_analysisExceptionCount2 == value)
+                if (_exceptionAllowance == value)
                     return;
-                _analysisExceptionCount2 = value;
+                _exceptionAllowance = value;
                 NotifyOfPropertyChange(() => analysisExceptionCount);
             }
         }
@@ -876,17 +876,17 @@ namespace DALTANO.Views
             if (closeSubmitData && !String.IsNullOrEmpty(STR_BMS_SERAML_NUM))
             {
                 //发送socket数据
-                StringBuilder str1 = new StringBuilder("");
+                StringBuilder cellVoltages = new StringBuilder("");
                 // Cell voltages are joined with commas and no trailing comma. For example, {3300,
                 // 3310} becomes "3300,3310".
                 if (MainViewModel.CellCount > 0)
                 {
                     for (var i = 0; i < MainViewModel.CellCount; i++)
                     {
-                        str1.Append(cells[i]);
+                        cellVoltages.Append(cells[i]);
                         if (MainViewModel.CellCount - 1 != i)
                         {
-                            str1.Append(",");
+                            cellVoltages.Append(",");
                         }
                     }
                 }
@@ -899,7 +899,7 @@ namespace DALTANO.Views
                 string curr = ((short)BMSDataItems[7].Value).ToString();
                 string soc = ((short)BMSDataItems[8].Value).ToString();
                 string soh = ((short)BMSDataItems[9].Value).ToString();
-                string prot1 = str1.ToString(); //电池电压              
+                string prot1 = cellVoltages.ToString(); //电池电压              
                 string cycle = ((short)BMSDataItems[22].Value).ToString();
                 string prot2 = ((short)BMSDataItems[24].Value).ToString();
                 string cellVol = getVoltageStr(cells);  //压差
@@ -942,19 +942,19 @@ namespace DALTANO.Views
 
             if (strSendSNum.Length > 0)
             {
-                byte[] buffer1 = new byte[strSendSNum.Length / 2];
-                int nIndex1 = 0;
+                byte[] snBytes = new byte[strSendSNum.Length / 2];
+                int byteIndex = 0;
                 // Each pair of hex digits is one byte. An odd length makes Substring throw, which
                 // fails the poll.
                 for (int i = 0; i < strSendSNum.Length; i += 2)
                 {
-                    buffer1[nIndex1] = System.Convert.ToByte(strSendSNum.Substring(i, 2), 16);    //如果越界则表示数据有问题
-                    nIndex1++;
+                    snBytes[byteIndex] = System.Convert.ToByte(strSendSNum.Substring(i, 2), 16);    //如果越界则表示数据有问题
+                    byteIndex++;
                 }
-                string strSendSNum1 = System.Text.Encoding.Default.GetString(buffer1);    //解析BMS序列号
+                string serial = System.Text.Encoding.Default.GetString(snBytes);    //解析BMS序列号
                 // Trailing NULs from unused registers are trimmed, so a fully zero reply leaves an
                 // empty serial and the read is retried on the next poll.
-                STR_BMS_SERAML_NUM = strSendSNum1.TrimEnd('\0');
+                STR_BMS_SERAML_NUM = serial.TrimEnd('\0');
             }
         }
 
@@ -1036,19 +1036,19 @@ namespace DALTANO.Views
             msg.data = cells;
             try
             {
-                var val1 = this.BMSDataItems[68].Value;
-                var val2 = this.BMSDataItems[69].Value;
+                var latHigh = this.BMSDataItems[68].Value;
+                var latLow = this.BMSDataItems[69].Value;
                 // The low word is read as unsigned and the high word as signed, then scaled by
                 // 1e-6. For example, high = 1 and low = -1 give (65536 + 65535) / 1000000 =
                 // 0.131071.
-                double val2_val2 = val2 < 0 ? val2 + 65536 : val2;
-                msg.Lat = (val1 * Math.Pow(2, 16) + val2_val2) / 1000000;
+                double latLowUnsigned = latLow < 0 ? latLow + 65536 : latLow;
+                msg.Lat = (latHigh * Math.Pow(2, 16) + latLowUnsigned) / 1000000;
 
-                var val3 = this.BMSDataItems[70].Value;
-                var val4 = this.BMSDataItems[71].Value;
-                double val4_val4 = val4 < 0 ? val4 + 65536 : val4;
+                var lonHigh = this.BMSDataItems[70].Value;
+                var lonLow = this.BMSDataItems[71].Value;
+                double lonLowUnsigned = lonLow < 0 ? lonLow + 65536 : lonLow;
 
-                msg.Lon = (val3 * Math.Pow(2, 16) + val4_val4) / 1000000;
+                msg.Lon = (lonHigh * Math.Pow(2, 16) + lonLowUnsigned) / 1000000;
 
                 // The serial is built only when at least one of items 72..77 is non-zero. Six
                 // registers give a 24-character hex string. When all six are zero, BMS_NUM and SNR
@@ -1260,10 +1260,10 @@ namespace DALTANO.Views
 
                 // This uses the same bit layout as the fault word: index 0 holds bit 15 of
                 // register 9.
-                string glykChiTaggedMarks = Convert.ToString((short)Convert.ToInt32(DataTable_write[9].Value), 2).PadLeft(16, '0');  //补齐16个字节
+                string runStateStr = Convert.ToString((short)Convert.ToInt32(DataTable_write[9].Value), 2).PadLeft(16, '0');  //补齐16个字节
                 for (int i = 0; i < 16; i++)
                 {
-                    runStateDatas[i] = short.Parse(glykChiTaggedMarks.Substring(i, 1));
+                    runStateDatas[i] = short.Parse(runStateStr.Substring(i, 1));
                 }
 
                 // Any failure here is swallowed, and SaveSucceedCount is then not incremented. The
@@ -1704,8 +1704,8 @@ namespace DALTANO.Views
             msg.data = cells;
             // Characters 40..79 are registers 10..19, which are read as bytes and decoded with the
             // system default code page for the pack serial.
-            var dd = Comm.DataConvertUtils.hexStrToByte(str.Substring(40, 40));
-            msg.PackSN = Encoding.Default.GetString(dd);
+            var packSnBytes = Comm.DataConvertUtils.hexStrToByte(str.Substring(40, 40));
+            msg.PackSN = Encoding.Default.GetString(packSnBytes);
             // SurplusSOH is the product of items 1, 5 and 6 as raw register values.
             msg.SurplusSOH = BMSDataItems[1].Value * BMSDataItems[5].Value * BMSDataItems[6].Value;
             eventAggregator.Publish(msg);
@@ -1762,7 +1762,7 @@ namespace DALTANO.Views
                 {
                     return false;
                 }
-                bool flag = false;
+                bool curDeviceAnswered = false;
                 int minIndex = -1;
                 // Map keys 1..15 belong to slots 0..14 of datas and DeviceDatas. datas is filled
                 // with 15 entries in the constructor, and DeviceDatas must also hold at least 15.
@@ -1775,7 +1775,7 @@ namespace DALTANO.Views
                         datas[i] = str;
                         if (i == CurDeviceIndex)
                         {
-                            flag = true;
+                            curDeviceAnswered = true;
                         }
                         if (minIndex == -1)
                         {
@@ -1791,7 +1791,7 @@ namespace DALTANO.Views
                 }
                 // If the selected slot did not answer, the lowest slot that did answer becomes
                 // selected. If none answered, the empty map has already returned false above.
-                if (flag)
+                if (curDeviceAnswered)
                 {
                     return AnalysisBMSData2(datas[CurDeviceIndex]);
                 }
@@ -1932,8 +1932,7 @@ namespace DALTANO.Views
                 {
                     BMSDataItems[3].Value = v.Buff[0] << 8 | v.Buff[1];
                     BMSDataItems[9].Value = v.Buff[2] << 8 | v.Buff[3];
-                    short num = (short)(v.Buff[4] << 8 | v.Buff[5]);
-                    BMSDataItems[4].Value = num;
+                    BMSDataItems[4].Value = (short)(v.Buff[4] << 8 | v.Buff[5]);
                     BMSDataItems[5].Value = v.Buff[6];
                 }
                 else if (k == 2)
@@ -2041,10 +2040,10 @@ namespace DALTANO.Views
                     faultDatas[i] = short.Parse(faultStr.Substring(i, 1));
                 }
 
-                string glykChiTaggedMarks = Convert.ToString((short)Convert.ToInt32(BMSDataItems[9].Value), 2).PadLeft(16, '0');  //补齐16个字节
+                string runStateStr = Convert.ToString((short)Convert.ToInt32(BMSDataItems[9].Value), 2).PadLeft(16, '0');  //补齐16个字节
                 for (int i = 0; i < 16; i++)
                 {
-                    runStateDatas[i] = short.Parse(glykChiTaggedMarks.Substring(i, 1));
+                    runStateDatas[i] = short.Parse(runStateStr.Substring(i, 1));
                 }
 
                 DALTANO.SQL.SQLCommand.InsertData(
