@@ -159,16 +159,16 @@ namespace DALTANO.Views
             }
         }
 
-        private bool _closeSubmitData = true;
-        private bool closeSubmitData
+        private bool _submitData = true;
+        private bool submitData
         {
-            get { return _closeSubmitData; }
+            get { return _submitData; }
             set
             {
-                if (_closeSubmitData == value)
+                if (_submitData == value)
                     return;
-                _closeSubmitData = value;
-                NotifyOfPropertyChange(() => closeSubmitData);
+                _submitData = value;
+                NotifyOfPropertyChange(() => submitData);
             }
         }
 
@@ -271,7 +271,7 @@ namespace DALTANO.Views
             {
                 IsOnlineNetwork = true;
                 Console.WriteLine("有网络哦");
-                if (closeSubmitData)  //是否关掉数据上传
+                if (submitData)  //是否开启数据上传
                 {
                     InitSocketData();
                 }
@@ -873,7 +873,7 @@ namespace DALTANO.Views
 
             // Upload happens only once a serial number has been read. Until then no frame is sent,
             // even if submission is enabled.
-            if (closeSubmitData && !String.IsNullOrEmpty(STR_BMS_SERAML_NUM))
+            if (submitData && !String.IsNullOrEmpty(STR_BMS_SERAML_NUM))
             {
                 //发送socket数据
                 StringBuilder cellVoltages = new StringBuilder("");
