@@ -27,12 +27,12 @@ namespace DALTANO.Views
             {
                 return null;
             }
-            int v1 = (int)items[50].Value;
-            int v2 = (int)items[51].Value;
-            int v3 = (int)items[52].Value;
+            int yearMonth = (int)items[50].Value;
+            int dayHour = (int)items[51].Value;
+            int minuteSecond = (int)items[52].Value;
             try
             {
-                return new DateTime(2000 + ((v1 >> 8) & 0xFF), v1 & 0xFF, (v2 >> 8) & 0xFF, v2 & 0xFF, (v3 >> 8) & 0xFF, v3 & 0xFF);
+                return new DateTime(2000 + ((yearMonth >> 8) & 0xFF), yearMonth & 0xFF, (dayHour >> 8) & 0xFF, dayHour & 0xFF, (minuteSecond >> 8) & 0xFF, minuteSecond & 0xFF);
             }
             catch (ArgumentOutOfRangeException)
             {

@@ -1351,12 +1351,12 @@ namespace DALTANO.Views
             // Each register packs two fields as high byte and low byte. For example, a year offset
             // of 24 and month 3 give 24 * 256 + 3 = 6147, and minute 20 with second 30 give 5150.
             // The year is stored relative to 2000.
-            int v1 = year << 8 | month;
-            int v2 = day << 8 | hour;
-            int v3 = minute << 8 | second;
-            BMSDataItems[50].Value2 = (short)v1;
-            BMSDataItems[51].Value2 = (short)v2;
-            BMSDataItems[52].Value2 = (short)v3;
+            int yearMonth = year << 8 | month;
+            int dayHour = day << 8 | hour;
+            int minuteSecond = minute << 8 | second;
+            BMSDataItems[50].Value2 = (short)yearMonth;
+            BMSDataItems[51].Value2 = (short)dayHour;
+            BMSDataItems[52].Value2 = (short)minuteSecond;
             // The three writes are queued as separate tasks, so their order on the link is not
             // guaranteed by this code.
             SetBMSData(BMSDataItems[50]);

@@ -382,7 +382,7 @@ namespace DALTANO.Views
             {
                 MainViewModel.DataItemCount = BMSDataItems.Count;
             }
-            int n = MainViewModel.DataItemCount + MainViewModel.CellCount;
+            int len = MainViewModel.DataItemCount + MainViewModel.CellCount;
             try
             {
                 CollectedCount++;
@@ -391,7 +391,7 @@ namespace DALTANO.Views
                     lmAddr = (uint)MainViewModel.BMSID,
                     Code = CommCode.READ,
                     rAddr = 0,
-                    data = n,
+                    data = len,
                 };
                 BaseData backData = MainViewModel.Comm.SendAndRead(data, AppConfig.WaitTime);
                 if (backData == null)
@@ -431,14 +431,14 @@ namespace DALTANO.Views
             }
             // The cell count is taken from the low byte of item 2. It is used to size cells and
             // the address offsets for later requests.
-            var cc = (byte)BMSDataItems[2].Value;
-            CellCount = cc;
-            MainViewModel.CellCount = cc;
+            var cellCount = (byte)BMSDataItems[2].Value;
+            CellCount = cellCount;
+            MainViewModel.CellCount = cellCount;
             if (cells == null || cells.Length != MainViewModel.CellCount)
             {
-                cells = new short[cc];
+                cells = new short[cellCount];
             }
-            for (int i = 0; i < cc; i++)
+            for (int i = 0; i < cellCount; i++)
             {
                 cells[i] = Int16.Parse(str.Substring(index, 4), NumberStyles.AllowHexSpecifier);
                 index += 4;
@@ -1285,21 +1285,21 @@ namespace DALTANO.Views
                 BMSDataItems[i].Value = Int16.Parse(str.Substring(index, 4), NumberStyles.AllowHexSpecifier);
                 index += 4;
             }
-            var cc = (byte)BMSDataItems[2].Value;
-            CellCount = cc;
-            MainViewModel.CellCount = cc;
+            var cellCount = (byte)BMSDataItems[2].Value;
+            CellCount = cellCount;
+            MainViewModel.CellCount = cellCount;
             if (cells == null || cells.Length != MainViewModel.CellCount)
             {
-                cells = new short[cc];
+                cells = new short[cellCount];
             }
-            for (int i = 0; i < cc; i++)
+            for (int i = 0; i < cellCount; i++)
             {
                 cells[i] = Int16.Parse(str.Substring(index, 4), NumberStyles.AllowHexSpecifier);
                 index += 4;
             }
 
             UpdateCellViewMsg cmsg = new UpdateCellViewMsg();
-            cmsg.dataSize = cc;
+            cmsg.dataSize = cellCount;
             cmsg.data = cells;
             #region 
             // Characters 40–79 are 20 bytes, meaning registers 10–19 decoded with the system
