@@ -767,7 +767,7 @@ namespace DALTANO.Views
                 // pushed to the pack.
                 if (BMSDataItems[i].CanWrite)
                 {
-                    BMSDataItems[i].Value2 = (double?)BMSDataItems[i].Value;
+                    BMSDataItems[i].Value2 = BMSDataItems[i].Value;
                 }
 
 
@@ -1717,7 +1717,7 @@ namespace DALTANO.Views
                 BMSDataItem item = (BMSDataItem)BMSDataItems[i].Clone();
                 if (item.CanWrite)
                 {
-                    item.Value2 = (double?)item.Value;
+                    item.Value2 = item.Value;
                 }
                 item.Value = item.Value;
                 items.Add(item);
