@@ -14,9 +14,9 @@ namespace Comm
     {
         /// <summary>
         /// CRC of buf[0..len). Frames put the first out byte at [n-2] and the second at [n-1];
-        /// Modbus sends the low byte first, so CRCHign holds the CRC's low byte.
+        /// Modbus sends the low byte first.
         /// </summary>
-        public static void RsCrc(byte[] buf, int len, out byte CRCHign, out byte CRCLow)
+        public static void RsCrc(byte[] buf, int len, out byte CRCLow, out byte CRCHigh)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < len; i++)
@@ -27,8 +27,8 @@ namespace Comm
                     crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
                 }
             }
-            CRCHign = (byte)(crc & 0xFF);
-            CRCLow = (byte)(crc >> 8);
+            CRCLow = (byte)(crc & 0xFF);
+            CRCHigh = (byte)(crc >> 8);
         }
 
         /// <summary>

@@ -341,7 +341,7 @@ namespace Comm
             var data_H = (byte)int.Parse(dataStr.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
             var data_L = (byte)int.Parse(dataStr.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 
-            byte CRCHign, CRCLow;
+            byte CRCLow, CRCHigh;
             // The frame is address, function, register high and low, data high and low, then two
             // CRC bytes: 8 bytes in total.
             var cmd = new byte[8];
@@ -352,9 +352,9 @@ namespace Comm
             cmd[3] = rAddr_L;
             cmd[4] = data_H;
             cmd[5] = data_L;
-            Crc16.RsCrc(cmd, 6, out CRCHign, out CRCLow);
-            cmd[6] = CRCHign;
-            cmd[7] = CRCLow;
+            Crc16.RsCrc(cmd, 6, out CRCLow, out CRCHigh);
+            cmd[6] = CRCLow;
+            cmd[7] = CRCHigh;
             BaseData baseData = new BaseData();
             baseData.Type = DataType.W;
             baseData.Buff.AddRange(cmd);
@@ -382,7 +382,7 @@ namespace Comm
             var n_H = (byte)int.Parse(nStr.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
             var n_L = (byte)int.Parse(nStr.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 
-            byte CRCHign, CRCLow;
+            byte CRCLow, CRCHigh;
 
             // The frame is a 7-byte header, the data, then a 2-byte CRC. The byte count at [6]
             // overflows past 255 data bytes.
@@ -401,9 +401,9 @@ namespace Comm
                 cmd[j] = a;
                 j++;
             }
-            Crc16.RsCrc(cmd, cmd.Length - 2, out CRCHign, out CRCLow);
-            cmd[cmd.Length - 2] = CRCHign;
-            cmd[cmd.Length - 1] = CRCLow;
+            Crc16.RsCrc(cmd, cmd.Length - 2, out CRCLow, out CRCHigh);
+            cmd[cmd.Length - 2] = CRCLow;
+            cmd[cmd.Length - 1] = CRCHigh;
             BaseData baseData = new BaseData();
             baseData.Type = DataType.W;
             baseData.Buff.AddRange(cmd);
@@ -422,7 +422,7 @@ namespace Comm
             var n_H = (byte)int.Parse(nStr.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
             var n_L = (byte)int.Parse(nStr.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 
-            byte CRCHign, CRCLow;
+            byte CRCLow, CRCHigh;
             var dataCmd = new byte[7 + cmd.Buff.Count + 2];
             dataCmd[0] = Convert.ToByte(cmd.lmAddr);
             dataCmd[1] = Convert.ToByte(code);
@@ -437,9 +437,9 @@ namespace Comm
                 dataCmd[j] = a;
                 j++;
             }
-            Crc16.RsCrc(dataCmd, dataCmd.Length - 2, out CRCHign, out CRCLow);
-            dataCmd[dataCmd.Length - 2] = CRCHign;
-            dataCmd[dataCmd.Length - 1] = CRCLow;
+            Crc16.RsCrc(dataCmd, dataCmd.Length - 2, out CRCLow, out CRCHigh);
+            dataCmd[dataCmd.Length - 2] = CRCLow;
+            dataCmd[dataCmd.Length - 1] = CRCHigh;
             BaseData baseData = new BaseData();
             baseData.Type = DataType.W;
             baseData.Buff.AddRange(dataCmd);

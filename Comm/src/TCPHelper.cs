@@ -229,10 +229,10 @@ namespace Comm
             // This is the same 8-byte frame with CRC as the serial port uses, before it is wrapped
             // for the gateway.
             var cmd = new byte[] { Convert.ToByte(lmAddr), Convert.ToByte(code), rAddr_H, rAddr_L, data_H, data_L, 0, 0 };
-            byte CRCHign, CRCLow;
-            Crc16.RsCrc(cmd, 6, out CRCHign, out CRCLow);
-            cmd[6] = CRCHign;
-            cmd[7] = CRCLow;
+            byte CRCLow, CRCHigh;
+            Crc16.RsCrc(cmd, 6, out CRCLow, out CRCHigh);
+            cmd[6] = CRCLow;
+            cmd[7] = CRCHigh;
 
             var hexStr = DataConvertUtils.byteToHexStr(cmd);
 
@@ -280,10 +280,10 @@ namespace Comm
                 cmd[j] = a;
                 j++;
             }
-            byte CRCHign, CRCLow;
-            Crc16.RsCrc(cmd, cmd.Length - 2, out CRCHign, out CRCLow);
-            cmd[cmd.Length - 2] = CRCHign;
-            cmd[cmd.Length - 1] = CRCLow;
+            byte CRCLow, CRCHigh;
+            Crc16.RsCrc(cmd, cmd.Length - 2, out CRCLow, out CRCHigh);
+            cmd[cmd.Length - 2] = CRCLow;
+            cmd[cmd.Length - 1] = CRCHigh;
 
             var hexStr = DataConvertUtils.byteToHexStr(cmd);
 
