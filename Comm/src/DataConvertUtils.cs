@@ -40,12 +40,12 @@ namespace Comm
             hexString = hexString.Replace(" ", "");
             if ((hexString.Length % 2) != 0)
                 hexString = "0" + hexString;
-            byte[] array = new byte[hexString.Length / 2];
-            for (int i = 0; i < array.Length; i++)
+            byte[] bytes = new byte[hexString.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
             {
-                array[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);
+                bytes[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);
             }
-            return array;
+            return bytes;
         }
 
 
@@ -57,14 +57,13 @@ namespace Comm
         public static string HexStrToBinStr(string hexString)
         {
             string returnStr = string.Empty;
-            string hexStr = hexString;
-            foreach (char c in hexStr)
+            foreach (char c in hexString)
             {
-                int v = Convert.ToInt32(c.ToString(), 16);
+                int digit = Convert.ToInt32(c.ToString(), 16);
                 // The binary digits are parsed back as a decimal number so {0:d4} can pad them.
                 // For example, 'A' becomes 1010 and gives "1010 ", and '3' gives "0011 ".
-                int v2 = int.Parse(Convert.ToString(v, 2));
-                returnStr += string.Format("{0:d4} ", v2);
+                int bits = int.Parse(Convert.ToString(digit, 2));
+                returnStr += string.Format("{0:d4} ", bits);
             }
             return returnStr;
         }
