@@ -26,10 +26,10 @@ namespace Comm
         /// <summary>
         /// 设置波特率
         /// </summary>
-        /// <param name="strTmp"></param>
+        /// <param name="baudRate"></param>
         /// <param name="Timing0"></param>
         /// <param name="Timing1"></param>
-        public void SetTiming(string strTmp, out byte Timing0, out byte Timing1)
+        public void SetTiming(string baudRate, out byte Timing0, out byte Timing1)
         {
             // Two timing bytes per rate, in the same order as BaudRateNames; the two lists
             // must stay in step.
@@ -52,7 +52,7 @@ namespace Comm
             };
             // Names must match exactly, case included. Example: "125Kbps" is index 6, so it uses
             // bytes 12 and 13, which are 0x03 and 0x1c.
-            int n = new List<string>(BaudRateNames).IndexOf(strTmp);
+            int n = new List<string>(BaudRateNames).IndexOf(baudRate);
 
             // An unlisted name gives n = -1, so this index is -2 and throws
             // IndexOutOfRangeException.
