@@ -369,8 +369,8 @@ namespace Comm
         {
 
             //数据加0
-            var s = 2 * n - data.Length;
-            for (int i = 0; i < s; i++)
+            var padCount = 2 * n - data.Length;
+            for (int i = 0; i < padCount; i++)
             {
                 data += "\0";
             }

@@ -253,8 +253,8 @@ namespace Comm
             }
 
             //数据加0
-            var s = 2 * n - data.Length;
-            for (int i = 0; i < s; i++)
+            var padCount = 2 * n - data.Length;
+            for (int i = 0; i < padCount; i++)
             {
                 data += "\0";
             }
