@@ -284,8 +284,8 @@ namespace Comm
             // The top two bits of the byte group the frame: 0 or 3 is always accepted, otherwise
             // the low six bits must equal index. Example: 0x45 has top bits 1 and low bits 5, so
             // it passes only for index 5.
-            byte temp = (byte)(data >> 6);
-            if (temp == 0 || temp == 3)
+            byte frameGroup = (byte)(data >> 6);
+            if (frameGroup == 0 || frameGroup == 3)
             {
                 return true;
             }
