@@ -346,8 +346,7 @@ namespace Comm
                 }
                 this.m_AutoReading = true;
             }
-            Action action = new Action(AutoReadData);
-            action.BeginInvoke(null, null);
+            new Action(AutoReadData).BeginInvoke(null, null);
         }
 
         private void AutoReadData()
