@@ -33,7 +33,7 @@ namespace Comm
 
         private readonly object LockerW = new object();
         private readonly object LockerWR = new object();
-        private readonly object LockerR = new object();
+        private readonly object LockerTask = new object();
 
         /// <summary>
         /// 建立连接
@@ -321,7 +321,7 @@ namespace Comm
             }
             remove
             {
-                lock (this.LockerR)
+                lock (this.LockerTask)
                 {
                     this.reciveData -= value;
                     if (this.reciveData == null)
@@ -336,7 +336,7 @@ namespace Comm
 
         private void RunTask()
         {
-            lock (this.LockerR)
+            lock (this.LockerTask)
             {
                 this.AllowAutoReadData = true;
                 // A loop that is still running goes on, so only one is started.
@@ -355,7 +355,7 @@ namespace Comm
             // Connection starts it again.
             while (true)
             {
-                lock (this.LockerR)
+                lock (this.LockerTask)
                 {
                     if (this.AllowAutoReadData == false || this.IsConnected == false)
                     {
