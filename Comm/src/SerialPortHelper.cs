@@ -184,9 +184,9 @@ namespace Comm
             try
             {
                 BaseData cmd = new BaseData();
-                // Each code maps to a function byte: 3 for READ and READ_MORE, 6 for WRITE, 9 for
-                // TEST and 16 for WRITE_MORE. An unlisted code leaves cmd empty, so nothing is
-                // written and true is still returned.
+                // Each code maps to a function byte: 3 for READ and READ_MORE, 6 for WRITE and
+                // SET_LEVEL, 9 for TEST and 16 for WRITE_MORE. An unlisted code leaves cmd empty,
+                // so nothing is written and true is still returned.
                 if (data.Code == CommCode.READ)
                 {
                     cmd = EncodeCommand((int)data.lmAddr, 3, data.rAddr, data.data); ;
