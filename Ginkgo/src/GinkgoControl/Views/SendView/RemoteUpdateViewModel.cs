@@ -231,21 +231,21 @@ namespace GinkgoControl.Views.SendView
             // Bytes 5 and 6 are zero placeholders filled with the file CRC below.
             byte[] a0 = new byte[] { 0xa0, 0x08, (byte)((UInt16)0 & 0xff), (byte)((UInt16)Total & 0xff), (byte)((UInt16)Total >> 8), 0, 0, (byte)((UInt32)buffer.Length& 0xff), (byte)(((UInt32)buffer.Length>> 8)&0xff), (byte)(((UInt32)buffer.Length >> 16) & 0xff), (byte)(((UInt32)buffer.Length >> 24) & 0xff) };
 
-            byte high, low;
-            Comm.Crc16.RsCrc(buffer, buffer.Length, out high, out low);
+            byte low, high;
+            Comm.Crc16.RsCrc(buffer, buffer.Length, out low, out high);
 
-            a0[5] = high;
-            a0[6] = low;
+            a0[5] = low;
+            a0[6] = high;
 
             // Two trailing bytes are reserved for the CRC over everything before them.
             byte[] cmd = new byte[snBytes.Length + a0.Length + 2];
             snBytes.CopyTo(cmd, 0);
             a0.CopyTo(cmd, snBytes.Length);
 
-            Crc16.RsCrc(cmd, cmd.Length-2, out high, out low);
-            // The frame CRC is stored high byte first, low byte last.
-            cmd[cmd.Length - 1] = low;
-            cmd[cmd.Length - 2] = high;
+            Crc16.RsCrc(cmd, cmd.Length-2, out low, out high);
+            // The frame CRC is stored low byte first, high byte last.
+            cmd[cmd.Length - 1] = high;
+            cmd[cmd.Length - 2] = low;
 
             string msg = DataConvertUtils.byteToHexStr(cmd);
             // The binary frame travels as hex text inside the SUPDATE envelope, ending with "$".
@@ -274,19 +274,19 @@ namespace GinkgoControl.Views.SendView
 
             byte[] a1 = new byte[] { 0xa1, 0x08, (byte)((UInt16)0 & 0xff), (byte)((UInt16)Total & 0xff), (byte)((UInt16)Total >> 8), 0, 0, (byte)((UInt32)buffer.Length & 0xff), (byte)(((UInt32)buffer.Length >> 8) & 0xff), (byte)(((UInt32)buffer.Length >> 16) & 0xff), (byte)(((UInt32)buffer.Length >> 24) & 0xff) };
 
-            byte high, low;
-            Comm.Crc16.RsCrc(buffer, buffer.Length, out high, out low);
+            byte low, high;
+            Comm.Crc16.RsCrc(buffer, buffer.Length, out low, out high);
 
-            a1[5] = high;
-            a1[6] = low;
+            a1[5] = low;
+            a1[6] = high;
 
             byte[] cmd = new byte[snBytes.Length + a1.Length + 2];
             snBytes.CopyTo(cmd, 0);
             a1.CopyTo(cmd, snBytes.Length);
 
-            Crc16.RsCrc(cmd, cmd.Length - 2, out high, out low);
-            cmd[cmd.Length - 1] = low;
-            cmd[cmd.Length - 2] = high;
+            Crc16.RsCrc(cmd, cmd.Length - 2, out low, out high);
+            cmd[cmd.Length - 1] = high;
+            cmd[cmd.Length - 2] = low;
 
             string msg = DataConvertUtils.byteToHexStr(cmd);
             msg = "SUPDATE:SN=" + SN + ";Param=" + msg + ";$";
@@ -321,17 +321,17 @@ namespace GinkgoControl.Views.SendView
             byte id_h = (byte)Int32.Parse(hex.Substring(0, 2), NumberStyles.AllowHexSpecifier);
             byte id_l = (byte)Int32.Parse(hex.Substring(2, 2), NumberStyles.AllowHexSpecifier);
 
-            // Length and id are written low byte first, the reverse of the trailing CRC order.
+            // Length and id are written low byte first, like the trailing CRC.
             byte[] body = new byte[] { 0xa2, len_l, len_h, id_l, id_h };
 
             byte[] cmd = new byte[snBytes.Length + body.Length + len + 2];
             snBytes.CopyTo(cmd, 0);
             body.CopyTo(cmd, snBytes.Length);
             buffer.CopyTo(cmd, snBytes.Length + body.Length);
-            byte high, low;
-            Crc16.RsCrc(cmd, cmd.Length - 2, out high, out low);
-            cmd[cmd.Length - 1] = low;
-            cmd[cmd.Length - 2] = high;
+            byte low, high;
+            Crc16.RsCrc(cmd, cmd.Length - 2, out low, out high);
+            cmd[cmd.Length - 1] = high;
+            cmd[cmd.Length - 2] = low;
             string msg = DataConvertUtils.byteToHexStr(cmd);
             msg = "SUPDATE:SN=" + SN + ";Param=" + msg + ";$";
             SendData data = new SendData(ControlID, msg);
@@ -462,10 +462,10 @@ namespace GinkgoControl.Views.SendView
             snBytes.CopyTo(cmd, 0);
             body.CopyTo(cmd, snBytes.Length);
 
-            byte high, low;
-            Crc16.RsCrc(cmd, cmd.Length - 2, out high, out low);
-            cmd[cmd.Length - 1] = low;
-            cmd[cmd.Length - 2] = high;
+            byte low, high;
+            Crc16.RsCrc(cmd, cmd.Length - 2, out low, out high);
+            cmd[cmd.Length - 1] = high;
+            cmd[cmd.Length - 2] = low;
 
             string msg = DataConvertUtils.byteToHexStr(cmd);
             msg = "SUPDATE:SN=" + SN + ";Param=" + msg + ";$";
