@@ -15,8 +15,8 @@ namespace DALTANO.Pages
 {
     /// <summary>
     /// Drives a YModem firmware upload over the serial link. A worker thread waits on
-    /// autoResetEvent and the receive handler sets it when the byte held in X arrives, so X must be
-    /// set before each wait.
+    /// autoResetEvent and the receive handler sets it when the byte held in awaitedByte arrives,
+    /// so awaitedByte must be set before each wait.
     /// </summary>
     public class YModemViewModel : Screen
     {
@@ -141,16 +141,16 @@ namespace DALTANO.Pages
 
 
         /// <summary>
-        /// Set to NAK by ProFun when the receiver rejects a block; the data loop clears it before
-        /// each block and resends the block when it finds it set.
+        /// Set to NAK by ProcessReply when the receiver rejects a block; the data loop clears it
+        /// before each block and resends the block when it finds it set.
         /// </summary>
-        private byte Y = ACK;
+        private byte blockReply = ACK;
 
         /// <summary>
         /// The reply byte the current transfer step is waiting for. Only this byte, or NAK,
         /// releases the wait.
         /// </summary>
-        private byte X = C;
+        private byte awaitedByte = C;
         private AutoResetEvent autoResetEvent = new AutoResetEvent(false);
         public YModemViewModel(ReciveViewModel reciveView)
         {
@@ -293,26 +293,26 @@ namespace DALTANO.Pages
                 // 99.
                 if (value == FileSize)
                 {
-                    P = 100;
+                    Percent = 100;
                 }
                 else
                 {
                     // Truncates toward zero, so 1000 of 3000 bytes gives 33.
-                    P = (int)((double)value / (double)FileSize * 100);
+                    Percent = (int)((double)value / (double)FileSize * 100);
                 }
             }
         }
 
 
-        private int m_P = 0;
+        private int m_Percent = 0;
 
-        public int P
+        public int Percent
         {
-            get { return m_P; }
+            get { return m_Percent; }
             set
             {
-                if (m_P == value) return;
-                m_P = value;
+                if (m_Percent == value) return;
+                m_Percent = value;
                 OnPropertyChanged();
             }
         }
@@ -377,8 +377,8 @@ namespace DALTANO.Pages
         {
 
             // First wait for 'C', which means the receiver is ready in CRC mode.
-            X = C;
-            _ReciveView.AddInfo("--WaitOne  " + X.ToString("X"));
+            awaitedByte = C;
+            _ReciveView.AddInfo("--WaitOne  " + awaitedByte.ToString("X"));
             autoResetEvent.WaitOne();
             if (IsStop)
             {
@@ -390,8 +390,8 @@ namespace DALTANO.Pages
             发送起始桢();
             // Block 0 carries the name and size. The receiver acknowledges it, then sends 'C'
             // again before the data blocks.
-            X = ACK;
-            _ReciveView.AddInfo("--WaitOne  " + X.ToString("X"));
+            awaitedByte = ACK;
+            _ReciveView.AddInfo("--WaitOne  " + awaitedByte.ToString("X"));
             Thread.Sleep(10);
             //等待初始化应答
             autoResetEvent.WaitOne();
@@ -401,8 +401,8 @@ namespace DALTANO.Pages
                 return false;
             }
             Thread.Sleep(10);
-            X = C;
-            _ReciveView.AddInfo("--WaitOne  " + X.ToString("X"));
+            awaitedByte = C;
+            _ReciveView.AddInfo("--WaitOne  " + awaitedByte.ToString("X"));
             Thread.Sleep(10);
             autoResetEvent.WaitOne();
             if (IsStop)
@@ -412,7 +412,7 @@ namespace DALTANO.Pages
             }
             // 发送数据
             Index = 0x01;
-            X = ACK;
+            awaitedByte = ACK;
             Thread.Sleep(1000);
             ProgressValue = 0;
             do
@@ -432,8 +432,8 @@ namespace DALTANO.Pages
                 }
                 else { FrameSize = 128; }
 
-                _ReciveView.AddInfo("--WaitOne " + X.ToString("X"));
-                Y = ACK;
+                _ReciveView.AddInfo("--WaitOne " + awaitedByte.ToString("X"));
+                blockReply = ACK;
                 发送文件桢(Index, FrameSize);
                 // A NAK also releases this wait; the block is then sent again without counting it.
                 autoResetEvent.WaitOne();
@@ -443,7 +443,7 @@ namespace DALTANO.Pages
                     _ReciveView.AddInfo("烧录被中止");
                     return false;
                 }
-                if (Y == NAK)
+                if (blockReply == NAK)
                 {
                     _ReciveView.AddInfo("第" + Index.ToString() + "桢,NAK");
                     continue;
@@ -455,16 +455,16 @@ namespace DALTANO.Pages
             // 发送EOT
             发送EOT();
             Thread.Sleep(200);
-            X = NAK;
-            _ReciveView.AddInfo("--WaitOne " + X.ToString("X"));
+            awaitedByte = NAK;
+            _ReciveView.AddInfo("--WaitOne " + awaitedByte.ToString("X"));
             发送EOT();
             Thread.Sleep(200);
-            X = C;
-            _ReciveView.AddInfo("--WaitOne " + X.ToString("X"));
+            awaitedByte = C;
+            _ReciveView.AddInfo("--WaitOne " + awaitedByte.ToString("X"));
             // An all-zero block 0 tells the receiver the batch has ended.
             发送结束桢();
-            X = C;
-            _ReciveView.AddInfo("--WaitOne " + X.ToString("X"));
+            awaitedByte = C;
+            _ReciveView.AddInfo("--WaitOne " + awaitedByte.ToString("X"));
             autoResetEvent.WaitOne();
             if (IsStop)
             {
@@ -560,10 +560,10 @@ namespace DALTANO.Pages
             // throws.
             var buff = new byte[128];
             // Name characters outside ASCII become '?'.
-            var buff1 = System.Text.Encoding.ASCII.GetBytes(FileName);
-            var buff2 = System.Text.Encoding.ASCII.GetBytes(FileSize.ToString());
-            buff1.CopyTo(buff, 0);
-            buff2.CopyTo(buff, buff1.Length + 1);
+            var nameBytes = System.Text.Encoding.ASCII.GetBytes(FileName);
+            var sizeBytes = System.Text.Encoding.ASCII.GetBytes(FileSize.ToString());
+            nameBytes.CopyTo(buff, 0);
+            sizeBytes.CopyTo(buff, nameBytes.Length + 1);
             return SendData(SOH, 0x00, buff);
         }
 
@@ -699,8 +699,8 @@ namespace DALTANO.Pages
         {
             ThreadPool.QueueUserWorkItem((o) =>
             {
-                // Received data is marshalled to the UI dispatcher, so ProFun and the logs run on
-                // the UI thread.
+                // Received data is marshalled to the UI dispatcher, so ProcessReply and the logs run
+                // on the UI thread.
                 SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Application.Current.Dispatcher));
                 // 异步方式将结果显示
                 SynchronizationContext.Current.Post((p) =>
@@ -737,7 +737,7 @@ namespace DALTANO.Pages
 
                         else
                         {
-                            ProFun(datas[i].Buff.ToArray());
+                            ProcessReply(datas[i].Buff.ToArray());
                             _ReciveView.AddLog(datas[i]);
                         }
                     }
@@ -748,19 +748,19 @@ namespace DALTANO.Pages
             });
         }
 
-        private void ProFun(byte[] buff)
+        private void ProcessReply(byte[] buff)
         {
             for (int i = 0; i < buff.Length; i++)
             {
                 // Any matching byte in a packet sets the event, and extra sets while nobody waits
                 // are merged into one.
-                if (buff[i] == X)
+                if (buff[i] == awaitedByte)
                 {
                     autoResetEvent.Set();
                 }
                 else if (buff[i] == NAK)
                 {
-                    Y = NAK;
+                    blockReply = NAK;
                     autoResetEvent.Set();
                 }
             }
