@@ -279,9 +279,9 @@ namespace DALTANO.Pages
                     }
                     for (int i = 1; i <= cellNum; i++)
                     {
-                        int temp = Int16.Parse(item.Substring(startPos, 4), System.Globalization.NumberStyles.AllowHexSpecifier);
+                        int cellVol = Int16.Parse(item.Substring(startPos, 4), System.Globalization.NumberStyles.AllowHexSpecifier);
                         // Columns 0–12 are the fixed fields, so cell i goes in column 12 + i.
-                        dr[12 + i] = temp.ToString() + " mV";
+                        dr[12 + i] = cellVol.ToString() + " mV";
                         startPos += 4;
                     }
 
@@ -442,7 +442,7 @@ namespace DALTANO.Pages
                 dt.Columns.Add("#" + (i + 1) + " Voltage(mv)");
             }
 
-            bool bl = true;
+            bool addTempColumns = true;
             int count = 1;
 
             for (int j = 0; j < datalist.Length; j++)
@@ -467,15 +467,15 @@ namespace DALTANO.Pages
                     // 2 = 8 sensors.
                     int templength = (length - 15 - 2 * CellCount) / 2;
                     // The temperature columns are created from the first record that passes the
-                    // CRC only. bl stays false afterwards, even when that row later fails to
-                    // parse.
-                    if (bl)
+                    // CRC only. addTempColumns stays false afterwards, even when that row later
+                    // fails to parse.
+                    if (addTempColumns)
                     {
                         for (int i = 0; i < templength; i++)
                         {
                             dt.Columns.Add("#" + (i + 1) + " Temperature(℃)");
                         }
-                        bl = false;
+                        addTempColumns = false;
                     }
                     startPos += 2;
                     ushort yearold = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
@@ -773,14 +773,14 @@ namespace DALTANO.Pages
                     string time2 = year2 + "-" + month2 + "-" + day2 + " " + hour2 + ":" + mintu2 + ":" + second2;
                     dr[2] = time2;
 
-                    ushort temp = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+                    ushort capacityHigh = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
-                    ushort temp2 = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+                    ushort capacityLow = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
                     // Capacity is high byte first, in 0.01 Ah steps: 0x1234 = 4660 gives 46.6 Ah.
-                    int address = (temp << 8) | temp2;
+                    int capacity = (capacityHigh << 8) | capacityLow;
 
-                    dr[3] = (address * 0.01);
+                    dr[3] = (capacity * 0.01);
                     dt.Rows.Add(dr);
                 }
                 catch
@@ -798,14 +798,14 @@ namespace DALTANO.Pages
         /// </summary>
         private string 解析告警标志位(int warn)
         {
-            string ss = "";
-            string str = System.Convert.ToString(warn, 2).PadLeft(16, '0');
-            for (int i = 0; i < str.Length; i++)
+            string names = "";
+            string bits = System.Convert.ToString(warn, 2).PadLeft(16, '0');
+            for (int i = 0; i < bits.Length; i++)
             {
-                if (Int16.Parse(str.Substring(i, 1)) == 1 && WARN[i].IndexOf("reserve") == -1) ss += ";" + WARN[i];
+                if (Int16.Parse(bits.Substring(i, 1)) == 1 && WARN[i].IndexOf("reserve") == -1) names += ";" + WARN[i];
             }
-            if (ss != "") ss = "[" + ss.Substring(1) + "]";
-            return warn + ss;
+            if (names != "") names = "[" + names.Substring(1) + "]";
+            return warn + names;
         }
 
         /// <summary>
@@ -815,19 +815,19 @@ namespace DALTANO.Pages
         /// </summary>
         private string 解析保护标志位(int mark, int state)
         {
-            string ss = "";
-            string str = System.Convert.ToString(mark, 2).PadLeft(16, '0');
-            for (int i = 0; i < str.Length; i++)
+            string names = "";
+            string bits = System.Convert.ToString(mark, 2).PadLeft(16, '0');
+            for (int i = 0; i < bits.Length; i++)
             {
-                if (Int16.Parse(str.Substring(i, 1)) == 1) ss += ";" + MARK[i];
+                if (Int16.Parse(bits.Substring(i, 1)) == 1) names += ";" + MARK[i];
             }
-            str = System.Convert.ToString(state, 2).PadLeft(16, '0');
+            bits = System.Convert.ToString(state, 2).PadLeft(16, '0');
             for (int i = 0; i < 16; i++)
             {
-                if (Int16.Parse(str.Substring(i, 1)) == 1 && STATE[i].IndexOf("reserve") == -1) ss += ";" + STATE[i];
+                if (Int16.Parse(bits.Substring(i, 1)) == 1 && STATE[i].IndexOf("reserve") == -1) names += ";" + STATE[i];
             }
-            if (ss != "") ss = "[" + ss.Substring(1) + "]";
-            return mark + "-" + state + ss;
+            if (names != "") names = "[" + names.Substring(1) + "]";
+            return mark + "-" + state + names;
         }
 
         /// <summary>
@@ -855,8 +855,8 @@ namespace DALTANO.Pages
                 // A day byte of 0x80 or more makes the int shift negative. Masking after widening
                 // to long keeps it unsigned, so 80 00 00 00 shows as 2147483648, not a negative
                 // number.
-                long a = ((long)(day << 24 | hour << 16 | mintu << 8 | second)) & 0xffffffff;
-                date = a.ToString() ?? "";
+                long count = ((long)(day << 24 | hour << 16 | mintu << 8 | second)) & 0xffffffff;
+                date = count.ToString() ?? "";
             }
             else
             {
