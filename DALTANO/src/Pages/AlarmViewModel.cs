@@ -482,7 +482,7 @@ namespace DALTANO.Pages
                     startPos += 2;
                     // The year byte is an offset from 2000, so 0x18 is 2024. The fields are joined
                     // without zero padding, as in "2024-3-5 7:4:9".
-                    int year = (int)yearold + 2000;
+                    int year = yearold + 2000;
                     int month = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
                     int day = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
@@ -599,7 +599,7 @@ namespace DALTANO.Pages
                     startPos += 2;
                     ushort yearold = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
-                    int year = (int)yearold + 2000;
+                    int year = yearold + 2000;
                     int month = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
                     int day = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
@@ -742,7 +742,7 @@ namespace DALTANO.Pages
                     startPos += 2;
                     ushort yearold = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
-                    int year = (int)yearold + 2000;
+                    int year = yearold + 2000;
                     int month = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
                     int day = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
@@ -759,7 +759,7 @@ namespace DALTANO.Pages
 
                     ushort yearold2 = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
-                    int year2 = (int)yearold2 + 2000;
+                    int year2 = yearold2 + 2000;
                     int month2 = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     startPos += 2;
                     int day2 = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
@@ -837,7 +837,7 @@ namespace DALTANO.Pages
         {
             ushort yearold = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
             startPos += 2;
-            int year = (int)yearold + 2000;
+            int year = yearold + 2000;
             int month = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
             startPos += 2;
             int day = ushort.Parse(item.Substring(startPos, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
