@@ -375,8 +375,7 @@ namespace DALTANO.Pages
 
             for (int i = 0; i < 10; i++)
             {
-                byte[] d = new byte[0];
-                if (WriteBytes(1935, d, true))
+                if (WriteBytes(1935, new byte[0], true))
                 {
                     _ReciveView.AddInfo($"中止    OK");
                     break;
@@ -399,7 +398,7 @@ namespace DALTANO.Pages
             var crc = Crc32.crc32(data, rlen);
             // Packet header: command 0x02, packet index, length as big-endian 16 bits and CRC32 as
             // big-endian 32 bits. For example, a 2048-byte packet gives length bytes 0x08 0x00.
-            byte[] r = new byte[8] { 0x02,
+            byte[] header = new byte[8] { 0x02,
                 p,
                 (byte) (rlen >> 8),
                 (byte) (rlen),
@@ -408,7 +407,7 @@ namespace DALTANO.Pages
                 (byte) (crc >> 8),
                 (byte) ((crc))};
 
-            if (WriteBytes(1934, r, true))
+            if (WriteBytes(1934, header, true))
             {
                 _ReciveView.AddInfo($"CRC OK  p={p}");
             }
@@ -432,26 +431,26 @@ namespace DALTANO.Pages
                     // therefore ends on an acknowledged 8-byte frame.
                     if (pLeftSize > 8)
                     {
-                        var receive = new byte[8] { 0, 0, 0, 0, 0, 0, 0, 0 };
+                        var chunk = new byte[8] { 0, 0, 0, 0, 0, 0, 0, 0 };
                         for (int j = 0; j < 8; j++)
                         {
-                            receive[j] = data[index + j];
+                            chunk[j] = data[index + j];
                         }
 
-                        WriteBytes(1934, receive, false);
+                        WriteBytes(1934, chunk, false);
                         Thread.Sleep(1);
                         index += 8;
                         ProgressValue += 8;
                     }
                     else
                     {
-                        var receive = new byte[pLeftSize];
+                        var chunk = new byte[pLeftSize];
                         for (int j = 0; j < pLeftSize; j++)
                         {
-                            receive[j] = data[index + j];
+                            chunk[j] = data[index + j];
                         }
 
-                        if (WriteBytes(1934, receive, true))
+                        if (WriteBytes(1934, chunk, true))
                         {
                             index += pLeftSize;
                             ProgressValue += pLeftSize;
@@ -524,9 +523,8 @@ namespace DALTANO.Pages
             {
                 Filter = $"app|*.bin"
             };
-            var v = openFileDialog.ShowDialog();
             // ShowDialog returns null or false on cancel, and both leave the path unchanged.
-            if (v.GetValueOrDefault() == true)
+            if (openFileDialog.ShowDialog().GetValueOrDefault() == true)
             {
                 FilePath = openFileDialog.FileName;
 
