@@ -93,12 +93,12 @@ namespace DALTANO.Pages
         public bool AuthOk = true;
         string auth;
 
-        public TCPViewModel(ReciveViewModel rv, SerialNumberViewModel sv, RemoteUpdateViewModel SendView
+        public TCPViewModel(ReciveViewModel reciveView, SerialNumberViewModel snView, RemoteUpdateViewModel sendView
             , IEventAggregator eventAggregator)
         {
-            _ReciveView = rv;
-            _SendView = SendView;
-            _SnView = sv;
+            _ReciveView = reciveView;
+            _SendView = sendView;
+            _SnView = snView;
             eventAggregator.Subscribe(this);
         }
 
@@ -406,9 +406,8 @@ namespace DALTANO.Pages
                 baseData.Buff.AddRange(bs);
                 // Failures are reported in the receive view and never thrown. A successful send is
                 // logged only when ShowSend is on.
-                bool ok = Comm.SendData(baseData);
                 //成功
-                if (ok)
+                if (Comm.SendData(baseData))
                 {
                     //记录日志
                     if (_ReciveView.ShowSend)
