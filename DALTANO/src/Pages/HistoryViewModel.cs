@@ -129,16 +129,15 @@ namespace DALTANO.Pages
         private void RefreshData()
         {
             dt = SQLCommand.FindData(CurFile.FullName);
-            var l = dt.Rows.Count;
-            var v = SQLCommand.FindStatisticsData(CurFile.FullName);
+            var statistics = SQLCommand.FindStatisticsData(CurFile.FullName);
             // The first row is expected to hold charge, discharge, start time and end time in that
             // order; an empty result shows zero amounts and blank times.
-            if (v != null && v.Rows.Count > 0)
+            if (statistics != null && statistics.Rows.Count > 0)
             {
-                Charge = "充电量: " + v.Rows[0][0].ToString() + " Ah";
-                Discharge = "放电量: " + v.Rows[0][1].ToString() + " Ah";
-                STime = "Start time: " + v.Rows[0][2].ToString();
-                ETime = "End time: " + v.Rows[0][3].ToString();
+                Charge = "充电量: " + statistics.Rows[0][0].ToString() + " Ah";
+                Discharge = "放电量: " + statistics.Rows[0][1].ToString() + " Ah";
+                STime = "Start time: " + statistics.Rows[0][2].ToString();
+                ETime = "End time: " + statistics.Rows[0][3].ToString();
             }
             else
             {
