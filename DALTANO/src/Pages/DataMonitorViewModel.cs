@@ -197,8 +197,7 @@ namespace DALTANO.Pages
                 index = 0;
             }
 
-            var send = sendList[index];
-            Send(send);
+            Send(sendList[index]);
 
             index++;
             if (index == sendList.Length)
@@ -229,8 +228,7 @@ namespace DALTANO.Pages
                     sendBuff = Encoding.ASCII.GetBytes(txt);
                 }
                 baseData.Buff.AddRange(sendBuff);
-                var v = MainViewModel.Comm.SendData(baseData);
-                if (v)
+                if (MainViewModel.Comm.SendData(baseData))
                 {
                     // Sent frames are echoed to the log only when ShowSend is on, and only after
                     // the send succeeds.
