@@ -83,12 +83,12 @@ namespace DALTANO.Pages
             try
             {
                 StreamReader sr = new StreamReader(file);
-                string str = sr.ReadToEnd();
+                string json = sr.ReadToEnd();
                 sr.Close();
 
                 // Replacing the whole collection raises a change for BMSDataItems, so the view
                 // rebinds to the new list. An empty file gives no list and counts as unreadable.
-                BMSDataItems = JsonConvert.DeserializeObject<BindableCollection<BMSDataItem>>(str) ?? throw new InvalidDataException();
+                BMSDataItems = JsonConvert.DeserializeObject<BindableCollection<BMSDataItem>>(json) ?? throw new InvalidDataException();
                 // ParamFile is set only after a successful read, so a bad file never becomes the
                 // target of Save.
                 ParamFile = file;
@@ -140,11 +140,11 @@ namespace DALTANO.Pages
                     BMSDataItems[i].Value2 = null;
                     BMSDataItems[i].IsEquals = null;
                 }
-                string str = JsonConvert.SerializeObject(BMSDataItems);
+                string json = JsonConvert.SerializeObject(BMSDataItems);
                 // Passing false overwrites an existing file instead of appending to it.
                 using (StreamWriter sw = new StreamWriter(file, false))
                 {
-                    sw.Write(str);
+                    sw.Write(json);
                 }
 
             }
