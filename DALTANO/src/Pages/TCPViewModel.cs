@@ -297,24 +297,24 @@ namespace DALTANO.Pages
             // After the prefix, a reply is a 16-character serial number followed by the command
             // text. The command code is its first two characters.
             string sn = data.Substring(0, 16);
-            string str = data.Substring(16);
+            string commandText = data.Substring(16);
 
-            string command = str.Substring(0, 2);
+            string command = commandText.Substring(0, 2);
             if (command == "A0")
             {
-                接收到A0(str, sn, command);
+                接收到A0(commandText, sn, command);
             }
             else if (command == "A1")
             {
-                接收到A1(str, sn, command);
+                接收到A1(commandText, sn, command);
             }
             else if (command == "A2")
             {
-                接收到A2(str, sn, command);
+                接收到A2(commandText, sn, command);
             }
             else if (command == "A3")
             {
-                接收到A3(str, sn, command);
+                接收到A3(commandText, sn, command);
             }
             else
             {
@@ -402,8 +402,7 @@ namespace DALTANO.Pages
                 {
                     Type = DataType.TEXT
                 };
-                byte[] bs = Encoding.ASCII.GetBytes(str);
-                baseData.Buff.AddRange(bs);
+                baseData.Buff.AddRange(Encoding.ASCII.GetBytes(str));
                 // Failures are reported in the receive view and never thrown. A successful send is
                 // logged only when ShowSend is on.
                 //成功
