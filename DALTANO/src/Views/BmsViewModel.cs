@@ -1573,7 +1573,7 @@ namespace DALTANO.Views
             // PreDoWork sets it again on the worker thread.
             IsBusy = true;
             ResetValue();
-            if (MainViewModel.Com_Type == CommType.Can)
+            if (MainViewModel.Com_Type == CommType.CanComm)
             {
                 CanDatas.Clear();
                 // CAN data arrives through this event instead of polling, and the loop only
@@ -1585,7 +1585,7 @@ namespace DALTANO.Views
 
         public void 停止采集2()
         {
-            if (MainViewModel.Com_Type == CommType.Can)
+            if (MainViewModel.Com_Type == CommType.CanComm)
             {
                 MainViewModel.Comm.ReciveData -= Comm_ReciveData;
             }
@@ -1605,7 +1605,7 @@ namespace DALTANO.Views
             timer?.Dispose();
             if ((bool)e.Result == false)
             {
-                if (MainViewModel.Com_Type == CommType.Can)
+                if (MainViewModel.Com_Type == CommType.CanComm)
                 {
                     MainViewModel.Comm.ReciveData -= Comm_ReciveData;
                 }
@@ -1624,7 +1624,7 @@ namespace DALTANO.Views
                 while (IsBusy)
                 {
                     e.Result = true;
-                    if (MainViewModel.Com_Type == CommType.I2C)
+                    if (MainViewModel.Com_Type == CommType.SerialPortComm)
                     {
                         if (GetBMSData2())
                         {

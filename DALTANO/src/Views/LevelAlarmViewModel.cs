@@ -1200,7 +1200,7 @@ namespace DALTANO.Views
         {
             if (!(bool)e.Result)
             {
-                if (MainViewModel.Com_Type == CommType.CAN)
+                if (MainViewModel.Com_Type == CommType.CanComm)
                 {
                     MainViewModel.Comm.ReciveData -= Comm_ReciveData;
                 }
@@ -1212,7 +1212,7 @@ namespace DALTANO.Views
         }
 
         /// <summary>
-        /// Network: polls all sub-devices with the same failure allowance as DoWork. CAN: frames
+        /// Serial link: polls all sub-devices with the same failure allowance as DoWork. CAN: frames
         /// arrive through Comm_ReciveData, and each pass decodes the selected device and ages every
         /// device's timeout counter.
         /// </summary>
@@ -1223,7 +1223,7 @@ namespace DALTANO.Views
                 while (IsBusy)
                 {
                     e.Result = true;
-                    if (MainViewModel.Com_Type == CommType.Net)
+                    if (MainViewModel.Com_Type == CommType.SerialPortComm)
                     {
                         if (GetBMSData2())
                         {
@@ -1773,7 +1773,7 @@ namespace DALTANO.Views
 
             ResetValue();
 
-            if (MainViewModel.Com_Type == CommType.CAN)
+            if (MainViewModel.Com_Type == CommType.CanComm)
             {
                 CanDatas.Clear();
                 MainViewModel.Comm.ReciveData += Comm_ReciveData;
@@ -1786,7 +1786,7 @@ namespace DALTANO.Views
         /// </summary>
         public void 停止采集2()
         {
-            if (MainViewModel.Com_Type == CommType.CAN)
+            if (MainViewModel.Com_Type == CommType.CanComm)
             {
                 MainViewModel.Comm.ReciveData -= Comm_ReciveData;
             }
