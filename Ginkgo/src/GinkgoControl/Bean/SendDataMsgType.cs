@@ -7,6 +7,5 @@ namespace GinkgoControl.Bean
     {
         INFO,
         ERROR,
-        ERR = ERROR,
     }
 }

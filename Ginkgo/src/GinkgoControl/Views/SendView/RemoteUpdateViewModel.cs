@@ -196,7 +196,7 @@ namespace GinkgoControl.Views.SendView
                 buffer = null;
                 FileSize = 0;
                 Total = 0;
-                eventAggregator.Publish(new SendDataMsg(ControlID, ex.Message, SendDataMsgType.ERR));
+                eventAggregator.Publish(new SendDataMsg(ControlID, ex.Message, SendDataMsgType.ERROR));
             }
             finally
             {
@@ -365,13 +365,13 @@ namespace GinkgoControl.Views.SendView
             if (this.TimeCount >= 5)
             {
                 this.StopTimer();
-                eventAggregator.Publish(new SendDataMsg(this.ControlID, "文件发送超时", SendDataMsgType.ERR));
+                eventAggregator.Publish(new SendDataMsg(this.ControlID, "文件发送超时", SendDataMsgType.ERROR));
                 return;
             }
 
             if (FailCount >= 5)
             {
-                eventAggregator.Publish(new SendDataMsg(this.ControlID, "发送失败次数超上限", SendDataMsgType.ERR));
+                eventAggregator.Publish(new SendDataMsg(this.ControlID, "发送失败次数超上限", SendDataMsgType.ERROR));
                 return;
             }
 
@@ -396,7 +396,7 @@ namespace GinkgoControl.Views.SendView
             if (e.Error != null)
             {
                 this.StopTimer();
-                eventAggregator.Publish(new SendDataMsg(ControlID, e.Error.Message, SendDataMsgType.ERR));
+                eventAggregator.Publish(new SendDataMsg(ControlID, e.Error.Message, SendDataMsgType.ERROR));
                 return;
             }
             string info;
