@@ -76,18 +76,18 @@ namespace DALTANO.Views
             VolParam.COT = (byte)(tempThr >> 8);
             VolParam.CUT = (byte)(tempThr & 0x00FF);
             
-            var default1 = (ushort)BMSDataItems[39].Value;
-            CurrParam.JW_SCD_DEFAULT = (byte)(default1 >> 8);
-            CurrParam.JW_SCD_DELAY_DEFAULT = (byte)(default1 & 0x00FF);
-            var default2 = (ushort)BMSDataItems[35].Value;
-            CurrParam.JW_COC_DEFAULT = (byte)(default2 >> 8);
-            CurrParam.JW_COC_DELAY_DEFAULT = (byte)(default2 & 0x00FF);
-            var default3 = (ushort)BMSDataItems[38].Value;
-            CurrParam.JW_DOC2_DELAY_DEFAULT = (byte)(default3 >> 8);
-            CurrParam.JW_DOC1_DELAY_DEFAULT = (byte)(default3 & 0x00FF);
-            var default4 = (ushort)BMSDataItems[32].Value;
-            CurrParam.JW_DOC2_DEFAULT = (byte)(default4 >> 8);
-            CurrParam.JW_DOC1_DEFAULT = (byte)(default4 & 0x00FF);
+            var scdAndDelay = (ushort)BMSDataItems[39].Value;
+            CurrParam.JW_SCD_DEFAULT = (byte)(scdAndDelay >> 8);
+            CurrParam.JW_SCD_DELAY_DEFAULT = (byte)(scdAndDelay & 0x00FF);
+            var cocAndDelay = (ushort)BMSDataItems[35].Value;
+            CurrParam.JW_COC_DEFAULT = (byte)(cocAndDelay >> 8);
+            CurrParam.JW_COC_DELAY_DEFAULT = (byte)(cocAndDelay & 0x00FF);
+            var docDelays = (ushort)BMSDataItems[38].Value;
+            CurrParam.JW_DOC2_DELAY_DEFAULT = (byte)(docDelays >> 8);
+            CurrParam.JW_DOC1_DELAY_DEFAULT = (byte)(docDelays & 0x00FF);
+            var docThr = (ushort)BMSDataItems[32].Value;
+            CurrParam.JW_DOC2_DEFAULT = (byte)(docThr >> 8);
+            CurrParam.JW_DOC1_DEFAULT = (byte)(docThr & 0x00FF);
             // Setting parameters is allowed only after one successful read. Without it, the write
             // would send the default zero values built at construction.
             CanSetParam = true;
@@ -123,32 +123,32 @@ namespace DALTANO.Views
             // This packs the fields in the same layout ReadParam unpacks. Each value must fit its
             // field: a byte for the 8-bit halves and 0 to 15 for the delays. A larger value spills
             // into the neighbouring field.
-            var default1 = (VolParam.DOT) << 8 | (VolParam.DUT);
-            var default2 = (VolParam.OV_Delay) << 12 | (VolParam.UV_Delay) << 8 | (VolParam.OT_Delay) << 4 | (VolParam.UT_Delay);
+            var dotDut = (VolParam.DOT) << 8 | (VolParam.DUT);
+            var delayVolThr = (VolParam.OV_Delay) << 12 | (VolParam.UV_Delay) << 8 | (VolParam.OT_Delay) << 4 | (VolParam.UT_Delay);
             // 过压阈值用MSB，欠压阈值用LSB
-            int default3 = (VolParam.OV << 8) | (VolParam.UV);
+            int volThr = (VolParam.OV << 8) | (VolParam.UV);
             //过温阈值用MSB，欠温阈值用LSB
-            int default4 = (VolParam.COT<<8) | VolParam.CUT;
+            int tempThr = (VolParam.COT<<8) | VolParam.CUT;
             // The cast to short keeps the 16-bit pattern. For example 0xFF00 becomes -256, and the
             // bits are the same.
-            BMSDataItems[65].Value2 = (short)default1;
+            BMSDataItems[65].Value2 = (short)dotDut;
             // A register is sent only when the new value differs from the current one, so
             // unchanged registers cause no write.
             if (BMSDataItems[65].IsEquals==false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[65]);
             }
-            BMSDataItems[40].Value2 = (short)default2;
+            BMSDataItems[40].Value2 = (short)delayVolThr;
             if (BMSDataItems[40].IsEquals==false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[40]);
             }
-            BMSDataItems[67].Value2 = (short)default3;
+            BMSDataItems[67].Value2 = (short)volThr;
             if (BMSDataItems[67].IsEquals==false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[67]);
             }
-            BMSDataItems[66].Value2 = (short)default4;
+            BMSDataItems[66].Value2 = (short)tempThr;
             if (BMSDataItems[66].IsEquals==false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[66]);
@@ -159,29 +159,29 @@ namespace DALTANO.Views
         {
             // The shifts assume each current field fits in a byte. For example SCD 0x05 with delay
             // 0x0A packs to 0x050A.
-            var se1 = (ushort)CurrParam.JW_SCD_DEFAULT << 8 | (ushort)CurrParam.JW_SCD_DELAY_DEFAULT;
-            var se2 = (ushort)CurrParam.JW_COC_DEFAULT << 8 | (ushort)CurrParam.JW_COC_DELAY_DEFAULT;
-            var se3 = (ushort)CurrParam.JW_DOC2_DELAY_DEFAULT << 8 | (ushort)CurrParam.JW_DOC1_DELAY_DEFAULT;
-            var se4 = (ushort)CurrParam.JW_DOC2_DEFAULT << 8 | (ushort)CurrParam.JW_DOC1_DEFAULT;
+            var scdAndDelay = (ushort)CurrParam.JW_SCD_DEFAULT << 8 | (ushort)CurrParam.JW_SCD_DELAY_DEFAULT;
+            var cocAndDelay = (ushort)CurrParam.JW_COC_DEFAULT << 8 | (ushort)CurrParam.JW_COC_DELAY_DEFAULT;
+            var docDelays = (ushort)CurrParam.JW_DOC2_DELAY_DEFAULT << 8 | (ushort)CurrParam.JW_DOC1_DELAY_DEFAULT;
+            var docThr = (ushort)CurrParam.JW_DOC2_DEFAULT << 8 | (ushort)CurrParam.JW_DOC1_DEFAULT;
             // The register order matches ReadParam: 39 SCD, 35 COC, 38 DOC delays and 32 DOC
             // thresholds.
-            BMSDataItems[39].Value2 = (short)se1;
+            BMSDataItems[39].Value2 = (short)scdAndDelay;
 
             if (BMSDataItems[39].IsEquals == false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[39]);
             }
-            BMSDataItems[35].Value2 = (short)se2;
+            BMSDataItems[35].Value2 = (short)cocAndDelay;
             if (BMSDataItems[35].IsEquals == false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[35]);
             }
-            BMSDataItems[38].Value2 = (short)se3;
+            BMSDataItems[38].Value2 = (short)docDelays;
             if (BMSDataItems[38].IsEquals == false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[38]);
             }
-            BMSDataItems[32].Value2 = (short)se4;
+            BMSDataItems[32].Value2 = (short)docThr;
             if (BMSDataItems[32].IsEquals == false)
             {
                 MainViewModel.SetBMSData(BMSDataItems[32]);
