@@ -192,10 +192,10 @@ namespace DALTANO.Views
             Current = Math.Round(msg.data[4].Value*0.1, 1, MidpointRounding.AwayFromZero);
             for (int i = 0; i < 6; i++)
             {
-                var t_ = (int)msg.data[22 + i].Value;
+                var temperature = (int)msg.data[22 + i].Value;
                 // A raw 1000 means the sensor has no reading, and the slot shows "-- " instead.
-                if(t_!=1000)
-                    T[i] = (t_) + "";
+                if(temperature!=1000)
+                    T[i] = (temperature) + "";
                 else
                 {
                     T[i]="-- ";
