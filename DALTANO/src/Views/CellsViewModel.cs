@@ -17,15 +17,15 @@ namespace DALTANO.Views
 
         private int _BMS_NUM_LENGTH = 16;
 
-        private double _MaxVoltage2 = 0.0;
+        private double _MaxVoltageLimit = 0.0;
 
-        private bool? _MaxVoltage2State = null;
+        private bool? _MaxVoltageLimitState = null;
 
         private double _MinVoltage = 0.0;
 
-        private double _MinVoltage2 = 0.0;
+        private double _MinVoltageLimit = 0.0;
 
-        private bool? _MinVoltage2State = null;
+        private bool? _MinVoltageLimitState = null;
 
         private double _Difference = 0.0;
 
@@ -71,29 +71,29 @@ namespace DALTANO.Views
             }
         }
 
-        public double MaxVoltage2
+        public double MaxVoltageLimit
         {
-            get { return _MaxVoltage2; }
+            get { return _MaxVoltageLimit; }
             set
             {
-                if (_MaxVoltage2 == value)
+                if (_MaxVoltageLimit == value)
                     return;
 
-                _MaxVoltage2 = value;
-                NotifyOfPropertyChange(() => MaxVoltage2);
+                _MaxVoltageLimit = value;
+                NotifyOfPropertyChange(() => MaxVoltageLimit);
             }
         }
 
-        public bool? MaxVoltage2State
+        public bool? MaxVoltageLimitState
         {
-            get { return _MaxVoltage2State; }
+            get { return _MaxVoltageLimitState; }
             set
             {
-                if (Equals(MaxVoltage2State, value))
+                if (Equals(MaxVoltageLimitState, value))
                     return;
 
-                _MaxVoltage2State = value;
-                NotifyOfPropertyChange(() => MaxVoltage2State);
+                _MaxVoltageLimitState = value;
+                NotifyOfPropertyChange(() => MaxVoltageLimitState);
             }
         }
 
@@ -110,29 +110,29 @@ namespace DALTANO.Views
             }
         }
 
-        public double MinVoltage2
+        public double MinVoltageLimit
         {
-            get { return _MinVoltage2; }
+            get { return _MinVoltageLimit; }
             set
             {
-                if (_MinVoltage2 == value)
+                if (_MinVoltageLimit == value)
                     return;
 
-                _MinVoltage2 = value;
-                NotifyOfPropertyChange(() => MinVoltage2);
+                _MinVoltageLimit = value;
+                NotifyOfPropertyChange(() => MinVoltageLimit);
             }
         }
 
-        public bool? MinVoltage2State
+        public bool? MinVoltageLimitState
         {
-            get { return _MinVoltage2State; }
+            get { return _MinVoltageLimitState; }
             set
             {
-                if (Equals(MinVoltage2State, value))
+                if (Equals(MinVoltageLimitState, value))
                     return;
 
-                _MinVoltage2State = value;
-                NotifyOfPropertyChange(() => MinVoltage2State);
+                _MinVoltageLimitState = value;
+                NotifyOfPropertyChange(() => MinVoltageLimitState);
             }
         }
         public double Difference
@@ -407,13 +407,13 @@ namespace DALTANO.Views
             AveVoltage = Math.Round(sum/msg.dataSize,4);
             // A limit of 0 or less turns the check off. Reaching the limit sets the state to
             // false; it is never set back to true here, so a flag stays until InitState clears it.
-            if (MaxVoltage2 > 0 && MaxVoltage2 <= MaxVoltage)
+            if (MaxVoltageLimit > 0 && MaxVoltageLimit <= MaxVoltage)
             {
-                MaxVoltage2State = false;
+                MaxVoltageLimitState = false;
             }
             // Mirror of the upper check: the minimum at or below the lower limit flags false.
-            if (MinVoltage2 > 0 && MinVoltage <= MinVoltage2) {
-                MinVoltage2State = false; 
+            if (MinVoltageLimit > 0 && MinVoltage <= MinVoltageLimit) {
+                MinVoltageLimitState = false; 
             }
             SetData();
         }
@@ -437,8 +437,8 @@ namespace DALTANO.Views
         /// them after a breach.
         /// </summary>
         public void InitState() {
-            MaxVoltage2State = null;
-            MinVoltage2State = null;
+            MaxVoltageLimitState = null;
+            MinVoltageLimitState = null;
         }
     }
 
