@@ -709,24 +709,24 @@ namespace DALTANO.Views
         private void 解析Ti参数()
         {
             //短路=39
-            string temp = Convert.ToString((int)BMSDataItems[39].Value, 2).PadLeft(8, '0');
-            string bitTemp = temp.Substring(0, 1);
+            string shortCircuitBits = Convert.ToString((int)BMSDataItems[39].Value, 2).PadLeft(8, '0');
+            string bitTemp = shortCircuitBits.Substring(0, 1);
             // Setting RSNS here rebuilds CircuitVs and OCVs through OnRSNSChanged before the
             // indices below are assigned, so the indices select from the list for the new RSNS.
             RSNS = Convert.ToInt32(bitTemp, 2);
-            bitTemp = temp.Substring(3, 2);
+            bitTemp = shortCircuitBits.Substring(3, 2);
             CurCircuitDelayIndex = Convert.ToInt32(bitTemp, 2);
             // The last three characters are bits 2..0, which index into the 8-entry CircuitVs
             // list.
-            bitTemp = temp.Substring(5, 3);
+            bitTemp = shortCircuitBits.Substring(5, 3);
             CurCircuitVIndex = Convert.ToInt32(bitTemp, 2);
 
             //过流=32
-            string temp2 = Convert.ToString((int)BMSDataItems[32].Value, 2).PadLeft(8, '0');
-            bitTemp = temp2.Substring(1, 3);
+            string overCurrentBits = Convert.ToString((int)BMSDataItems[32].Value, 2).PadLeft(8, '0');
+            bitTemp = overCurrentBits.Substring(1, 3);
             CurOCDelayIndex = Convert.ToInt32(bitTemp, 2);
             // Four bits give 0..15, matching the 16 entries in OCVs.
-            bitTemp = temp2.Substring(4, 4);
+            bitTemp = overCurrentBits.Substring(4, 4);
             CurOCVIndex = Convert.ToInt32(bitTemp, 2);
 
             CanSetZYParam = true;
@@ -783,19 +783,19 @@ namespace DALTANO.Views
         private void ReadKAParam()
         {
             if (BMSDataItems.Count == 0) return;
-            ushort value = (ushort)BMSDataItems[32].Value;
+            ushort delays = (ushort)BMSDataItems[32].Value;
             // In this layout each register holds three 5-bit fields: bits 14..10 = SCD, bits 9..5
             // = OCD, bits 4..0 = OCC. Register 32 holds the delays and register 39 the voltages;
             // e.g. 0x0C43 gives SCD 3, OCD 2, OCC 3.
-            VolParam.OCD_Delay = (ushort)((value >> 5) & 0x1F);
-            VolParam.OCC_Delay = (ushort)(value & 0x1F);
-            VolParam.SCD_Delay = (ushort)((value >> 10) & 0x1F);
-            Console.WriteLine("读取===TI_Delay》》》{0}", value.ToString() + "\n" + VolParam.OCD_Delay.ToString() + "\n" + VolParam.OCC_Delay.ToString() + "\n" + VolParam.SCD_Delay.ToString());
-            ushort value1 = (ushort)BMSDataItems[39].Value;
-            VolParam.OCD = (byte)((value1 >> 5) & 0x1F);
-            VolParam.OCC = (byte)(value1 & 0x1F);
-            VolParam.SCD = (byte)((value1 >> 10) & 0x1F);
-            Console.WriteLine("读取===TI_Vol》》》{0}", value1.ToString() + "\n" + VolParam.OCD.ToString() + "\n" + VolParam.OCC.ToString() + "\n" + VolParam.SCD.ToString());
+            VolParam.OCD_Delay = (ushort)((delays >> 5) & 0x1F);
+            VolParam.OCC_Delay = (ushort)(delays & 0x1F);
+            VolParam.SCD_Delay = (ushort)((delays >> 10) & 0x1F);
+            Console.WriteLine("读取===TI_Delay》》》{0}", delays.ToString() + "\n" + VolParam.OCD_Delay.ToString() + "\n" + VolParam.OCC_Delay.ToString() + "\n" + VolParam.SCD_Delay.ToString());
+            ushort thresholds = (ushort)BMSDataItems[39].Value;
+            VolParam.OCD = (byte)((thresholds >> 5) & 0x1F);
+            VolParam.OCC = (byte)(thresholds & 0x1F);
+            VolParam.SCD = (byte)((thresholds >> 10) & 0x1F);
+            Console.WriteLine("读取===TI_Vol》》》{0}", thresholds.ToString() + "\n" + VolParam.OCD.ToString() + "\n" + VolParam.OCC.ToString() + "\n" + VolParam.SCD.ToString());
         }
 
         /// <summary>
@@ -825,18 +825,18 @@ namespace DALTANO.Views
         {
             // These are the inverse of the shifts in ReadKAParam. Values over 31 are not masked,
             // so they run into the next field.
-            int val1 = (VolParam.OCD_Delay << 5) | VolParam.OCC_Delay | (VolParam.SCD_Delay << 10);
-            int val2 = (VolParam.OCD << 5) | VolParam.OCC | (VolParam.SCD << 10);
+            int delays = (VolParam.OCD_Delay << 5) | VolParam.OCC_Delay | (VolParam.SCD_Delay << 10);
+            int thresholds = (VolParam.OCD << 5) | VolParam.OCC | (VolParam.SCD << 10);
 
             //保护延时
-            BMSDataItems[32].Value2 = (short)val1;
+            BMSDataItems[32].Value2 = (short)delays;
             if (BMSDataItems[32].IsEquals == false)
                 MainViewModel.SetBMSData(BMSDataItems[32]);
             //保护电压
-            BMSDataItems[39].Value2 = (short)val2;
+            BMSDataItems[39].Value2 = (short)thresholds;
             if (BMSDataItems[39].IsEquals == false)
                 MainViewModel.SetBMSData(BMSDataItems[39]);
-            Console.WriteLine("设置Ti952===》》》{0}", val1.ToString() + "\n" + val2.ToString());
+            Console.WriteLine("设置Ti952===》》》{0}", delays.ToString() + "\n" + thresholds.ToString());
         }
         private void SetCurParam()
         {
@@ -893,15 +893,15 @@ namespace DALTANO.Views
         /// </summary>
         private void ReadTi952Param1()
         {
-            int v1 = (int)BMSDataItems[39].Value;
-            string shortValue8 = Convert.ToString(v1, 2).PadLeft(8, '0');
-            string val16 = v1.ToString("X");
+            int value = (int)BMSDataItems[39].Value;
+            string shortValue8 = Convert.ToString(value, 2).PadLeft(8, '0');
+            string val16 = value.ToString("X");
 
-            string IC_Type = shortValue8.Substring(0, 1);
-            Ti952_RSNS = Convert.ToInt32(IC_Type, 2);
+            string rsnsBit = shortValue8.Substring(0, 1);
+            Ti952_RSNS = Convert.ToInt32(rsnsBit, 2);
             //就是1个值划分为2个8位部分；值赋予；
-            int h = (v1 >> 8) & 0xFF;
-            int l = v1 & 0xFF;
+            int h = (value >> 8) & 0xFF;
+            int l = value & 0xFF;
             SCD_Circuit_Delay_VIndex = h;
             VolParam.SCD_TI_Delay = (ushort)h;
             SCD_Circuit_VIndex = l;
@@ -909,22 +909,22 @@ namespace DALTANO.Views
 
 
 
-            string msg1 = "值=" + v1.ToString() + "；16进制=" + val16 + "\n高=" + SCD_Circuit_Delay_VIndex.ToString()
+            string msg1 = "值=" + value.ToString() + "；16进制=" + val16 + "\n高=" + SCD_Circuit_Delay_VIndex.ToString()
                 + "；低=" + SCD_Circuit_VIndex.ToString();
             #region 过流电压位置32
-            v1 = (int)BMSDataItems[32].Value;
-            string shortValue8_1 = Convert.ToString(v1, 2).PadLeft(8, '0');
-            string val16_1 = v1.ToString("X");
+            value = (int)BMSDataItems[32].Value;
+            string shortValue8_1 = Convert.ToString(value, 2).PadLeft(8, '0');
+            string val16_1 = value.ToString("X");
 
             // Register 32 uses the same high/low byte split for the over-current delay and
             // threshold indices.
-            int h1 = (v1 >> 8) & 0xFF;
-            int l1 = v1 & 0xFF;
+            int h1 = (value >> 8) & 0xFF;
+            int l1 = value & 0xFF;
             OCD_Delay_VIndex = h1;
             VolParam.OCD_TI_Delay = (ushort)h1;
             OCD_VIndex = l1;
             VolParam.OCD_TI = (ushort)l1;
-            string msg2 = "值=" + v1.ToString() + "；16进制=" + val16_1 + "\n高=" + OCD_Delay_VIndex.ToString()
+            string msg2 = "值=" + value.ToString() + "；16进制=" + val16_1 + "\n高=" + OCD_Delay_VIndex.ToString()
                 + "；低=" + OCD_VIndex.ToString();
             #endregion
 
@@ -980,26 +980,26 @@ namespace DALTANO.Views
             VolParam.SCD_TI = (ushort)SCD_Circuit_VIndex;
             // The delay index goes in the high byte and the threshold index in the low byte, the
             // same split ReadTi952Param1 uses; e.g. delay 3, threshold 7 gives 3 << 8 | 7 = 775.
-            int val2 = VolParam.SCD_TI_Delay << 8 | VolParam.SCD_TI;
-            int val1 = VolParam.OCD_TI_Delay << 8 | VolParam.OCD_TI;
+            int scdValue = VolParam.SCD_TI_Delay << 8 | VolParam.SCD_TI;
+            int ocdValue = VolParam.OCD_TI_Delay << 8 | VolParam.OCD_TI;
             
             // Only registers whose packed value differs from the device copy are written, which
             // avoids redundant link traffic.
-            if (val2 != (int)BMSDataItems[39].Value)
+            if (scdValue != (int)BMSDataItems[39].Value)
             {
-                BMSDataItems[39].Value2 = (short)val2;
+                BMSDataItems[39].Value2 = (short)scdValue;
                 MainViewModel.SetBMSData(BMSDataItems[39]);
             }
-            if (val1 != (int)BMSDataItems[32].Value)
+            if (ocdValue != (int)BMSDataItems[32].Value)
             {
-                BMSDataItems[32].Value2 = (short)val1;
+                BMSDataItems[32].Value2 = (short)ocdValue;
                 MainViewModel.SetBMSData(BMSDataItems[32]);
             }
             
             
 
-            Console.WriteLine("设置Ti952===SCD》》》{0}", val2.ToString() + " == "+ VolParam.SCD_TI.ToString()+ " | "+ VolParam.SCD_TI_Delay.ToString());
-            Console.WriteLine("设置Ti952===OCD》》》{0}", val1.ToString() + " == " + VolParam.OCD_TI.ToString() + " | " + VolParam.OCD_TI_Delay.ToString());
+            Console.WriteLine("设置Ti952===SCD》》》{0}", scdValue.ToString() + " == "+ VolParam.SCD_TI.ToString()+ " | "+ VolParam.SCD_TI_Delay.ToString());
+            Console.WriteLine("设置Ti952===OCD》》》{0}", ocdValue.ToString() + " == " + VolParam.OCD_TI.ToString() + " | " + VolParam.OCD_TI_Delay.ToString());
         }
         #endregion
     }
