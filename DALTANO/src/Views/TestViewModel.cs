@@ -291,9 +291,7 @@ namespace DALTANO.Views
 
                 // Encoding.Default is the system ANSI code page, so non-ASCII text depends on the
                 // PC's regional settings.
-                string tmpStr = Encoding.Default.GetString(data);
-
-                DataRMore = tmpStr.TrimEnd('\0');
+                DataRMore = Encoding.Default.GetString(data).TrimEnd('\0');
             }
         }
         /// <summary>
@@ -440,7 +438,7 @@ namespace DALTANO.Views
             {
                 lmAddr = (uint) MainViewModel.BMSID,
                 Code = CommCode.READ_MORE,
-                rAddr = (int) 200,
+                rAddr = 200,
                 data = 30,
             };
 
