@@ -271,21 +271,21 @@ namespace DALTANO.Views
             if (result.IsErr)
                 return;
 
-            string _str = MainViewModel.PreAnalysisBMSData(result);
+            string hex = MainViewModel.PreAnalysisBMSData(result);
 
             // For every link except CanHelper the last four hex characters (two bytes) are
             // dropped, so they never become part of the text; a shorter payload gives no text.
             if (MainViewModel.Comm.GetType().Name.Equals("CanHelper") == false)
-                _str = _str.Length < 4 ? "" : _str.Substring(0, _str.Length - 4);
-            if (_str.Length > 0)
+                hex = hex.Length < 4 ? "" : hex.Substring(0, hex.Length - 4);
+            if (hex.Length > 0)
             {
                 // Each two hex characters become one byte; for example "41420000" gives four bytes
                 // that decode as "AB" once the trailing NULs are trimmed.
-                byte[] data = new byte[_str.Length / 2];
+                byte[] data = new byte[hex.Length / 2];
                 int j = 0;
-                for (int i = 0; i < _str.Length; i += 2)
+                for (int i = 0; i < hex.Length; i += 2)
                 {
-                    data[j] =Convert.ToByte(_str.Substring(i, 2), 16);
+                    data[j] =Convert.ToByte(hex.Substring(i, 2), 16);
                     j++;
                 }
 
@@ -447,10 +447,10 @@ namespace DALTANO.Views
                 return false;
             if (result.IsErr)
                 return false;
-            string _str = MainViewModel.PreAnalysisBMSData(result);
-            if (_str == "")
+            string hex = MainViewModel.PreAnalysisBMSData(result);
+            if (hex == "")
                 return false;
-            AnalysisBMSData(_str);
+            AnalysisBMSData(hex);
 
             return true;
         }
@@ -474,13 +474,13 @@ namespace DALTANO.Views
                 return false;
             if (result.IsErr)
                 return false;
-            string _str = MainViewModel.PreAnalysisBMSData(result);
-            if (_str.Length < MainViewModel.CellCount * 4)
+            string hex = MainViewModel.PreAnalysisBMSData(result);
+            if (hex.Length < MainViewModel.CellCount * 4)
                 return false;
             short[] cells = new short[MainViewModel.CellCount];
             for (int i = 0; i < cells.Length; i++)
             {
-                cells[i] = short.Parse(_str.Substring(i * 4, 4), NumberStyles.AllowHexSpecifier);
+                cells[i] = short.Parse(hex.Substring(i * 4, 4), NumberStyles.AllowHexSpecifier);
             }
             Handle(new UpdateCellViewMsg() { data = cells });
             return true;
@@ -500,8 +500,8 @@ namespace DALTANO.Views
                 // are stored without a check.
                 if (i < MainViewModel.CellCount)
                 {
-                    int tempval = CellCalibrates[i].Voltage ?? 0;
-                    if (Math.Abs(tempval - BaseVoltage) > BaseDiff)
+                    int voltage = CellCalibrates[i].Voltage ?? 0;
+                    if (Math.Abs(voltage - BaseVoltage) > BaseDiff)
                     {
                         // Builds a list of 1-based cell numbers, such as "3,7,", whose last comma
                         // is removed below.
@@ -557,14 +557,14 @@ namespace DALTANO.Views
         }
         public void Handle(UpdateCellViewMsg msg)
         {
-            double tmp = 0;
+            double sum = 0;
             // Assumes msg.data has no more than 30 entries. The first cell seeds min and max, and
             // Difference is the spread, for example 3650 - 3590 = 60.
             for (int i = 0; i < msg.data.Length; i++)
             {
                 short volt = msg.data[i];
                 CellCalibrates[i].Voltage = volt;
-                tmp += volt;
+                sum += volt;
                 if (i == 0)
                 {
                     max = volt;
@@ -638,7 +638,7 @@ namespace DALTANO.Views
                     return;
                 }
                     
-                bool flag = true;
+                bool offsetsWithinLimit = true;
                 bool checkOk = true;
                 int nIndex = 0;
                 for (int i = 0; i < CellCalibrates.Count; i++)
@@ -651,24 +651,24 @@ namespace DALTANO.Views
                     // The correction is the gap to the reference plus the offset already on the
                     // board. For example, BaseVoltage 3600, Voltage 3590 and ValueR 5 give 10 + 5
                     // = 15.
-                    int tmp = BaseVoltage - (CellCalibrates[i].Voltage ?? 0);
+                    int correction = BaseVoltage - (CellCalibrates[i].Voltage ?? 0);
 
                     // Cells already within BaseDiff of the reference are left unwritten.
-                    if (Math.Abs(tmp) >= BaseDiff)
+                    if (Math.Abs(correction) >= BaseDiff)
                     {
-                        tmp = tmp + (CellCalibrates[i].ValueR ?? 0);
+                        correction = correction + (CellCalibrates[i].ValueR ?? 0);
 
                         // A new offset over 50 in size stops the whole run, and cells after this
                         // one are not written.
-                        if (Math.Abs(tmp) > 50)
+                        if (Math.Abs(correction) > 50)
                         {
                             nIndex = CellCalibrates[i].Index;
-                            flag = false;
+                            offsetsWithinLimit = false;
                             break;
                         }
                         else
                         {
-                            CellCalibrates[i].ValueW = tmp;
+                            CellCalibrates[i].ValueW = correction;
                             Set(CellCalibrates[i]);
                         }
                     }
@@ -702,11 +702,11 @@ namespace DALTANO.Views
                 eventAggregator.Publish(new StopMsg() { Stop = false });
                 Execute.OnUIThread(() =>
                 {
-                    if (flag && checkOk)
+                    if (offsetsWithinLimit && checkOk)
                     {
                      ZdfFlatUI.ZMessageBox.Show("校准完成");
                     }
-                    else if (!flag)
+                    else if (!offsetsWithinLimit)
                     {
                         ZdfFlatUI.ZMessageBox.Show("校准失败,第" + nIndex + "串校准值超过50mv,请检查板子!");
                     }
@@ -764,23 +764,23 @@ namespace DALTANO.Views
                         }
                         // Uses each cell's own saved reference voltage instead of the shared
                         // BaseVoltage.
-                        int tmp = (int)(CellCalibrates[i].ValueWBaseVoltage- CellCalibrates[i].Voltage);
+                        int correction = (int)(CellCalibrates[i].ValueWBaseVoltage- CellCalibrates[i].Voltage);
                         Console.WriteLine("基准电压测算》》》{0}",
-                            "位置：" + i + " | 差：" + tmp+ " | 电压校准2值："+CellCalibrates[i].ValueWBaseVoltage);
+                            "位置：" + i + " | 差：" + correction+ " | 电压校准2值："+CellCalibrates[i].ValueWBaseVoltage);
                         // A raw gap over 50 marks the cell as failed but does not stop the loop. A
                         // gap over 50 after adding ValueR stops it.
-                        if (Math.Abs(tmp) > 50)
+                        if (Math.Abs(correction) > 50)
                         {
                             flagError = true;
                             sbError.Append((CellCalibrates[i].Index).ToString()+" ");
                         }
-                        else if (Math.Abs(tmp) >= BaseDiff)
+                        else if (Math.Abs(correction) >= BaseDiff)
                         {
-                            tmp = tmp + (CellCalibrates[i].ValueR ?? 0);
+                            correction = correction + (CellCalibrates[i].ValueR ?? 0);
 
                             Console.WriteLine("测11》》》{0}",
-                                "x：" + tmp + " | 差：" + CellCalibrates[i].ValueR);
-                            if (Math.Abs(tmp) > 50)
+                                "x：" + correction + " | 差：" + CellCalibrates[i].ValueR);
+                            if (Math.Abs(correction) > 50)
                             {
                                 flagError = true;
                                 sbError.Append((CellCalibrates[i].Index).ToString() + " ");
@@ -788,10 +788,10 @@ namespace DALTANO.Views
                             }
                             else
                             {
-                                CellCalibrates[i].ValueW = tmp;
+                                CellCalibrates[i].ValueW = correction;
 
                                 Console.WriteLine("测22》》》{0}",
-                                    "x：" + tmp + " | 写入值：" + CellCalibrates[i].ValueW);
+                                    "x：" + correction + " | 写入值：" + CellCalibrates[i].ValueW);
                                 
                                 flagSuccess = true;
                                 Set(CellCalibrates[i]);
