@@ -621,21 +621,21 @@ namespace DALTANO.Views
                 string writeDate_Path = AppDomain.CurrentDomain.BaseDirectory + "saveWriteDate.json";
                 if (isSaveData)
                 {
-                    JObject tesdaobject = new JObject();
+                    JObject jsonObject = new JObject();
                     // The first write slot stores the second register's value and vice versa; keep
                     // this pairing in step with the load branch or saved values swap between the
                     // two fields on the next start.
-                    tesdaobject["dataWrite1"] = DataMore2;
-                    tesdaobject["dataWrite2"] = DataMore;
+                    jsonObject["dataWrite1"] = DataMore2;
+                    jsonObject["dataWrite2"] = DataMore;
 
                     StreamWriter writer = new StreamWriter(writeDate_Path, false);
-                    writer.Write(tesdaobject);
+                    writer.Write(jsonObject);
                     writer.Close();
                 }
                 else if (File.Exists(writeDate_Path))
                 {
                     StreamReader reader = new StreamReader(writeDate_Path);
-                    string tesdaobject = reader.ReadToEnd();
+                    string json = reader.ReadToEnd();
                     if (reader != null)
                         reader.Close();
 
@@ -643,7 +643,7 @@ namespace DALTANO.Views
                     // and "dataWrite2" holds DataMore, matching the save branch above. A file
                     // missing either key throws here and the catch below leaves both fields at
                     // whatever was already set.
-                    JObject obj = (JObject)JsonConvert.DeserializeObject(tesdaobject);
+                    JObject obj = (JObject)JsonConvert.DeserializeObject(json);
                     DataMore2 = obj["dataWrite1"].ToObject<string>();
                     DataMore = obj["dataWrite2"].ToObject<string>();
                 }
@@ -688,17 +688,17 @@ namespace DALTANO.Views
                 // Two hex characters make one byte, so a 20-character register read of
                 // "41424300..." gives bytes 0x41,0x42,0x43,0x00... An odd length leaves the last
                 // character unread.
-                byte[] sb = new byte[data.Length / 2];
+                byte[] bytes = new byte[data.Length / 2];
                 int n = 0;
                 for (int i = 0; i < data.Length; i += 2)
                 {
-                    sb[n] = Convert.ToByte(data.Substring(i, 2), 16);
+                    bytes[n] = Convert.ToByte(data.Substring(i, 2), 16);
                     n++;
                 }
                 // Decoded with the machine's default ANSI code page, so non-ASCII model text
                 // depends on the PC's regional settings; trailing NUL padding from the register is
                 // stripped.
-                string s = Encoding.Default.GetString(sb);
+                string s = Encoding.Default.GetString(bytes);
                 DataRMore = s.TrimEnd('\0');
             }
         }
@@ -724,14 +724,14 @@ namespace DALTANO.Views
             }
             if (data.Length > 0)
             {
-                byte[] sb = new byte[data.Length / 2];
+                byte[] bytes = new byte[data.Length / 2];
                 int n = 0;
                 for (int i = 0; i < data.Length; i += 2)
                 {
-                    sb[n] = Convert.ToByte(data.Substring(i, 2), 16);
+                    bytes[n] = Convert.ToByte(data.Substring(i, 2), 16);
                     n++;
                 }
-                string s = Encoding.Default.GetString(sb);
+                string s = Encoding.Default.GetString(bytes);
                 DataRMore2 = s.TrimEnd('\0');
                 // The second register is also treated as the product model, so ChanPinModel always
                 // follows DataRMore2 after a successful read.
