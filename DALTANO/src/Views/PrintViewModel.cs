@@ -674,8 +674,7 @@ namespace DALTANO.Views
             if (rBase == null) return;
             if (rBase.IsErr) return;
             //增加对Can通信的支持，在使用Can通信是不需要对数据进行预处理
-            string data;
-            data = MainViewModel.PreAnalysisBMSData(rBase);
+            string data = MainViewModel.PreAnalysisBMSData(rBase);
             if (!MainViewModel.Comm.GetType().Name.Equals("CanHelper"))
             {
                 // Over non-CAN links the last four hex characters are dropped before decoding; CAN
@@ -716,8 +715,7 @@ namespace DALTANO.Views
             BaseData rBase = MainViewModel.Comm.SendAndRead(bd, AppConfig.WaitTime);
             if (rBase == null) return;
             if (rBase.IsErr) return;
-            string data;
-            data = MainViewModel.PreAnalysisBMSData(rBase);
+            string data = MainViewModel.PreAnalysisBMSData(rBase);
             if (!MainViewModel.Comm.GetType().Name.Equals("CanHelper"))
             {
                 data = data.Length < 4 ? "" : data.Substring(0, data.Length - 4);
