@@ -299,17 +299,18 @@ namespace DALTANO.Views
             //发送数据
 
 
-            string HexStr = ((UInt16)(len+2)).ToString("X4");
+            string lenHex = ((UInt16)(len+2)).ToString("X4");
             // The length field is len+2, split through a 4-digit hex string. For len=1024 the
-            // string is "0402", so a=0x04 (high) and b=0x02 (low).
-            byte a = (byte)Int32.Parse(HexStr.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-            byte b = (byte)Int32.Parse(HexStr.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            // string is "0402", so lenHigh=0x04 and lenLow=0x02.
+            byte lenHigh = (byte)Int32.Parse(lenHex.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            byte lenLow = (byte)Int32.Parse(lenHex.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 
-            string HexStr1 = ((UInt16)id).ToString("X4");
-            byte c = (byte)Int32.Parse(HexStr1.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-            byte d = (byte)Int32.Parse(HexStr1.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-            // Both fields are written low byte first: b,a then d,c. For id 3 that gives 03 00.
-            byte[] sendBuffer = new byte[5] { 0xA2, b,a, d,c };
+            string idHex = ((UInt16)id).ToString("X4");
+            byte idHigh = (byte)Int32.Parse(idHex.Substring(0, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            byte idLow = (byte)Int32.Parse(idHex.Substring(2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            // Both fields are written low byte first: lenLow,lenHigh then idLow,idHigh. For id 3
+            // that gives 03 00.
+            byte[] sendBuffer = new byte[5] { 0xA2, lenLow,lenHigh, idLow,idHigh };
            
 
             byte[] realSendBuffer = new byte[ headBuffer.Length + sendBuffer.Length + len + 2];
@@ -531,7 +532,7 @@ namespace DALTANO.Views
         /// </summary>
         public void IsCompleted()
         {
-            int cur = 0;
+            int finished = 0;
             for (int i = 0; i < serialNumbers.Count; i++)
             {
                 //1 、停止(1)目标序列号不匹配/下载文件/文件CRC校验未通过/ 缓冲区错误/ BMS 序列号错误(FF)
@@ -540,16 +541,16 @@ namespace DALTANO.Views
                 //步骤3 已经完成
                 if (!serialNumbers[i].CanDo)
                 {
-                    cur++;
+                    finished++;
                 }
                 else if (serialNumbers[i].CanDo && serialNumbers[i].Step == Step.A3)
                 {
-                    cur++;
+                    finished++;
                 }
             }
 
             //说明全部完成了
-            if(cur == serialNumbers.Count)
+            if(finished == serialNumbers.Count)
             {
                 this.CanSelectedFile = true;
                 this.CanStarUpdate = true;
