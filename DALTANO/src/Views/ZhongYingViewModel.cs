@@ -894,37 +894,37 @@ namespace DALTANO.Views
         private void ReadTi952Param1()
         {
             int value = (int)BMSDataItems[39].Value;
-            string shortValue8 = Convert.ToString(value, 2).PadLeft(8, '0');
-            string val16 = value.ToString("X");
+            string scdBits = Convert.ToString(value, 2).PadLeft(8, '0');
+            string scdHex = value.ToString("X");
 
-            string rsnsBit = shortValue8.Substring(0, 1);
+            string rsnsBit = scdBits.Substring(0, 1);
             Ti952_RSNS = Convert.ToInt32(rsnsBit, 2);
             //就是1个值划分为2个8位部分；值赋予；
-            int h = (value >> 8) & 0xFF;
-            int l = value & 0xFF;
-            SCD_Circuit_Delay_VIndex = h;
-            VolParam.SCD_TI_Delay = (ushort)h;
-            SCD_Circuit_VIndex = l;
-            VolParam.SCD_TI = (ushort)l;
+            int scdDelay = (value >> 8) & 0xFF;
+            int scdThr = value & 0xFF;
+            SCD_Circuit_Delay_VIndex = scdDelay;
+            VolParam.SCD_TI_Delay = (ushort)scdDelay;
+            SCD_Circuit_VIndex = scdThr;
+            VolParam.SCD_TI = (ushort)scdThr;
 
 
 
-            string msg1 = "值=" + value.ToString() + "；16进制=" + val16 + "\n高=" + SCD_Circuit_Delay_VIndex.ToString()
+            string msg1 = "值=" + value.ToString() + "；16进制=" + scdHex + "\n高=" + SCD_Circuit_Delay_VIndex.ToString()
                 + "；低=" + SCD_Circuit_VIndex.ToString();
             #region 过流电压位置32
             value = (int)BMSDataItems[32].Value;
-            string shortValue8_1 = Convert.ToString(value, 2).PadLeft(8, '0');
-            string val16_1 = value.ToString("X");
+            string ocdBits = Convert.ToString(value, 2).PadLeft(8, '0');
+            string ocdHex = value.ToString("X");
 
             // Register 32 uses the same high/low byte split for the over-current delay and
             // threshold indices.
-            int h1 = (value >> 8) & 0xFF;
-            int l1 = value & 0xFF;
-            OCD_Delay_VIndex = h1;
-            VolParam.OCD_TI_Delay = (ushort)h1;
-            OCD_VIndex = l1;
-            VolParam.OCD_TI = (ushort)l1;
-            string msg2 = "值=" + value.ToString() + "；16进制=" + val16_1 + "\n高=" + OCD_Delay_VIndex.ToString()
+            int ocdDelay = (value >> 8) & 0xFF;
+            int ocdThr = value & 0xFF;
+            OCD_Delay_VIndex = ocdDelay;
+            VolParam.OCD_TI_Delay = (ushort)ocdDelay;
+            OCD_VIndex = ocdThr;
+            VolParam.OCD_TI = (ushort)ocdThr;
+            string msg2 = "值=" + value.ToString() + "；16进制=" + ocdHex + "\n高=" + OCD_Delay_VIndex.ToString()
                 + "；低=" + OCD_VIndex.ToString();
             #endregion
 
@@ -961,14 +961,14 @@ namespace DALTANO.Views
             #region 短路
             VolParam.SCD_TI = (ushort)SCD_Circuit_VIndex;
             #endregion
-            int val1 = VolParam.OCD_TI_Delay | VolParam.OCD_TI;
-            int val2 = VolParam.SCD_TI_Delay | VolParam.SCD_TI;
-            Console.WriteLine("设置==1111》》》{0}", val1.ToString() + "\n" + VolParam.OCD_TI_Delay.ToString() + "\n" + VolParam.OCD_TI.ToString());
-            Console.WriteLine("设置==2222》》》{0}", val2.ToString() + "\n" + VolParam.SCD_TI_Delay.ToString() + "\n" + VolParam.SCD_TI.ToString());
-            int val22 = SCD_Circuit_Delay_VIndex << 8 | SCD_Circuit_VIndex & 0xFF;
-            Console.WriteLine("设置Ti952===延时》》》{0}", val22);
-            int val222 = OCD_Delay_VIndex << 8 | OCD_VIndex & 0xFF;
-            Console.WriteLine("设置Ti952===电压》》》{0}", val222);
+            int ocdValue = VolParam.OCD_TI_Delay | VolParam.OCD_TI;
+            int scdValue = VolParam.SCD_TI_Delay | VolParam.SCD_TI;
+            Console.WriteLine("设置==1111》》》{0}", ocdValue.ToString() + "\n" + VolParam.OCD_TI_Delay.ToString() + "\n" + VolParam.OCD_TI.ToString());
+            Console.WriteLine("设置==2222》》》{0}", scdValue.ToString() + "\n" + VolParam.SCD_TI_Delay.ToString() + "\n" + VolParam.SCD_TI.ToString());
+            int scdIndexValue = SCD_Circuit_Delay_VIndex << 8 | SCD_Circuit_VIndex & 0xFF;
+            Console.WriteLine("设置Ti952===延时》》》{0}", scdIndexValue);
+            int ocdIndexValue = OCD_Delay_VIndex << 8 | OCD_VIndex & 0xFF;
+            Console.WriteLine("设置Ti952===电压》》》{0}", ocdIndexValue);
             CanSetZYParam = false;
         }
         private void SetTi952()
