@@ -622,11 +622,11 @@ namespace DALTANO.Views
         /// <summary>
         /// A live item resends its current step. A stopped item only triggers the completion check.
         /// </summary>
-        private void Item_TimeOut(SerialNumberItem data)
+        private void Item_TimeOut(SerialNumberItem item)
         {
-            if(data.CanDo)
+            if(item.CanDo)
             {
-                ExecuteFun(data);
+                ExecuteFun(item);
             }
             else
             {
