@@ -155,7 +155,7 @@ namespace DALTANO.Views
         {
             // Loads the last written strings from disk and triggers a read of the second register;
             // the false argument means nothing is written at start-up.
-            SaveWriteData(false);
+            SaveOrLoadWriteData(false);
         }
 
         #region SIM打印参数
@@ -519,7 +519,7 @@ namespace DALTANO.Views
             }
             // Saved before the send, so the file keeps the entered value even when the write fails
             // or gets no reply.
-            SaveWriteData(true);
+            SaveOrLoadWriteData(true);
             // Refreshed from the shared BMS id before every write so the request goes to the unit
             // currently selected elsewhere in the app.
             DeviceAddr = MainViewModel.BMSID;
@@ -574,7 +574,7 @@ namespace DALTANO.Views
                 MessageBox.Show("写入值长度需大于3！");
                 return;
             }
-            SaveWriteData(true);
+            SaveOrLoadWriteData(true);
             DeviceAddr2 = MainViewModel.BMSID;
             BaseData bd = new BaseData()
             {
@@ -614,7 +614,7 @@ namespace DALTANO.Views
         /**
          * 保存或读取保存的值
          * */
-        private void SaveWriteData(bool isSaveData)
+        private void SaveOrLoadWriteData(bool isSaveData)
         {
             try
             {
