@@ -22,12 +22,8 @@ using IContainer = StyletIoC.IContainer;
 
 namespace DALTANO
 {
-	// Token: 0x02000005 RID: 5
 	public class MainViewModel : Screen, IHandle<StopMsg>, IHandle, IHandle<AddDeviceMsg>
 	{
-		// Token: 0x17000029 RID: 41
-		// (get) Token: 0x0600004C RID: 76 RVA: 0x00004003 File Offset: 0x00002203
-		// (set) Token: 0x0600004D RID: 77 RVA: 0x0000400B File Offset: 0x0000220B
 		public PackeViewModel _PackeView
 		{
 			get
@@ -45,9 +41,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700002A RID: 42
-		// (get) Token: 0x0600004E RID: 78 RVA: 0x0000402E File Offset: 0x0000222E
-		// (set) Token: 0x0600004F RID: 79 RVA: 0x00004036 File Offset: 0x00002236
 		public BmsViewModel _BmsView
 		{
 			get
@@ -65,9 +58,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700002B RID: 43
-		// (get) Token: 0x06000050 RID: 80 RVA: 0x00004059 File Offset: 0x00002259
-		// (set) Token: 0x06000051 RID: 81 RVA: 0x00004061 File Offset: 0x00002261
 		public CellsViewModel _CellsView
 		{
 			get
@@ -85,9 +75,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700002C RID: 44
-		// (get) Token: 0x06000052 RID: 82 RVA: 0x00004084 File Offset: 0x00002284
-		// (set) Token: 0x06000053 RID: 83 RVA: 0x0000408C File Offset: 0x0000228C
 		public TestViewModel _TestView
 		{
 			get
@@ -105,9 +92,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700002D RID: 45
-		// (get) Token: 0x06000054 RID: 84 RVA: 0x000040AF File Offset: 0x000022AF
-		// (set) Token: 0x06000055 RID: 85 RVA: 0x000040B7 File Offset: 0x000022B7
 		public ZhongYingViewModel _ZhongYingView
 		{
 			get
@@ -125,9 +109,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700002E RID: 46
-		// (get) Token: 0x06000056 RID: 86 RVA: 0x000040DA File Offset: 0x000022DA
-		// (set) Token: 0x06000057 RID: 87 RVA: 0x000040E2 File Offset: 0x000022E2
 		public JwViewModel _JwViewModel
 		{
 			get
@@ -145,9 +126,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700002F RID: 47
-		// (get) Token: 0x06000058 RID: 88 RVA: 0x00004105 File Offset: 0x00002305
-		// (set) Token: 0x06000059 RID: 89 RVA: 0x0000410D File Offset: 0x0000230D
 		public PrintViewModel _PringView
 		{
 			get
@@ -165,9 +143,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000030 RID: 48
-		// (get) Token: 0x0600005A RID: 90 RVA: 0x00004130 File Offset: 0x00002330
-		// (set) Token: 0x0600005B RID: 91 RVA: 0x00004138 File Offset: 0x00002338
 		public CellsCharViewModel _CellsCharViewModel
 		{
 			get
@@ -185,9 +160,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000031 RID: 49
-		// (get) Token: 0x0600005C RID: 92 RVA: 0x0000415B File Offset: 0x0000235B
-		// (set) Token: 0x0600005D RID: 93 RVA: 0x00004163 File Offset: 0x00002363
 		public LevelAlarmViewModel _LevelAlarm
 		{
 			get
@@ -205,9 +177,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000040 RID: 64
-		// (get) Token: 0x0600006C RID: 108 RVA: 0x000041E1 File Offset: 0x000023E1
-		// (set) Token: 0x0600006D RID: 109 RVA: 0x000041E9 File Offset: 0x000023E9
 		public string Version
 		{
 			get
@@ -225,7 +194,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x06000070 RID: 112 RVA: 0x00004214 File Offset: 0x00002414
 		public MainViewModel(IContainer container, IWindowManager windowManager, PackeViewModel packeView, BmsViewModel bmsView, CellsViewModel cellsView, TestViewModel testView, ZhongYingViewModel zhongYingView, JwViewModel jwViewModel, PrintViewModel printView, LevelAlarmViewModel lAlarmView, IEventAggregator eventAggregator)
 		{
 			this._container = container;
@@ -256,12 +224,8 @@ namespace DALTANO
 			this.InitDeviceData();
 		}
 
-		// Token: 0x1700004C RID: 76
-		// (get) Token: 0x06000082 RID: 130 RVA: 0x0000444F File Offset: 0x0000264F
-		// (set) Token: 0x06000083 RID: 131 RVA: 0x00004457 File Offset: 0x00002657
 		public static IComm Comm { get; set; }
 
-		// Token: 0x06000084 RID: 132 RVA: 0x00004460 File Offset: 0x00002660
 		public bool OpenCommView()
 		{
 			CommViewModel viewModel = this._container.Get<CommViewModel>(null);
@@ -278,7 +242,6 @@ namespace DALTANO
 			return result;
 		}
 
-		// Token: 0x06000085 RID: 133 RVA: 0x000044A0 File Offset: 0x000026A0
 		public void CreateCommObject(CommViewModel wnd)
 		{
 			// The old link is closed before it is replaced, so only one transport is ever held
@@ -332,7 +295,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x06000086 RID: 134 RVA: 0x00004608 File Offset: 0x00002808
 		public void Connection()
 		{
 			if (MainViewModel.Comm?.Connection() == false)
@@ -348,7 +310,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x06000087 RID: 135 RVA: 0x00004698 File Offset: 0x00002898
 		public void Disconnection()
 		{
 			if (MainViewModel.Comm != null)
@@ -358,7 +319,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x06000088 RID: 136 RVA: 0x000046F4 File Offset: 0x000028F4
 		public void OnLanguageSwitching()
 		{
 			ResourceDictionary resourceDictionary = null;
@@ -398,9 +358,6 @@ namespace DALTANO
 			Application.Current.Resources.MergedDictionaries.Add(resourceDictionary);
 		}
 
-		// Token: 0x1700004D RID: 77
-		// (get) Token: 0x0600008A RID: 138 RVA: 0x000048A2 File Offset: 0x00002AA2
-		// (set) Token: 0x0600008B RID: 139 RVA: 0x000048AA File Offset: 0x00002AAA
 		public bool IsAutoDc
 		{
 			get
@@ -417,9 +374,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700004E RID: 78
-		// (get) Token: 0x0600008C RID: 140 RVA: 0x000048D8 File Offset: 0x00002AD8
-		// (set) Token: 0x0600008D RID: 141 RVA: 0x000048E0 File Offset: 0x00002AE0
 		public bool NeedSaveData
 		{
 			get
@@ -436,9 +390,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700004F RID: 79
-		// (get) Token: 0x0600008E RID: 142 RVA: 0x0000490E File Offset: 0x00002B0E
-		// (set) Token: 0x0600008F RID: 143 RVA: 0x00004916 File Offset: 0x00002B16
 		public string StartMenuImg
 		{
 			get
@@ -456,9 +407,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000050 RID: 80
-		// (get) Token: 0x06000090 RID: 144 RVA: 0x00004939 File Offset: 0x00002B39
-		// (set) Token: 0x06000091 RID: 145 RVA: 0x00004941 File Offset: 0x00002B41
 		public string StartMenuText
 		{
 			get
@@ -476,9 +424,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000051 RID: 81
-		// (get) Token: 0x06000092 RID: 146 RVA: 0x00004964 File Offset: 0x00002B64
-		// (set) Token: 0x06000093 RID: 147 RVA: 0x0000496C File Offset: 0x00002B6C
 		public bool CanOnClickStartMenu
 		{
 			get
@@ -495,7 +440,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x06000094 RID: 148 RVA: 0x0000499C File Offset: 0x00002B9C
 		public void OnClickStartMenu()
 		{
 			// While collection is busy, PreStart is not checked, so stopping never needs a
@@ -529,7 +473,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x06000095 RID: 149 RVA: 0x00004A50 File Offset: 0x00002C50
 		private bool PreStart()
 		{
 			// The comm dialog is offered only when there is no link or the link is down. The
@@ -541,7 +484,6 @@ namespace DALTANO
 			return this.CommState == true;
 		}
 
-		// Token: 0x06000096 RID: 150 RVA: 0x00004A9E File Offset: 0x00002C9E
 		private void Start()
 		{
 			this.IsBusy = true;
@@ -553,7 +495,6 @@ namespace DALTANO
 			this._BmsView.开始采集();
 		}
 
-		// Token: 0x06000097 RID: 151 RVA: 0x00004ADB File Offset: 0x00002CDB
 		private void Stop()
 		{
 			this.IsBusy = false;
@@ -562,14 +503,12 @@ namespace DALTANO
 			this._BmsView.停止采集();
 		}
 
-		// Token: 0x06000099 RID: 153 RVA: 0x00004B18 File Offset: 0x00002D18
 		public void OpenParamWnd()
 		{
 			ParamViewModel viewModel = this._container.Get<ParamViewModel>(null);
 			this._windowManager.ShowDialog(viewModel);
 		}
 
-		// Token: 0x0600009A RID: 154 RVA: 0x00004B50 File Offset: 0x00002D50
 		public void OpenHistoryView()
 		{
 			HistoryViewModel viewModel = this._container.Get<HistoryViewModel>(null);
@@ -577,7 +516,6 @@ namespace DALTANO
 			this._windowManager.ShowDialog(viewModel);
 		}
 
-		// Token: 0x0600009B RID: 155 RVA: 0x00004B84 File Offset: 0x00002D84
 		public void OpenAlarmView()
 		{
 			// Running collection is stopped first, so the dialog has the link to itself.
@@ -602,7 +540,6 @@ namespace DALTANO
 			this._windowManager.ShowDialog(alarmViewModel);
 		}
 
-		// Token: 0x0600009C RID: 156 RVA: 0x00004C1C File Offset: 0x00002E1C
 		private bool CnaBurn()
 		{
 			string msg = "";
@@ -640,7 +577,6 @@ namespace DALTANO
 			return result;
 		}
 
-		// Token: 0x0600009D RID: 157 RVA: 0x00004CB4 File Offset: 0x00002EB4
 		public void OnUART_Download()
 		{
 			try
@@ -672,7 +608,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x0600009E RID: 158 RVA: 0x00004D40 File Offset: 0x00002F40
 		public void OnCAN_Download()
 		{
 			if (this.CnaBurn())
@@ -688,7 +623,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x0600009F RID: 159 RVA: 0x00004DB8 File Offset: 0x00002FB8
 		public void OnTCP_Download()
 		{
 			if (this.CnaBurn())
@@ -703,7 +637,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000A0 RID: 160 RVA: 0x00004E20 File Offset: 0x00003020
 		public void OnDataMonitor()
 		{
 			if (this.IsBusy)
@@ -717,9 +650,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000052 RID: 82
-		// (get) Token: 0x060000A2 RID: 162 RVA: 0x00004E6A File Offset: 0x0000306A
-		// (set) Token: 0x060000A3 RID: 163 RVA: 0x00004E72 File Offset: 0x00003072
 		public BindableCollection<DeviceData> DeviceDatas
 		{
 			get
@@ -736,9 +666,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000053 RID: 83
-		// (get) Token: 0x060000A4 RID: 164 RVA: 0x00004E9C File Offset: 0x0000309C
-		// (set) Token: 0x060000A5 RID: 165 RVA: 0x00004EA4 File Offset: 0x000030A4
 		public int CurDeviceIndex
 		{
 			get
@@ -755,9 +682,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000054 RID: 84
-		// (get) Token: 0x060000A6 RID: 166 RVA: 0x00004ECA File Offset: 0x000030CA
-		// (set) Token: 0x060000A7 RID: 167 RVA: 0x00004ED2 File Offset: 0x000030D2
 		public bool IsAutoIndex
 		{
 			get
@@ -774,9 +698,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000055 RID: 85
-		// (get) Token: 0x060000A8 RID: 168 RVA: 0x00004EFD File Offset: 0x000030FD
-		// (set) Token: 0x060000A9 RID: 169 RVA: 0x00004F05 File Offset: 0x00003105
 		public bool IsStartMul
 		{
 			get
@@ -793,7 +714,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000AA RID: 170 RVA: 0x00004F30 File Offset: 0x00003130
 		public void InitDeviceData()
 		{
 			// There are always 15 device slots, labelled 1 to 15. All start disabled and
@@ -809,7 +729,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000AB RID: 171 RVA: 0x00004F90 File Offset: 0x00003190
 		public void CheckDevice(string index)
 		{
 			// The index is zero-based into DeviceDatas. It must parse as an int and lie within 0
@@ -835,9 +754,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000056 RID: 86
-		// (get) Token: 0x060000AC RID: 172 RVA: 0x0000506D File Offset: 0x0000326D
-		// (set) Token: 0x060000AD RID: 173 RVA: 0x00005075 File Offset: 0x00003275
 		public bool CanOnClickMulStartMenu
 		{
 			get
@@ -854,7 +770,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000AE RID: 174 RVA: 0x00005098 File Offset: 0x00003298
 		public void OnClickMulStartMenu()
 		{
 			if (!this.IsStartMul)
@@ -881,7 +796,6 @@ namespace DALTANO
 			this.IsStartMul = !this.IsStartMul;
 		}
 
-		// Token: 0x060000AF RID: 175 RVA: 0x00005130 File Offset: 0x00003330
 		private void StartMul()
 		{
 			this.InitTimer();
@@ -909,7 +823,6 @@ namespace DALTANO
 			this._Timer.Start();
 		}
 
-		// Token: 0x060000B0 RID: 176 RVA: 0x000051CD File Offset: 0x000033CD
 		private void StopMul()
 		{
 			this._BmsView.停止采集2();
@@ -917,7 +830,6 @@ namespace DALTANO
 			this._Timer.Stop();
 		}
 
-		// Token: 0x060000B1 RID: 177 RVA: 0x000051FA File Offset: 0x000033FA
 		private void InitTimer()
 		{
 			// The timer is built once and then reused by every later multi-device start.
@@ -930,7 +842,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000B2 RID: 178 RVA: 0x00005239 File Offset: 0x00003439
 		private void 切换设备(object sender, EventArgs e)
 		{
 			if (this.IsAutoIndex)
@@ -965,14 +876,10 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000B3 RID: 179 RVA: 0x00005264 File Offset: 0x00003464
 		public void Handle(AddDeviceMsg message)
 		{
 		}
 
-		// Token: 0x17000057 RID: 87
-		// (get) Token: 0x060000B5 RID: 181 RVA: 0x00005362 File Offset: 0x00003562
-		// (set) Token: 0x060000B6 RID: 182 RVA: 0x0000536A File Offset: 0x0000356A
 		public bool IsBusy
 		{
 			get
@@ -989,9 +896,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000058 RID: 88
-		// (get) Token: 0x060000B7 RID: 183 RVA: 0x00005398 File Offset: 0x00003598
-		// (set) Token: 0x060000B8 RID: 184 RVA: 0x000053A0 File Offset: 0x000035A0
 		public string CommName
 		{
 			get
@@ -1009,9 +913,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000059 RID: 89
-		// (get) Token: 0x060000B9 RID: 185 RVA: 0x000053C3 File Offset: 0x000035C3
-		// (set) Token: 0x060000BA RID: 186 RVA: 0x000053CB File Offset: 0x000035CB
 		public bool? CommState
 		{
 			get
@@ -1030,14 +931,8 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700005A RID: 90
-		// (get) Token: 0x060000BB RID: 187 RVA: 0x000053F5 File Offset: 0x000035F5
-		// (set) Token: 0x060000BC RID: 188 RVA: 0x000053FD File Offset: 0x000035FD
 		public static int BMSID { get; set; }
 
-		// Token: 0x1700005B RID: 91
-		// (get) Token: 0x060000BD RID: 189 RVA: 0x00005406 File Offset: 0x00003606
-		// (set) Token: 0x060000BE RID: 190 RVA: 0x0000540E File Offset: 0x0000360E
 		public int BMS_ID
 		{
 			get
@@ -1054,14 +949,8 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x140000BC RID: 188
-		// (add) Token: 0x060000BF RID: 191 RVA: 0x0000543C File Offset: 0x0000363C
-		// (remove) Token: 0x060000C0 RID: 192 RVA: 0x00005474 File Offset: 0x00003674
 		public static event EventHandler<PropertyChangedEventArgs> StaticPropertyChanged;
 
-		// Token: 0x1700005C RID: 92
-		// (get) Token: 0x060000C1 RID: 193 RVA: 0x000054A9 File Offset: 0x000036A9
-		// (set) Token: 0x060000C2 RID: 194 RVA: 0x000054B0 File Offset: 0x000036B0
 		public static int CellCount
 		{
 			get
@@ -1077,9 +966,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700005D RID: 93
-		// (get) Token: 0x060000C3 RID: 195 RVA: 0x000054C9 File Offset: 0x000036C9
-		// (set) Token: 0x060000C4 RID: 196 RVA: 0x000054D1 File Offset: 0x000036D1
 		public int Cell_Count
 		{
 			get
@@ -1096,12 +982,8 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x1700005E RID: 94
-		// (get) Token: 0x060000C5 RID: Token: 0x00000014 RID: 20 RVA: 0x000050F3 File Offset: 0x000032F3
-		// (set) Token: 0x060000C6 RID: Token: 0x00000015 RID: 21 RVA: 0x000050FB File Offset: 0x000032FB
 		public static int DataItemCount { get; set; }
 
-		// Token: 0x060000C9 RID: 201 RVA: 0x000054FF File Offset: 0x000036FF
 		public void Handle(StopMsg msg)
 		{
 			if (this.IsAutoDc)
@@ -1119,7 +1001,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000CA RID: 202 RVA: 0x0000553C File Offset: 0x0000373C
 		public static Dictionary<int, string> PreAnalysisBMSData2(BaseData data)
 		{
 			Dictionary<int, string> dictionary = new Dictionary<int, string>();
@@ -1188,7 +1069,6 @@ namespace DALTANO
 			return result;
 		}
 
-		// Token: 0x060000CB RID: 203 RVA: 0x00005730 File Offset: 0x00003930
 		public static string PreAnalysisBMSData(BaseData data)
 		{
 			Type type = MainViewModel.Comm.GetType();
@@ -1231,7 +1111,6 @@ namespace DALTANO
 			return result;
 		}
 
-		// Token: 0x060000CC RID: 204 RVA: 0x00005815 File Offset: 0x00003A15
 		public static void WriteBmsData(BMSDataItem bMSDataItem, int value)
 		{
 			// The value is cut to a signed 16-bit number before it is stored. For example, 40000
@@ -1241,7 +1120,6 @@ namespace DALTANO
 			Task.Run<bool>(() => MainViewModel.SetBMSData(bMSDataItem));
 		}
 
-		// Token: 0x060000CD RID: 205 RVA: 0x00005840 File Offset: 0x00003A40
 		public static bool SetBMSData(BMSDataItem item)
 		{
 			// A BMSID of 0 counts as no board selected, so nothing is sent.
@@ -1288,9 +1166,6 @@ namespace DALTANO
 			return result;
 		}
 
-		// Token: 0x1700005F RID: 95
-		// (get) Token: 0x060000D2 RID: 210 RVA: 0x0000593F File Offset: 0x00003B3F
-		// (set) Token: 0x060000D3 RID: 211 RVA: 0x00005947 File Offset: 0x00003B47
 		public string Auth
 		{
 			get
@@ -1308,7 +1183,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000D4 RID: 212 RVA: 0x0000596C File Offset: 0x00003B6C
 		private void InitTcp()
 		{
 			if (this._heartTimer == null)
@@ -1322,7 +1196,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000D5 RID: 213 RVA: 0x000059CA File Offset: 0x00003BCA
 		private void 发送心跳包(object sender, EventArgs e)
 		{
 			// Tick runs on the UI thread, so the send is moved to a worker thread.
@@ -1332,7 +1205,6 @@ namespace DALTANO
 			});
 		}
 
-		// Token: 0x060000D6 RID: 214 RVA: 0x00005A04 File Offset: 0x00003C04
 		private void 发送心跳包()
 		{
 			// While the link is down or not TCP, a tick is skipped rather than queued.
@@ -1348,9 +1220,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000060 RID: 96
-		// (get) Token: 0x060000D7 RID: 215 RVA: 0x00005A73 File Offset: 0x00003C73
-		// (set) Token: 0x060000D8 RID: 216 RVA: 0x00005A7B File Offset: 0x00003C7B
 		public bool ShowTCP
 		{
 			get
@@ -1367,9 +1236,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000061 RID: 97
-		// (get) Token: 0x060000D9 RID: 217 RVA: 0x00005AA9 File Offset: 0x00003CA9
-		// (set) Token: 0x060000DA RID: 218 RVA: 0x00005AB1 File Offset: 0x00003CB1
 		public bool ShowLoading
 		{
 			get
@@ -1386,9 +1252,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000062 RID: 98
-		// (get) Token: 0x060000DB RID: 219 RVA: 0x00005ADF File Offset: 0x00003CDF
-		// (set) Token: 0x060000DC RID: 220 RVA: 0x00005AE7 File Offset: 0x00003CE7
 		public BindableCollection<string> SerialNumbers
 		{
 			get
@@ -1405,9 +1268,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000063 RID: 99
-		// (get) Token: 0x060000DD RID: 221 RVA: 0x00005B11 File Offset: 0x00003D11
-		// (set) Token: 0x060000DE RID: 222 RVA: 0x00005B19 File Offset: 0x00003D19
 		public string curSerialNumber
 		{
 			get
@@ -1427,9 +1287,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000064 RID: 100
-		// (get) Token: 0x060000DF RID: 223 RVA: 0x00005B4D File Offset: 0x00003D4D
-		// (set) Token: 0x060000E0 RID: 224 RVA: 0x00005B5A File Offset: 0x00003D5A
 		public string CurSerialNumber
 		{
 			get
@@ -1451,9 +1308,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000065 RID: 101
-		// (get) Token: 0x060000E1 RID: 225 RVA: 0x00005B9E File Offset: 0x00003D9E
-		// (set) Token: 0x060000E2 RID: 226 RVA: 0x00005BA6 File Offset: 0x00003DA6
 		public bool CanGetSN
 		{
 			get
@@ -1470,7 +1324,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000E3 RID: 227 RVA: 0x00005BD4 File Offset: 0x00003DD4
 		public void GetSN()
 		{
 			this.CanGetSN = false;
@@ -1481,7 +1334,6 @@ namespace DALTANO
 			});
 		}
 
-		// Token: 0x060000E4 RID: 228 RVA: 0x00005C10 File Offset: 0x00003E10
 		public void RefreshSN()
 		{
 			if (MainViewModel.Comm != null && MainViewModel.Comm.IsConnected)
@@ -1501,7 +1353,6 @@ namespace DALTANO
 			this.CanGetSN = true;
 		}
 
-		// Token: 0x060000E5 RID: 229 RVA: 0x00005CA8 File Offset: 0x00003EA8
 		private void 接收到SN(string data)
 		{
 			// An empty reply keeps the old list.
@@ -1528,9 +1379,6 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x17000066 RID: 102
-		// (get) Token: 0x060000E7 RID: 231 RVA: 0x00005D27 File Offset: 0x00003F27
-		// (set) Token: 0x060000E8 RID: 232 RVA: 0x00005D2F File Offset: 0x00003F2F
 		public bool ShowHelp
 		{
 			get
@@ -1547,19 +1395,16 @@ namespace DALTANO
 			}
 		}
 
-		// Token: 0x060000E9 RID: 233 RVA: 0x00005D5D File Offset: 0x00003F5D
 		public void OnClickHelpMenu()
 		{
 			Process.Start(".\\help.pdf");
 		}
 
-		// Token: 0x060000EA RID: 234 RVA: 0x00005D6C File Offset: 0x00003F6C
 		public void ShowGinkgoWeb()
 		{
 			Process.Start("http://www.bms-vendor.example");
 		}
 
-		// Token: 0x060000EB RID: 235 RVA: 0x00005D7C File Offset: 0x00003F7C
 		protected override void OnClose()
 		{
 			base.OnClose();
@@ -1583,123 +1428,84 @@ namespace DALTANO
 		/// </summary>
 		public static bool LangIsDef { get; set; } = true;
 
-		// Token: 0x0400002A RID: 42
 		private readonly IContainer _container;
 
-		// Token: 0x0400002B RID: 43
 		private readonly IWindowManager _windowManager;
 
-		// Token: 0x0400002C RID: 44
 		private PackeViewModel _Packeview;
 
-		// Token: 0x0400002D RID: 45
 		private BmsViewModel _Bmsview;
 
-		// Token: 0x0400002E RID: 46
 		private CellsViewModel _Cellsview;
 
-		// Token: 0x0400002F RID: 47
 		private TestViewModel _Testview;
 
-		// Token: 0x04000030 RID: 48
 		private ZhongYingViewModel _ZhongYingview;
 
-		// Token: 0x04000031 RID: 49
 		private JwViewModel _Jwviewmodel;
 
-		// Token: 0x04000032 RID: 50
 		private PrintViewModel _Pringview;
 
-		// Token: 0x04000033 RID: 51
 		private CellsCharViewModel _CellsCharviewmodel;
 
-		// Token: 0x04000034 RID: 52
 		private LevelAlarmViewModel _Levelalarm;
 
-		// Token: 0x04000038 RID: 56
 		private IEventAggregator eventAggregator;
 
-		// Token: 0x04000039 RID: 57
 		private Notifiaction notifiaction;
 
-		// Token: 0x0400003A RID: 58
 		private string _version;
 
-		// Token: 0x0400003D RID: 61
 		public static CommType Com_Type;
 
-		// Token: 0x0400003E RID: 62
 		private bool _isAutoDc = true;
 
-		// Token: 0x0400003F RID: 63
 		private bool _needSaveData = true;
 
-		// Token: 0x04000040 RID: 64
 		private string _startMenuImg = "Image/Play_32x32.png";
 
-		// Token: 0x04000041 RID: 65
 		private string _startMenuText = "";
 
-		// Token: 0x04000042 RID: 66
 		private bool _canOnClickStartMenu = true;
 
-		// Token: 0x04000043 RID: 67
 		private BindableCollection<DeviceData> _deviceDatas = new BindableCollection<DeviceData>();
 
-		// Token: 0x04000044 RID: 68
 		private int _curDeviceIndex = -1;
 
-		// Token: 0x04000047 RID: 71
 		private bool _isAutoIndex;
 
-		// Token: 0x04000048 RID: 72
 		private bool _isStartMul;
 
 		private bool _canOnClickMulStartMenu = true;
 
-		// Token: 0x0400004A RID: 74
 		private DispatcherTimer _Timer;
 
-		// Token: 0x0400004E RID: 78
 		private bool _isBusy;
 
-		// Token: 0x0400004F RID: 79
 		private string _commName;
 
-		// Token: 0x04000050 RID: 80
 		private bool? _commState;
 
-		// Token: 0x04000051 RID: 81
 		private int bms_ID;
 
-		// Token: 0x04000054 RID: 84
 		private static int _CellCount;
 
-		// Token: 0x04000055 RID: 85
 		private int cell_Count;
 
-		// Token: 0x04000057 RID: 87
 		private string _auth;
 
-		// Token: 0x04000058 RID: 88
 		private DispatcherTimer _heartTimer;
 
-		// Token: 0x0400005A RID: 90
 		private bool _showTCP;
 
-		// Token: 0x0400005B RID: 91
 		private bool _showLoading;
 
-		// Token: 0x0400005C RID: 92
 		private BindableCollection<string> _serialNumber = new BindableCollection<string>();
 
-		// Token: 0x04000060 RID: 96
 		private string _curserialNumber;
 
-		// Token: 0x04000061 RID: 97
 		private bool _canGetSN = true;
 
-		// Token: 0x04000063 RID: 99
 		private bool _showHelp;
 	}
 }
